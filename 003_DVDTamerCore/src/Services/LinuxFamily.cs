@@ -1,0 +1,5 @@
+namespace DVDTamer.Core.Services;
+
+
+/// <summary>The Linux distribution family</summary>
+public enum LinuxFamily { Unknown, Debian, Fedora, Arch, Suse }
