@@ -1,0 +1,44 @@
+using System.Diagnostics;
+
+/// <summary>
+/// The small test DVD the tests share, authored once per test run by make-test-disc.sh into a temp folder,
+/// so no disc image is kept in the repository.
+/// </summary>
+public static class TestDisc
+{
+    static readonly Lazy<string> Made = new(Make);
+
+    /// <summary>The folder holding the disc (VIDEO_TS folder and ISO).</summary>
+    public static string Folder => Made.Value;
+
+    /// <summary>The disc root: a folder named like a disc ("Test Show S1 D1") that holds VIDEO_TS.</summary>
+    public static string Root => Path.Combine(Folder, "Test Show S1 D1");
+
+    /// <summary>The disc's VIDEO_TS folder.</summary>
+    public static string VideoTs => Path.Combine(Root, "VIDEO_TS");
+
+    /// <summary>The same disc as an ISO image (volume label TEST_SHOW_S1_D1).</summary>
+    public static string Iso => Path.Combine(Folder, "Test Show S1 D1.iso");
+
+    static string Make()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "DVDTamer.sln")))
+            dir = Path.GetDirectoryName(dir) ?? throw new InvalidOperationException("DVDTamer.sln not found above the test folder");
+        var script = Path.Combine(dir, "tests", "TestDisc", "make-test-disc.sh");
+        var outDir = Path.Combine(Path.GetTempPath(), $"dvdtamer-testdisc-{Environment.ProcessId}");
+        if (Directory.Exists(outDir))
+            Directory.Delete(outDir, true);
+        Directory.CreateDirectory(outDir);
+        var psi = new ProcessStartInfo("bash") { RedirectStandardError = true, RedirectStandardOutput = true };
+        psi.ArgumentList.Add(script);
+        psi.ArgumentList.Add(outDir);
+        using var p = Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode != 0)
+            throw new InvalidOperationException($"make-test-disc.sh failed ({p.ExitCode}): {err.Result}");
+        return outDir;
+    }
+}
