@@ -91,7 +91,7 @@ public abstract record Effect
     /// <summary>
     /// The menu's On State is TimedSelect (Ready=False, X): the host must begin counting
     /// the round's dwell from now. After <paramref name="After"/> seconds (the clamped X,
-    /// plus any queued play time) it injects <see cref="Naviator.TimerElapsed"/> into the
+    /// plus any queued play time) it injects <see cref="NavEvent.Timeout"/> into the
     /// same round; any watcher-driven redirect, hold release, or activation that happens
     /// first supersedes it. Emitted only on a statically known round entry (a compile-time
     /// repeat/shuffle below the menu skips it, as it skips all of the round's effects).
@@ -101,7 +101,7 @@ public abstract record Effect
     /// <summary>
     /// Navigation-status checkpoint: nav just became in-flight. The host begins a
     /// Screen.Recording.Checkpoint (Status "started") and remembers it as pending.
-    /// Emitted only when the checkpoint marker is on (Naviator.CheckpointMarker).
+    /// Emitted only when the checkpoint marker is on (a <see cref="TimerAction"/>).
     /// </summary>
     public sealed record StartNavTimer(double After) : Effect;
 
@@ -116,7 +116,7 @@ public abstract record Effect
     /// A menu has no way out: its navigation can ask for <paramref name="Level"/> (1..N,
     /// the lowest level any enabled exit requires) when a button is pressed.
     /// The host shows its parental prompt; on the correct response it feeds
-    /// <see cref="Naviator.ParentalGranted"/>, which grants that button's exits for the rest of
+    /// <see cref="NavEvent.Parental"/>, which grants that button's exits for the rest of
     /// the media (a re-entered menu holds nothing it earned, so it asks again).
     /// </summary>
     public sealed record AskParental(int Level) : Effect;
@@ -140,8 +140,8 @@ public abstract record Effect
 
     /// <summary>
     /// The budget was exhausted mid-sequence. The host shows its quit dialog, which
-    /// feeds back <see cref="Naviator.ResetRequested"/> for a restart or
-    /// <see cref="Naviator.QuitRequested"/> to stop.
+    /// feeds back <see cref="NavEvent.Start"/> for a restart, or
+    /// nothing to stop.
     /// </summary>
     public sealed record BudgetExceeded : Effect;
 }

@@ -3,10 +3,115 @@ using System.Diagnostics.Contracts;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace OpenVideoMenu;
+
+/// <summary>
+/// The root document of an OpenVideoMenu: the media, the menus over them, and the named actions
+/// and variables they share. It is the model a player runs and an exporter writes.
+/// </summary>
+public sealed class Manifest
+{
+    /// <summary>
+    /// One set of options for every read and write, so JSON names, omitted nulls and the strict
+    /// whole-number reading stay the same wherever a manifest, action or session is serialized.
+    /// </summary>
+    public static JsonSerializerOptions JsonOptions { get; } = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        Converters = { new WholeNumberConverter() },
+    };
+
+    /// <summary>Marks the file as an OpenVideoMenu, so other JSON is told apart.</summary>
+    public string Format { get; set; } = "openvideomenu";
+
+    /// <summary>The spec version the manifest was written for, so readers can refuse a newer one.</summary>
+    public string Version { get; set; } = "1.0";
+
+    /// <summary>The work the menus belong to.</summary>
+    public Title Title { get; set; } = new();
+
+    /// <summary>Where the menus came from, for provenance.</summary>
+    public Source? Source { get; set; }
+
+    /// <summary>Every playable media by id; actions and play items name them.</summary>
+    public Dictionary<string, MediaEntry> Media { get; set; } = [];
+
+    /// <summary>The menus by id; none for a manifest that only lists media.</summary>
+    public Dictionary<string, Menu>? Menus { get; set; }
+
+    /// <summary>The menu shown on start and on the menu and title keys.</summary>
+    public string? RootMenu { get; set; }
+
+    /// <summary>What runs on start instead of opening the root menu.</summary>
+    public MenuAction? FirstPlay { get; set; }
+
+    /// <summary>The plain list a player without menu support shows instead.</summary>
+    public List<FallbackGroup> Fallback { get; set; } = [];
+
+    /// <summary>The author's variables and their start values.</summary>
+    public Dictionary<string, Scalar>? Vars { get; set; }
+
+    /// <summary>Named actions that <see cref="RunAction"/> runs, so shared routes are written once.</summary>
+    public Dictionary<string, MenuAction>? Actions { get; set; }
+
+    /// <summary>How long a resume point lasts: "untilEnd" (default) or "untilUsed".</summary>
+    public string? ResumePoint { get; set; }
+
+    /// <summary>Remote keys for the whole manifest, beneath the menus' and media's own.</summary>
+    public MenuKeys? Keys { get; set; }
+
+    /// <summary>Variables that count seconds up from when they were last set.</summary>
+    public List<string>? Counters { get; set; }
+
+    /// <summary>The feature level the manifest declares it needs (0-3).</summary>
+    public int? Level { get; set; }
+
+    /// <summary>What a cue's playback does to the playback it interrupts: "interrupt" or "replace".</summary>
+    public string? CuePlayback { get; set; }
+
+    /// <summary>The JSON schema the file names, kept so editors still find it.</summary>
+    [JsonPropertyName("$schema")]
+    public string? Schema { get; set; }
+
+    /// <summary>Unknown and <c>x-</c> members, written back unchanged.</summary>
+    [JsonExtensionData] public Dictionary<string, JsonElement>? Extensions { get; set; }
+
+    /// <summary>
+    /// Checks the manifest as it would be written, so an exporter finds its faults before a player
+    /// does.
+    /// </summary>
+    public ValidationResult Validate()
+    {
+        using var document = JsonSerializer.SerializeToDocument(this, JsonOptions);
+        var (errors, warnings) = Validator.Run(document.RootElement);
+        return new ValidationResult(errors, warnings, errors.Count == 0 ? this : null);
+    }
+
+    /// <summary>
+    /// Reads and checks manifest JSON text; the result carries the manifest only when it has no
+    /// errors. Text that is not JSON, or JSON the model cannot hold, fails with one root issue.
+    /// </summary>
+    public static ValidationResult Parse(string json)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            var (errors, warnings) = Validator.Run(document.RootElement);
+            if (errors.Count > 0) return new ValidationResult(errors, warnings, null);
+            return new ValidationResult(errors, warnings, document.RootElement.Deserialize<Manifest>(JsonOptions));
+        }
+        catch (JsonException e)
+        {
+            return ValidationResult.Failed(new Issue("", e.Message));
+        }
+    }
+}
 
 /// <summary>The outcome of checking a manifest: its located errors and warnings, and the parsed menu.</summary>
 public sealed class ValidationResult(IReadOnlyList<Issue> errors, IReadOnlyList<Issue> warnings,

@@ -41,7 +41,7 @@ public sealed record NavState
     /// </summary>
     public bool ButtonsReady { get; init; } = true;
 
-    public (string Intro, string Outro)? TransitionTo { get; init; }
+    public (string To, string? Button)? TransitionTo { get; init; }
 
     /// <summary>
     /// The default is one shared empty array. A with-expression copies only the reference, and

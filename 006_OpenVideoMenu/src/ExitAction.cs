@@ -1,0 +1,7 @@
+namespace OpenVideoMenu;
+
+/// <summary>Ends the disc.</summary>
+public sealed class ExitAction : MenuAction
+{
+    public override string Type => "exit";
+}
