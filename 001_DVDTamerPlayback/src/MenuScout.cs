@@ -278,7 +278,7 @@ public sealed class MenuScout
                 }
                 else
                 {
-                    var activated = await sync.GoToButtonAsync(step.Value.Button.Button.Number, controlOnIfNeeded: true);
+                    var activated = await sync.GoToButtonAsync(step.Value.Button.Button.Number, activate: true);
                     moved = activated;
                     // a menu change the tracker saw counts as a move too
                     if (tracker.Menu != menu) moved = true;

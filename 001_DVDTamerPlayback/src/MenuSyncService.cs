@@ -130,7 +130,7 @@ public sealed class MenuSyncService
         var menuBefore = tracker.Menu;
         tracker.ObserveNavigation(dir, diff);
 
-        if (Log is not null && menuBefore is not null && tracker.Status != TrackStatus.NoMenu)
+        if (Log is not null && menuBefore is not null && tracker.Status != TrackStatus.Unknown)
             Log("        buttons changed: " + string.Join(" ", [.. menuBefore.Buttons
                 .Where(b => b.Button.HasArea)
                 .Select(b => $"{b.Button.Number}:{diff.Changed(MenuTracker.Rect(menuBefore, b.Button.Number, diff))}")]));

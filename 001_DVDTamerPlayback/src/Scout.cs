@@ -1,5 +1,4 @@
 using OpenVideoMenu.Dvd;
-using OpenVideoMenu.Dvd.Playback;
 
 namespace DVDTamer.Playback;
 

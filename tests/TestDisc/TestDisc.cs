@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 /// <summary>
 /// The small test DVD the tests share, authored once per test run by make-test-disc.sh into a temp folder,
@@ -20,12 +21,11 @@ public static class TestDisc
     /// <summary>The same disc as an ISO image (volume label TEST_SHOW_S1_D1).</summary>
     public static string Iso => Path.Combine(Folder, "Test Show S1 D1.iso");
 
+    static string SourceFile([CallerFilePath] string path = "") => path;
+
     static string Make()
     {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "DVDTamer.sln")))
-            dir = Path.GetDirectoryName(dir) ?? throw new InvalidOperationException("DVDTamer.sln not found above the test folder");
-        var script = Path.Combine(dir, "tests", "TestDisc", "make-test-disc.sh");
+        var script = Path.Combine(Path.GetDirectoryName(SourceFile())!, "make-test-disc.sh");
         var outDir = Path.Combine(Path.GetTempPath(), $"dvdtamer-testdisc-{Environment.ProcessId}");
         if (Directory.Exists(outDir))
             Directory.Delete(outDir, true);

@@ -211,7 +211,7 @@ public sealed class MediaCatalog
     /// emits, so DVD Tamer does not maintain a path that drifts from the library's.
     /// </summary>
     public static MenuManifestBuilder Builder(DvdDisc disc, DiscMap map, DiscPlanner planner,
-        MediaCatalog catalog, MenuExportLevel level, bool trackChoices)
+        MediaCatalog catalog, MenuExportLevel level, bool keepsDiscTracks)
     {
         var m = planner.Identity;
         var ids = new Dictionary<string, string>();
@@ -231,9 +231,9 @@ public sealed class MediaCatalog
                 ? DiscPlanner.CleanLabel(raw, labels) : null,
             RoleOf = catalog.RoleOf,
             Fallback = catalog.Fallback,
-            Menus = level >= MenuExportLevel.Menu,
-            TrackChoices = trackChoices && level >= MenuExportLevel.Both,
-            Transitions = level >= MenuExportLevel.Both,
+            Menus = level >= MenuExportLevel.Still,
+            TrackChoices = keepsDiscTracks && level >= MenuExportLevel.Full,
+            Transitions = level >= MenuExportLevel.Full,
         });
     }
 
@@ -281,7 +281,7 @@ public sealed class MediaCatalog
             Action = new PlayAction { Media = m.Id },
         };
         bool Concealed(CatalogMedia m) => m.Job.FromHiddenButton
-            || _map.GetTitle(m.Job.DvdTitle)?.Reach is Reachability.Unreachable or Reachability.Hidden;
+            || _map.GetTitle(m.Job.DvdTitle)?.Reach is Reachability.Orphaned or Reachability.Hidden;
         // Only extras are ever hidden; a concealed movie or episode stays on its usual shelf.
         bool Surfaced(CatalogMedia m) => !Concealed(m) || m.Job.Role != ContentRole.Extra;
         var groups = new List<FallbackGroup>();

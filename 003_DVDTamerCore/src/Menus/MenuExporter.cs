@@ -30,9 +30,9 @@ public static class MenuExporter
             && (!requireFiles || File.Exists(j.OutputFile))).ToList();
         // At level None the notes are returned empty. When there are no finished files, a single
         // note says so.
-        if (level == MenuExportLevel.None || done.Count == 0)
+        if (level == MenuExportLevel.Off || done.Count == 0)
             return new MenuExportResult(null, level, 0, 0,
-                done.Count == 0 && level != MenuExportLevel.None
+                done.Count == 0 && level != MenuExportLevel.Off
                     ? new[] { "No finished files to make a menu for." } : notes);
 
         // FIRST, before anything is cut or encoded: every title set the menu will be built
@@ -120,7 +120,7 @@ public static class MenuExporter
     {
         // An orphan PGC's own title set wins over its title's. Jobs whose title isn't in the map
         // give null and are dropped by OfType.
-        var vtsns = of.Select(j => j.OrphanPgc?.Vtsn ?? map.GetTitle(j.DvdTitle)?.Vtsn)
+        var vtsns = of.Select(j => j.OrphanPgc?.Vts ?? map.GetTitle(j.DvdTitle)?.Vtsn)
             .OfType<int>().Distinct().ToList();
         foreach (var vtsn in vtsns)
         {
@@ -133,8 +133,8 @@ public static class MenuExporter
         if (!reads_menus) return;
         bool menus_lost = false;
         // The VMG domain is tried first with title set 0, then each title set the jobs use.
-        foreach (var (domain, vtsn) in new[] { (DvdDomain.Vmg, 0) }.Concat(
-                     vtsns.Select(v => (DvdDomain.Vts, v))))
+        foreach (var (domain, vtsn) in new[] { (DvdDomain.VmgMenu, 0) }.Concat(
+                     vtsns.Select(v => (DvdDomain.VtsMenu, v))))
         {
             var units = disc.MenuUnits(domain, vtsn);
             if (units.Count == 0) continue;
@@ -170,7 +170,7 @@ public static class MenuExporter
         DvdDisc disc, DiscMap map, IReadOnlyList<RipJob> done, string ffmpeg,
         List<string> notes, CancellationToken ct)
     {
-        var main = done.Where(j => j.Role is ContentRole.Title or ContentRole.Main).ToList();
+        var main = done.Where(j => j.Role is ContentRole.Movie or ContentRole.Episode).ToList();
         // With no main files there is nothing to prove, so the disc's tracks are not kept.
         if (main.Count == 0) return false;
         foreach (var job in main)

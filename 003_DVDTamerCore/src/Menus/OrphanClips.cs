@@ -73,7 +73,7 @@ public static class OrphanClips
                 };
                 // The job is built from the PGC's own duration rather than from the rip result.
                 await new DvdRipper(ffmpeg).RipAsync(disc, title, output,
-                    Path.GetTempPath(), Crf: 1, ct: ct);
+                    Path.GetTempPath(), ct: ct);
 
                 // Status is already Done because the file exists by now; the queue only has to
                 // file it as an extra.
@@ -146,8 +146,8 @@ public static class OrphanClips
                 // Only the title's own cells are passed, as (PGC number, cell) pairs in a set, so
                 // shared cells are never rendered twice.
                 var result = await new DvdRipper(ffmpeg).RipAsync(
-                    disc, t, output, Path.GetTempPath(), Crf: 1, ct: ct,
-                    cells: t.OwnCells.Select(c => (c.Pgcn, c.Cell)).ToHashSet());
+                    disc, t, output, Path.GetTempPath(), ct: ct,
+                    onlyCells: t.OwnCells.Select(c => (c.Pgcn, c.Cell)).ToHashSet());
 
                 // Duration and layout come from the rip result because the own cells are shorter
                 // than the title itself.

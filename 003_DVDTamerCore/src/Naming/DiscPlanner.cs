@@ -171,7 +171,7 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
         // The root page's title belongs to the title screen; any other page's heading only
         // fills in what is still missing.
         bool atRoot = menu.LayoutKey == Map.StartMenu?.LayoutKey
-                   || menu.MenuType is MenuType.TitleMenu or MenuType.RootMenu;
+                   || menu.MenuType is MenuType.Title or MenuType.Root;
         // The first screen guess, or a root page with a title, replaces the guess. Season and disc
         // number it lacks are carried over from before.
         if (ScreenGuess is null || (atRoot && !string.IsNullOrWhiteSpace(fromScreen.Title)))
@@ -774,8 +774,8 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
         {
             var info = job.NameManual ? null : LabelInfoForTitle(job.DvdTitle, job.StartChapter, job.IsWholeTitle);
             if (!job.NameManual) job.SourceLabel = info?.label ?? "";
-            var source = info is { } read ? (read.origin == LabelOrigin.Screen ? NameSource.Menu : NameSource.Scout)
-                : !string.IsNullOrWhiteSpace(job.SourceLabel) ? NameSource.Scout : NameSource.None;
+            var source = info is { } read ? (read.origin == LabelOrigin.Screen ? NameSource.ScreenOcr : NameSource.ScoutOcr)
+                : !string.IsNullOrWhiteSpace(job.SourceLabel) ? NameSource.ScoutOcr : NameSource.None;
             // A title promoted from the extras is re-decided on every pass.
             if (job.NamePromoted && !job.RoleManual && !job.EpisodeManual)
             {
@@ -806,7 +806,7 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
                 if (position >= 0 && !job.EpisodeManual && special.TryGetValue(position, out var found))
                 {
                     job.SpecialEpisode = found.Number; job.Episode = null;
-                    if (!job.NameManual) { job.EpisodeTitle = found.Name; job.NameSource = info?.origin == LabelOrigin.Scout ? NameSource.Scout : NameSource.CatalogueMatch; }
+                    if (!job.NameManual) { job.EpisodeTitle = found.Name; job.NameSource = info?.origin == LabelOrigin.Scout ? NameSource.ScoutOcr : NameSource.MetadataMatched; }
                     else job.NameSource = NameSource.Manual;
                     job.RelativePath = PlexPathBuilder.Build(Identity, job, naming);
                     continue;
@@ -838,7 +838,7 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
                     // If another position's matched name already claims this number, the
                     // running-order guess disagrees with the menus, so the title is only a guess.
                     if (!matched && names.Values.Any(e => e.Number == n)) confident = false;
-                    job.NameSource = matched ? NameSource.CatalogueMatch : confident ? NameSource.Catalogue : NameSource.CatalogueGuess;
+                    job.NameSource = matched ? NameSource.MetadataMatched : confident ? NameSource.Metadata : NameSource.MetadataByOrder;
                 }
                 else
                 {
@@ -861,7 +861,7 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
                     {
                         job.Role = ContentRole.Episode; job.NamePromoted = true;
                         job.Season = Identity.Season; job.Episode = hit.Number; job.SpecialEpisode = null;
-                        if (!job.NameManual) { job.EpisodeTitle = hit.Name; job.NameSource = info?.origin == LabelOrigin.Scout ? NameSource.Scout : NameSource.CatalogueMatch; }
+                        if (!job.NameManual) { job.EpisodeTitle = hit.Name; job.NameSource = info?.origin == LabelOrigin.Scout ? NameSource.ScoutOcr : NameSource.MetadataMatched; }
                         else job.EpisodeTitle = job.ExtraName;
                         job.RelativePath = PlexPathBuilder.Build(Identity, job, naming);
                         continue;
@@ -912,7 +912,7 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
         if (!job.NameManual)
         {
             job.EpisodeTitle = hit.Name;
-            job.NameSource = origin is LabelOrigin.Scout ? NameSource.Scout : NameSource.CatalogueMatch;
+            job.NameSource = origin is LabelOrigin.Scout ? NameSource.ScoutOcr : NameSource.MetadataMatched;
         }
         else job.EpisodeTitle = job.ExtraName;
     }
@@ -970,7 +970,7 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
     /// root menu, the pages its buttons sit on, and the pages that open those.</summary>
     public HashSet<string> PagesThatName(RipJob job)
     {
-        var pages = Map.Menus.Where(m => ReferenceEquals(m, Map.StartMenu) || m.MenuType is MenuType.TitleMenu or MenuType.RootMenu)
+        var pages = Map.Menus.Where(m => ReferenceEquals(m, Map.StartMenu) || m.MenuType is MenuType.Title or MenuType.Root)
                     .Select(m => m.LayoutKey).ToHashSet();
         if (Identity.Kind == DiscKind.TvShow)
         {
@@ -1150,7 +1150,7 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
 
     /// <summary>Search across every provider and merge the hits, keeping each title's best score.</summary>
     public static async Task<List<MetadataCandidate>> SearchAsync(IReadOnlyList<IMetadataProvider> providers,
-        string query, DiscKind kind, int? year, CancellationToken ct = default)
+        string query, DiscKind kind, int? year = null, CancellationToken ct = default)
     {
         var found = new Dictionary<(string provider, string id), MetadataCandidate>();
         foreach (var provider in providers)

@@ -41,7 +41,7 @@ public static class PlexPathBuilder
 
             // Anything not the feature is treated as a movie extra, filed in the extras folder for
             // its type.
-            if (job.Role != ContentRole.Feature)
+            if (job.Role != ContentRole.Movie)
                 return Path.Combine(
                     movieDir,
                     scheme.ExtrasFolderFor(job.ExtraType),

@@ -9,6 +9,6 @@ public interface IOcrProvider
     /// <summary>
     /// When false, reason says why the engine can't be used.
     /// </summary>
-    bool IsAvailable(out string reason);
+    bool IsAvailable(out string? reason);
     Task<OcrPageResult> RecognizeAsync(byte[] image, CancellationToken ct = default);
 }

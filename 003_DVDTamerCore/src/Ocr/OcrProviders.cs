@@ -67,7 +67,7 @@ public static class OcrProviders
         var azure = new AzureOcrProvider();
         // Only the Local choice (and any value the switch doesn't list) uses the combined
         // provider, and only Local gives it a local engine to fall back on.
-        var best = choice == OcrProviderChoice.Local ? Local : null;
+        var best = choice == OcrProviderChoice.Auto ? Local : null;
         // Azure first when it's configured, with the best local engine as its fallback.
         var combined = azure.IsAvailable(out _) ? (best is null ? (IOcrProvider)azure : new FallbackOcrProvider(azure, best)) : best;
         var local = choice switch

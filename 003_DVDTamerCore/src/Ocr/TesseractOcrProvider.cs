@@ -46,8 +46,8 @@ public sealed class TesseractOcrProvider : IOcrProvider
                 code = await ToolProcess.RunAsync(
                     exe,
                     new[] { input, "stdout", "-l", "eng", "--psm", "11", "tsv" },
-                    onOutput: tsv.Add,
-                    onError: errors.Add,
+                    onStdout: tsv.Add,
+                    onStderr: errors.Add,
                     ct: ct);
             }
             catch (EncodeException e)
@@ -145,7 +145,7 @@ public sealed class TesseractOcrProvider : IOcrProvider
             var langs = new List<string>();
             // Runs synchronously inside Lazy, and stderr is also gathered because the language
             // list may be printed there.
-            if (Task.Run(() => ToolProcess.RunAsync(exe, new[] { "--list-langs" }, onOutput: line => { lock (langs) langs.Add(line); }, onError: line => { lock (langs) langs.Add(line); }, ct: CancellationToken.None)).GetAwaiter().GetResult() == 0
+            if (Task.Run(() => ToolProcess.RunAsync(exe, new[] { "--list-langs" }, onStdout: line => { lock (langs) langs.Add(line); }, onStderr: line => { lock (langs) langs.Add(line); }, ct: CancellationToken.None)).GetAwaiter().GetResult() == 0
                 && !langs.Any(l => l.Trim() == "eng"))
                 return (null, "Tesseract has no English language data (on Ubuntu or Debian: sudo apt install tesseract-ocr-eng).");
         }

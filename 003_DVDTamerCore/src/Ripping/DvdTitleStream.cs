@@ -38,7 +38,7 @@ public sealed class DvdTitleStream
     /// The unit held back from the previous pass, kept so it can be repeated when a still or gap
     /// needs a picture.
     /// </summary>
-    internal (byte[] Bytes, long Sizing, long File, long From)? LastUnit { get; set; }
+    internal (byte[] Unit, long Start, long End, long Offset)? LastUnit { get; set; }
     internal bool LastUnitIsStill { get; set; }
     internal long PictureShownAt { get; set; }
     public int PicturesRepeated { get; set; }

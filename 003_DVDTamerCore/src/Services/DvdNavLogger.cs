@@ -1,3 +1,5 @@
+using DVDTamer.Core.Ripping;
+
 namespace DVDTamer.Core.Services;
 
 /// <summary>
@@ -17,7 +19,8 @@ public static class DvdNavLogger
 
     private static void Check(string folder, string file)
     {
-        // The result is not passed on, so these checks have no effect on behaviour.
-        bool _present = File.Exists(Path.Combine(folder, file));
+        // The result goes to the log only; it never changes behaviour.
+        bool present = File.Exists(Path.Combine(folder, file));
+        RipLog.Write($"dvdnav: {file} {(present ? "present" : "missing")} in {folder}");
     }
 }

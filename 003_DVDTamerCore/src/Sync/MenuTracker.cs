@@ -73,7 +73,7 @@ public sealed class MenuTracker
         if (State is not { Domain: DvdDomain.Title })
         {
             var r = _vm.JumpToTitle(ttn, 1, State);
-            State = r.Kind == VmStopKind.Landing ? r.State : State;
+            State = r.Kind == VmStopKind.Title ? r.State : State;
         }
         Status = TrackStatus.PlayingTitle;
         Menu = null;
@@ -93,7 +93,7 @@ public sealed class MenuTracker
         }
         var r = _vm.ContinueAfterTitle(State);
         LeadIn = r.MenuVideoPlayed;
-        if (r.Kind == VmStopKind.MenuShown)
+        if (r.Kind == VmStopKind.Menu)
             Enter(NodeFor(r), r.State, r.State.HighlightedButton, TrackStatus.Expected, "title ended");
         else
             Set(null, null, 0, TrackStatus.Unknown, "returned to a menu we couldn't predict");
@@ -117,7 +117,7 @@ public sealed class MenuTracker
         var state = State?.Clone() ?? new VmState();   // no state yet: start from a fresh one
         var r = _vm.MenuCall(state);
         LeadIn = r.MenuVideoPlayed;
-        if (r.Kind == VmStopKind.MenuShown)
+        if (r.Kind == VmStopKind.Menu)
             Enter(NodeFor(r), r.State, r.State.HighlightedButton, TrackStatus.Expected, "menu call");
         else
             Reset();
@@ -387,7 +387,7 @@ public sealed class MenuTracker
     {
         switch (r.Kind)
         {
-            case VmStopKind.MenuShown:
+            case VmStopKind.Menu:
                 LeadIn = r.MenuVideoPlayed;
                 var node = NodeFor(r);
                 // The new menu stays Confirmed only when it keeps the same layout and the old one
@@ -396,12 +396,12 @@ public sealed class MenuTracker
                 Enter(node, r.State, r.State.HighlightedButton,
                       sameLayout ? TrackStatus.Confirmed : TrackStatus.Expected, what);
                 break;
-            case VmStopKind.Landing:
+            case VmStopKind.Title:
                 State = r.State; PlayingTitle = r.Landing; Status = TrackStatus.PlayingTitle; Menu = null;
                 LastEvent = $"{what}: plays title {r.Landing?.Ttn}";
                 Changed?.Invoke();
                 break;
-            case VmStopKind.Settings:
+            case VmStopKind.NoNavigation:
                 State = r.State; LastEvent = what + ": changes a setting"; Changed?.Invoke();
                 break;
             default:

@@ -21,7 +21,7 @@ public static class MenuWalk
 {
     /// <summary>
     /// The menus worth walking, shallowest first and one per layout: the start
-    /// menu, title and root menus, and any menu with an IgnorePress button.
+    /// menu, title and root menus, and any menu with a Setting button.
     /// Stops at max.
     /// </summary>
     public static HashSet<string> Targets(DiscMap map, int max = 30)
@@ -37,7 +37,7 @@ public static class MenuWalk
             if (found.Any(p => p.LayoutKey == menu.LayoutKey)) continue;
 
             if (menu == map.StartMenu || menu.MenuType is MenuType.Root or MenuType.Title
-                || menu.Buttons.Any(b => b.Target.Kind == TargetKind.IgnorePress))
+                || menu.Buttons.Any(b => b.Target.Kind == TargetKind.Setting))
             {
                 found.Add(menu);
             }
@@ -84,7 +84,7 @@ public static class MenuWalk
     /// by arrows or by auto action.
     /// </summary>
     private static bool Pressable(MenuButtonNode b) =>
-        b.Target.Kind == TargetKind.SpecificMenu && b.Target.Menu is not null
+        b.Target.Kind == TargetKind.Menu && b.Target.Menu is not null
         && (b.ReachableByArrows || b.Button.AutoAction);
 
     /// <summary>
@@ -113,12 +113,12 @@ public static class MenuWalk
     /// </summary>
     public static MenuButtonNode? NextStep(DiscMap map, MenuNode from, ISet<string> wanted,
         ISet<MenuButtonNode>? avoid = null) =>
-        NextStepTowards(map, from, wanted, avoid)?.first;
+        NextStepTowards(map, from, wanted, avoid)?.Button;
 
     /// <summary>
     /// The press toward the nearest wanted menu, and which wanted menu it is.
     /// </summary>
-    public static (MenuButtonNode first, string reason)? NextStepTowards(DiscMap map, MenuNode from,
+    public static (MenuButtonNode Button, string To)? NextStepTowards(DiscMap map, MenuNode from,
         ISet<string> wanted, ISet<MenuButtonNode>? avoid = null)
     {
         // No wanted menus means no goal, so no search is made.

@@ -167,8 +167,8 @@ public sealed class MenuArtMaker
             art.Buttons[number] = states;
     }
 
-    private static List<(int X0, int Y0, int X1, int Y1)> Rects(IEnumerable<DvdButton> buttons)
-        => [.. buttons.Where(b => b.HasArea).Select(b => (b.X0, b.Y0, b.X1, b.Y1))];
+    private static List<(int X, int Y, int W, int H)> Rects(IEnumerable<DvdButton> buttons)
+        => [.. buttons.Where(b => b.HasArea).Select(b => (b.X0, b.Y0, b.Width, b.Height))];
 
     /// <summary>Two images a button: selected and activated — by the button's colors from the highlight data.</summary>
     private Dictionary<int, (string?, string?)> Draw(HighlightInfo hl, IEnumerable<DvdButton> buttons, Subpicture spu, IReadOnlyList<uint> palette, string prefix)

@@ -42,7 +42,7 @@ public sealed class CellMediaIndex : IPlaybackMapper
     /// <summary>The PTT run of a title from chapter <paramref name="firstChapter"/> through
     /// <paramref name="lastChapter"/> (default the run's end) as a media entry: its cells in order with
     /// their start times and the times of its chapters. Of an angle block only the first cell is taken.</summary>
-    public static MediaCells CellsOf(DvdDisc disc, string id, int order, int ttn, int firstChapter, int? lastChapter, bool onceEach = false)
+    public static MediaCells CellsOf(DvdDisc disc, string id, int order, int ttn, int firstChapter, int? lastChapter = null, bool onceEach = false)
     {
         var te = disc.GetTitle(ttn);
         var file = new MediaCells { Id = id, Order = order, Vtsn = te?.Vtsn ?? 0 };

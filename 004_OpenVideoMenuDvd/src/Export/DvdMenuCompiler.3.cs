@@ -46,7 +46,7 @@ public sealed partial class DvdMenuCompiler
                     // a run with cells ends on entering a menu, or a title whose
                     // entries are taken inline
                     bool ends = m.Run?.Cells is { Count: > 0 } && !m.Inline
-                                && (m.Domain is DvdDomain.FirstPlay or DvdDomain.VmgmPgc or DvdDomain.VtsmPgc
+                                && (m.Domain is DvdDomain.FirstPlay or DvdDomain.VmgMenu or DvdDomain.VtsMenu
                                     || (m.Domain == DvdDomain.Title && InlineTitleEntries(m) >= 0));
                     // A dry run only records where the path reaches; it stops at the first point
                     // where a real run would end, and writes no actions.
@@ -156,7 +156,7 @@ public sealed partial class DvdMenuCompiler
                     {
                         // Execute returns false when it has forked or ended the machine; the
                         // children have already run, so this machine must stop.
-                        if (!Execute(m, DvdCommands.Decode(script[m.Line - 1]), CommandSource.List))
+                        if (!Execute(m, DvdCommands.Decode(script[m.Line - 1]), CommandSource.Inline))
                             return;
                         break;
                     }
@@ -354,7 +354,7 @@ public sealed partial class DvdMenuCompiler
                         runHolding.Holds.Add((runHolding.Cells.Count - 1,
                             pgc.StillTime == 255 ? HoldTime.Input : (HoldTime)(double)pgc.StillTime));
                     }
-                    if (pgc.StillTime == 255 && m.Domain is DvdDomain.VtsmPgc or DvdDomain.VmgmPgc)
+                    if (pgc.StillTime == 255 && m.Domain is DvdDomain.VtsMenu or DvdDomain.VmgMenu)
                     {
                         // a menu that waits for a key without offering buttons
                         EndRun(m, false);
@@ -443,7 +443,7 @@ public sealed partial class DvdMenuCompiler
 
                 // a list's condition that stores and then jumps ahead over lines
                 // of the same list
-                if (flow is null && source == CommandSource.List && ins.Guarded.Count > 0
+                if (flow is null && source == CommandSource.Inline && ins.Guarded.Count > 0
                     && ins.Guarded[^1] is GotoOp skipGoto
                     && ins.Guarded.Take(ins.Guarded.Count - 1).All(IsPlainSet)
                     && ins.After.Count == 0 && m.Run is not { Cells.Count: > 0 }
@@ -689,5 +689,37 @@ public sealed partial class DvdMenuCompiler
         Merge(m, arrivals);
         Go(m);
         return true;
+
+        // A dry run of one outcome: the program points it passes, in order, up to where it ends.
+        List<ProgramPoint> Points(bool newer)
+        {
+            var dry = m.Clone();
+            dry.Dry = [];
+            var points = dry.Dry;
+            Refine(dry, c, newer);
+            DvdOp? f = flow;
+            if (newer)
+                foreach (DvdOp op in ins.Guarded)
+                    Apply(dry, op, ref f);
+            foreach (DvdOp op in ins.After)
+                Apply(dry, op, ref f);
+            if (Continue(dry, f, source))
+                Go(dry);
+            return points;
+        }
+
+        // The real machine for one outcome, with that outcome's stores applied.
+        M Engine(bool fork, out DvdOp? f)
+        {
+            var e = m.Clone();
+            Refine(e, c, fork);
+            f = flow;
+            if (fork)
+                foreach (DvdOp op in ins.Guarded)
+                    Apply(e, op, ref f);
+            foreach (DvdOp op in ins.After)
+                Apply(e, op, ref f);
+            return e;
+        }
     }
 }

@@ -508,7 +508,7 @@ public sealed partial class DvdMenuCompiler
             var search = i < run.Titles.Count ? _disc.GetTitle(run.Titles[i].Item1) : null;
             // The low two bits of the title's playback type are added to the cell's prohibited
             // ops.
-            if (search is not null) bits |= search.PlaybackType & 3;
+            if (search is not null) bits |= (uint)(search.PlaybackType & 3);
             sets.Add(bits);
         }
         if (sets.Count == 0) return (null, null);

@@ -443,6 +443,12 @@ public sealed partial class DvdMenuCompiler
                 EndRun(m, false);
                 return false;
         }
+
+        // A link's button field (0 = none) highlights that button where the link lands.
+        void Goal(int button)
+        {
+            if (button != 0) SetHighlightKnown(m, button);
+        }
     }
 
     /// <summary>

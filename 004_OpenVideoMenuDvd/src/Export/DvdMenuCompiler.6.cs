@@ -45,6 +45,8 @@ public sealed partial class DvdMenuCompiler
         public bool LeftByCall;
         public List<(int Cell, HoldTime Timing)> Holds = [];
         public int? LoopsTo;
+        /// <summary>The run this one was split from, while the split is still open.</summary>
+        public TitleRun? Old;
         /// <summary>
         /// Cue action lists are copied one by one, so adding to one fork's cues never reaches
         /// another fork.
@@ -60,6 +62,7 @@ public sealed partial class DvdMenuCompiler
             LeftByCall = LeftByCall,
             Holds = new(Holds),
             LoopsTo = LoopsTo,
+            Old = Old,
         };
     }
 

@@ -643,11 +643,11 @@ public static class DiscMapBuilder
         foreach (var t in map.Titles)
         {
             // A visible button outranks a hidden one, which outranks passing through. Titles
-            // reached only by hidden buttons are reported as Timeout.
-            t.Reach = reachable.Contains(t.Ttn) ? Reachability.Button
-                : hiddenOnly.Contains(t.Ttn) ? Reachability.Timeout
-                : passedThrough.Contains(t.Ttn) ? Reachability.PassedThrough
-                : Reachability.None;
+            // reached only by hidden buttons are reported as Hidden.
+            t.Reach = reachable.Contains(t.Ttn) ? Reachability.Lives
+                : hiddenOnly.Contains(t.Ttn) ? Reachability.Hidden
+                : passedThrough.Contains(t.Ttn) ? Reachability.OffMenu
+                : Reachability.Orphaned;
 
             // ---- duplicates: an earlier title in the same title set that plays
             //      exactly the same cells, or nearly the same for the same length ----

@@ -40,7 +40,7 @@ public sealed class DvdTitleInfo
         => chapter < 1 || chapter >= ChapterStarts.Count ? Duration : ChapterStarts[chapter];
 
     /// <summary>How the title is reached.</summary>
-    public Reachability Reach { get; internal set; } = Reachability.Unreferenced;
+    public Reachability Reach { get; internal set; } = Reachability.Orphaned;
 
     public List<string> Sources { get; } = [];
 

@@ -24,6 +24,9 @@ public enum VmStopKind
 
     /// <summary>The disc has no usable VMG navigation (no IFO / MAIN_TT).</summary>
     NoDisc,
+
+    /// <summary>The command changed registers only and linked nowhere, so the menu stays (a setting).</summary>
+    NoNavigation,
 }
 
 /// <summary>

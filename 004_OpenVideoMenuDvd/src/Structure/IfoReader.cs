@@ -312,7 +312,7 @@ public static class IfoReader
     }
 
     /// <summary>Tries IFO first, then BUP.</summary>
-    private static byte[] ReadIfoBytes(IDvdFileSystem fs, string baseName, string magic)
+    internal static byte[] ReadIfoBytes(IDvdFileSystem fs, string baseName, string magic)
     {
         Exception? last = null;
         foreach (var ext in new[] { "IFO", "BUP" })

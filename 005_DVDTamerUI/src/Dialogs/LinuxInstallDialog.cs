@@ -87,7 +87,7 @@ public sealed class LinuxInstallDialog : Window
             commandPanel.Children.Add(Dim($"Your distribution ({LinuxPackages.DistroName ?? "unknown"}) doesn't have a package DVD Tamer knows. The page below says how to install it; then click Check again."));
         }
 
-        if (tool == LinuxTool.VLC)
+        if (tool == LinuxTool.Vlc)
             commandPanel.Children.Add(Dim("Use your distribution's VLC: the Flatpak and Snap versions can't be used by other programs."));
 
         _install = Btn("Install");
@@ -260,7 +260,7 @@ public sealed class LinuxInstallDialog : Window
     public static Task<bool> RequireVlcAsync(Window owner)
     {
         var dialog = new LinuxInstallDialog(
-            LinuxTool.VLC,
+            LinuxTool.Vlc,
             heading: "DVD Tamer needs VLC",
             why: "DVD Tamer shows each disc's own menus with VLC, so it has to be installed before DVD Tamer can start. It's a one-time install.",
             giveUp: "Quit",
@@ -273,7 +273,7 @@ public sealed class LinuxInstallDialog : Window
     public static Task<bool> RequireHandBrakeAsync(Window owner)
     {
         var dialog = new LinuxInstallDialog(
-            LinuxTool.HandBrakeCLI,
+            LinuxTool.HandBrakeCli,
             heading: "HandBrake presets need HandBrakeCLI",
             why: "To encode with your HandBrake presets, DVD Tamer runs HandBrake's command-line program, HandBrakeCLI. Install it once to use this; until then MKV and the built-in MP4 work as they are.",
             giveUp: "Cancel",

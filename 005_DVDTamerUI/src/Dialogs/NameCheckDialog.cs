@@ -61,7 +61,7 @@ public sealed class NameCheckDialog : Window
             {
                 text.Children.Add(new TextBox
                 {
-                    Watermark = "Name",
+                    PlaceholderText = "Name",
                     [!TextBox.TextProperty] = new Avalonia.Data.Binding("Name") { Mode = Avalonia.Data.BindingMode.TwoWay }
                 });
             }
@@ -95,7 +95,7 @@ public sealed class NameCheckDialog : Window
             Content = "Rip",
             Padding = new Thickness(18, 6),
             Background = new SolidColorBrush(Color.Parse("#E50914")),
-            Foreground = Brushes.White,
+            Foreground = Avalonia.Media.Brushes.White,
             IsDefault = true
         };
         // Rip is the default button, so Enter starts the rip; Back is the cancel button, so Escape
@@ -110,7 +110,7 @@ public sealed class NameCheckDialog : Window
             Spacing = 14,
             Children =
             {
-                new TextBlock { Text = "Quick check before ripping", FontSize = 18, FontWeight = FontWeight.Bold, Foreground = Brushes.White },
+                new TextBlock { Text = "Quick check before ripping", FontSize = 18, FontWeight = FontWeight.Bold, Foreground = Avalonia.Media.Brushes.White },
                 new TextBlock
                 {
                     Text = items.Count == 1
@@ -136,10 +136,10 @@ public sealed class NameCheckDialog : Window
     {
         switch (item.Job.NameSource)
         {
-            case Core.Ripping.NameSource.DiscOrder:
+            case Core.Ripping.NameSource.MetadataByOrder:
                 return "  ·  episode number from disc order";
-            case Core.Ripping.NameSource.Position:
-                // For Position names the reason is worked out from the name's prefix, compared
+            case Core.Ripping.NameSource.Placeholder:
+                // For Placeholder names the reason is worked out from the name's prefix, compared
                 // ordinally and case-sensitively; a name the user edits loses its prefix and falls
                 // back to the general reason.
                 if (item.Name.StartsWith("Hidden", StringComparison.Ordinal))
@@ -152,7 +152,7 @@ public sealed class NameCheckDialog : Window
                     return "  ·  no menu leads to it";
                 }
 
-                // Position names with neither prefix, and every other source, share the general
+                // Placeholder names with neither prefix, and every other source, share the general
                 // reason below.
                 break;
         }

@@ -43,7 +43,7 @@ public static class VlcStartupService
 		// folder to look in.
 		Directory.CreateDirectory(pluginRootPath);
 
-		VlcLocator.VlcDiscoveryResult detection = VlcLocator.LocateVlc(null);
+		VlcLocator.VlcDiscoveryResult detection = VlcLocator.LocateVlc(SettingsService.Current.VlcPath);
 		if (detection.Found && !string.IsNullOrWhiteSpace(detection.PluginPath))
 		{
 			// The copy touches the disk, so it runs off the UI thread to keep the splash

@@ -304,7 +304,7 @@ public partial class MainWindowViewModel : ObservableObject
                 var (disc, discMap) = await Task.Run(() =>
                 {
                     var disc = new DvdDisc(source);
-                    return (disc, DiscMap.Create(disc));
+                    return (disc, DiscMapBuilder.Build(disc));
                 }, ct);
                 // The disc was opened before cancellation was seen, so it is disposed here;
                 // nothing else holds it yet.
@@ -326,7 +326,7 @@ public partial class MainWindowViewModel : ObservableObject
             group.IsCurrent = true;
             map = group.Map;
             _tracker = new MenuTracker(map);
-            _tracker.Changed += () => Dispatcher.UIThread.Post(ApplyTracker);
+            _tracker.Changed += () => Dispatcher.UIThread.Post(OnTrackerChanged);
             LoadIdentityFields();
 
             // Every title on the disc gets a row, whether or not a menu shows it.
@@ -343,7 +343,7 @@ public partial class MainWindowViewModel : ObservableObject
 
             // Only titles that no visible menu reaches and that are neither junk nor duplicates
             // are counted as hidden.
-            var hidden = map.Titles.Count(t => t.Reach is Reachability.Unlinked or Reachability.Absent && t.JunkReason is null && t.DuplicateOf is null);
+            var hidden = map.Titles.Count(t => t.Reach is not Reachability.Lives && t.JunkReason is null && t.DuplicateOf is null);
             Status = $"{map.Menus.Count} menus, {map.Titles.Count} titles"
                    + (hidden > 0 ? $" ({hidden} not on the visible menus)" : "")
                    + (map.StartMenu is null ? ". This disc has no menu: queue titles from the list." : ". Click a menu item to queue it.");

@@ -14,8 +14,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DVDTamer.Core.Archive;
-using DVDTamer.Core.Diagnostics;
 using DVDTamer.Core.Menus;
 using DVDTamer.Core.Naming;
 using DVDTamer.Core.Ocr;
@@ -50,7 +48,7 @@ public partial class MainWindowViewModel : ObservableObject
             MainWindow, planner.Identity.Title, planner.Identity.Kind, candidates,
             chosen, planner.MatchChosen,
             (query, kind, ct) => DiscPlanner.SearchAsync(
-                MetadataProviders.Configured(kind), query, kind, ct: ct));
+                MetadataProviders.Configured(kind), query, kind, null, ct));
         // The dialog is modal and awaited, so the user may have switched discs meanwhile; a result
         // for another disc is dropped.
         if (result is null || _current != g) return;
@@ -125,7 +123,7 @@ public partial class MainWindowViewModel : ObservableObject
             fresh.StartChapter = job.StartChapter;
             fresh.EndChapter = job.EndChapter;
             fresh.SourceLabel = job.SourceLabel;  // keeps an edited label
-            AddToQueue([fresh], backgroundGaps: true);
+            AddToQueue([fresh]);
         }
     }
 
@@ -238,14 +236,20 @@ public partial class MainWindowViewModel : ObservableObject
             {
                 // Progress from a pass that has since been cancelled or restarted is ignored,
                 // since ScoutCts then points at a newer source.
-                if (g.ScoutCts == cts) ScoutClicked(g, p.RestOfDisc, p.Done, p.Total);
+                if (g.ScoutCts == cts) ScoutClicked(g, p.Read, p.Total);
             }));
             // Any failure in the background pass is only logged; the finish handler below still
             // runs.
-            try { await scout.RunAsync(g.Core, progress, cts.Token); }
-            catch (Exception ex) { Diagnostics.Info("background menu reading failed: " + ex.Message); }
+            ScoutResult? result = null;
+            try
+            {
+                result = await scout.RunAsync(g.WorkPath, (menu, labels) =>
+                    Dispatcher.UIThread.InvokeAsync(() => ApplyMenuLabels(g, menu, labels, LabelOrigin.Scout)).GetTask(),
+                    progress, cts.Token);
+            }
+            catch (Exception ex) { RipLog.Write("background menu reading failed: " + ex.Message); }
             // Posted to the UI thread, as the view model's state is only touched there.
-            Dispatcher.UIThread.Post(() => ScoutHasFinished(g, cts));
+            Dispatcher.UIThread.Post(() => ScoutHasFinished(g, cts, result, provider.Name));
         });
     }
 
@@ -275,6 +279,30 @@ public partial class MainWindowViewModel : ObservableObject
         StartScout(g);
     }
 
+    /// <summary>The background reading moved on: show how far it is.</summary>
+    private void ScoutClicked(DiscGroupViewModel g, int read, int total)
+    {
+        g.ScoutProgress = total > 0 ? $"{read} of {total} menu pages read" : "";
+        g.ScoutFraction = total > 0 ? (double)read / total : null;
+    }
+
+    /// <summary>
+    /// The background reading ended: the names are worked out again from all it read, and a
+    /// pass that left buttons unread suggests a better engine.
+    /// </summary>
+    private void ScoutHasFinished(DiscGroupViewModel g, CancellationTokenSource cts, ScoutResult? result, string engine)
+    {
+        // A pass that was restarted meanwhile leaves the state to the newer one.
+        if (g.ScoutCts != cts) return;
+        g.Scouting = false;
+        g.ScoutProgress = "";
+        g.ScoutFraction = null;
+        if (result is not null) RipLog.Write($"background menu reading of {g.DisplayName}: {result}");
+        g.RecomputeNames();
+        if (g == _current) RefreshTitleNames();
+        if (result is not null && !cts.IsCancellationRequested && engine != "Azure") SuggestAzure(g, engine);
+    }
+
     /// <summary>
     /// The engine could not read some of this disc's buttons: one calm
     /// suggestion, no popup.
@@ -285,15 +313,15 @@ public partial class MainWindowViewModel : ObservableObject
         if (!QueueGroups.Contains(g) && g != _current) return;
         // Counts only normally reachable titles that are not junk or duplicates and that still
         // have no label.
-        var normal = g.Map.Titles.Count(t => t.Reach == Reachability.Normal
+        var normal = g.Map.Titles.Count(t => t.Reach == Reachability.Lives
             && t.JunkReason is null && t.DuplicateOf is null
-            && g.Planner.LabelForTitle(t.Ttn, candidates: 1, allowContent: true) is null);
+            && g.Planner.LabelForTitle(t.Ttn) is null);
         if (normal == 0) return;
         const string tipId = "ocr-upgrade";
         ShowTip(tipId,
             $"{engine} OCR couldn't read {normal} menu button{(normal == 1 ? "" : "s")} on this disc. "
             + "Azure AI Vision reads stylized menu fonts much better, and its free tier covers dozens of discs a month.",
-            actionable: true);
+            setUp: true);
     }
 
     /// <summary>
@@ -372,15 +400,15 @@ public partial class MainWindowViewModel : ObservableObject
         var t = _tracker;
         if (t is null) return;
 
-        UpdateVideoAspect(t.Status == TrackStatus.InTitle ? t.PlayingTitle?.Ttn ?? 0 : 0);
+        UpdateVideoAspect(t.Status == TrackStatus.PlayingTitle ? t.PlayingTitle?.Ttn ?? 0 : 0);
 
         string text = t.Status switch
         {
-            TrackStatus.InMenu when t.SelectedButton is not null =>
+            TrackStatus.Confirmed when t.SelectedButton is not null =>
                 $"{MenuDisplayName(t.Menu!)} - button {t.Selected} highlighted",
-            TrackStatus.InMenu =>
+            TrackStatus.Expected or TrackStatus.Confirmed =>
                 MenuDisplayName(t.Menu!) + " (expected - press an arrow key to confirm)",
-            TrackStatus.InTitle =>
+            TrackStatus.PlayingTitle =>
                 $"Playing title {t.PlayingTitle?.Ttn}",
             _ => "Menu not recognized yet - press an arrow key while a menu is showing",
         };
@@ -403,11 +431,11 @@ public partial class MainWindowViewModel : ObservableObject
     private string MenuDisplayName(MenuNode m) => m switch
     {
         null => "Menu",
-        _ when m.MenuType == MenuType.Main => "Main menu",
-        _ when m.MenuType == MenuType.Chapters => "Chapter menu",
+        _ when m.MenuType == MenuType.Root => "Main menu",
+        _ when m.MenuType == MenuType.Chapter => "Chapter menu",
         _ when m.MenuType == MenuType.Audio => "Audio menu",
-        _ when m.MenuType == MenuType.Subtitles => "Subtitle menu",
-        _ when m.MenuType == MenuType.TitleSet => "Disc title menu",
+        _ when m.MenuType == MenuType.Subpicture => "Subtitle menu",
+        _ when m.MenuType == MenuType.Title => "Disc title menu",
         _ => m.Name,
     };
 
@@ -420,7 +448,7 @@ public partial class MainWindowViewModel : ObservableObject
         var t = _tracker;
         var menu = t?.Menu;
         // No boxes while a title plays, since the menu's buttons are not on screen then.
-        if (menu is not null && t!.Status != TrackStatus.InTitle && _planner is not null)
+        if (menu is not null && t!.Status != TrackStatus.PlayingTitle && _planner is not null)
         {
             var labels = _planner.LabelsFor(menu);
 
@@ -430,7 +458,7 @@ public partial class MainWindowViewModel : ObservableObject
                 var text = labels?.For(b.Number);
                 // The same jobs queueing this button would add, so the box
                 // shows as queued only when all of them are.
-                var jobs = bn.Target.Kind == TargetKind.DvdTitle
+                var jobs = bn.Target.Kind == TargetKind.Title
                     ? _planner!.ProposeForButton(menu, bn)
                     : [];
                 // A box with no jobs is never shown as queued.
@@ -455,16 +483,16 @@ public partial class MainWindowViewModel : ObservableObject
     {
         switch (bn.Target.Kind)
         {
-            case TargetKind.DvdTitle when jobs.Count > 1:
+            case TargetKind.Title when jobs.Count > 1:
                 return $"Queue all {jobs.Count} episodes";
-            case TargetKind.DvdTitle when jobs.Count == 1:
+            case TargetKind.Title when jobs.Count == 1:
                 // Names the job here so the tooltip shows the same file name the queue would use.
                 _planner!.ApplyNames([jobs[0]], SettingsService.Current.LibraryNaming());
                 return "Queue: " + Path.GetFileNameWithoutExtension(jobs[0].RelativePath)
                     + (bn.IsHidden ? "  (hidden button)" : "");
-            case TargetKind.DvdTitle:
+            case TargetKind.Title:
                 return "Plays something that isn't a rippable title";
-            case TargetKind.Unknown:
+            case TargetKind.Unresolved:
                 return bn.Target.Detail ?? "Destination unknown";
             default:
                 return "";
@@ -537,12 +565,11 @@ public partial class MainWindowViewModel : ObservableObject
 
         switch (bn.Target.Kind)
         {
-            case TargetKind.DvdTitle:
+            case TargetKind.Title:
                 QueueButton(t.Menu, bn);
                 break;
-            case TargetKind.OtherMenu:
-            case TargetKind.MenuCall:
-                if (!await _sync.GoToButtonAsync(button, play: true))
+            case TargetKind.Menu:
+                if (!await _sync.GoToButtonAsync(button, activate: true))
                     ShowToast(bn.IsHidden
                         ? "That's a hidden button the player's arrows can't reach"
                         : "Couldn't get there - try the arrow keys");
@@ -559,7 +586,7 @@ public partial class MainWindowViewModel : ObservableObject
     {
         var t = _tracker;
         if (t?.Menu is null) return;
-        if (!await _sync.GoToButtonAsync(button, play: true))
+        if (!await _sync.GoToButtonAsync(button, activate: true))
             ShowToast("Couldn't get there - try the arrow keys");
     }
 
@@ -571,7 +598,7 @@ public partial class MainWindowViewModel : ObservableObject
         var proposals = _planner.ProposeForButton(menu, bn);
         if (proposals.Count == 0)
         {
-            Status = bn.Target.Kind == TargetKind.DvdTitle
+            Status = bn.Target.Kind == TargetKind.Title
                 ? "That button plays a part of the disc that isn't a title."
                 : "That button doesn't play a title.";
             return;
@@ -582,7 +609,7 @@ public partial class MainWindowViewModel : ObservableObject
         // If we haven't read this menu's names yet, try now; the proposal
         // improves as soon as the labels arrive (once per layout, not per button).
         if (!_planner.HasScreenLabels(menu) && _ocrPending.Add(menu.LayoutKey))
-            OcrMenuAsync(menu);
+            _ = ReadMenuTextAsync(null, menu, false);
     }
 
     /// <summary>Queues one title from the title list.</summary>
@@ -598,7 +625,7 @@ public partial class MainWindowViewModel : ObservableObject
     private void QueueAllEpisodes()
     {
         if (_planner is null) return;
-        var proposals = _planner.ProposeAllEpisodes();
+        var proposals = _planner.ProposeAllEpisodes().ToList();
         if (proposals.Count == 0)
         {
             Status = "No episodes found on this disc.";
@@ -611,7 +638,7 @@ public partial class MainWindowViewModel : ObservableObject
     private void QueueAllExtras()
     {
         if (_planner is null) return;
-        var proposals = _planner.ProposeAllExtras(useMenuLabel: true);
+        var proposals = _planner.ProposeAllExtras(includeUnreferenced: true).ToList();
         if (proposals.Count == 0)
         {
             Status = "No extras found on this disc.";
@@ -624,7 +651,7 @@ public partial class MainWindowViewModel : ObservableObject
     private void QueueLikely()
     {
         if (_planner is null) return;
-        var proposals = _planner.ProposeLikely();
+        var proposals = _planner.ProposeLikely().ToList();
         if (proposals.Count == 0)
         {
             Status = "Couldn't tell what's worth ripping on this disc; pick titles from the menu or the list.";
@@ -642,7 +669,7 @@ public partial class MainWindowViewModel : ObservableObject
         if (_planner.MainFeature is { } mf)
             all.Add(_planner.ProposeForTitle(mf, "Main feature"));
         all.AddRange(_planner.ProposeAllEpisodes());
-        all.AddRange(_planner.ProposeAllExtras(useMenuLabel: true));
+        all.AddRange(_planner.ProposeAllExtras(includeUnreferenced: true));
         AddToQueue([.. all]);
     }
 
@@ -662,10 +689,10 @@ public partial class MainWindowViewModel : ObservableObject
         if (_planner.MainFeature is { } feature)
             all.Add(_planner.ProposeForTitle(feature, "Main feature"));
         all.AddRange(_planner.ProposeAllEpisodes());
-        all.AddRange(_planner.ProposeAllExtras(useMenuLabel: true));
-        AddToQueue([.. all], backgroundGaps: true, targetGroup: queueGroup);
+        all.AddRange(_planner.ProposeAllExtras(includeUnreferenced: true));
+        AddToQueue([.. all], group: queueGroup);
 
-        SelectedMenuLevel = MenuLevelChoice.For(MenuExportLevel.WholeDisc);
+        SelectedMenuLevel = MenuLevelChoice.For(MenuExportLevel.Full);
         // CheckingMenus blocks a second run for this group while the check is in progress.
         queueGroup.CheckingMenus = true;
         try

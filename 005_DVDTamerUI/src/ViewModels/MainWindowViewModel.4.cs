@@ -205,7 +205,7 @@ public partial class MainWindowViewModel : ObservableObject
         MenuNode menu = _tracker?.Menu;
         if (menu != null)
         {
-            await OcrMenuAsync(menu, true);
+            await ReadMenuTextAsync(null, menu, true);
         }
         else
         {
@@ -236,7 +236,7 @@ public partial class MainWindowViewModel : ObservableObject
 
             // The player left this menu or lost track of it, so the pending read for this layout
             // is dropped and can be scheduled again.
-            if (_tracker?.Menu?.LayoutKey != menu.LayoutKey || _tracker.Status == TrackStatus.Lost)
+            if (_tracker?.Menu?.LayoutKey != menu.LayoutKey || _tracker.Status == TrackStatus.Unknown)
             {
                 _ocrPending.Remove(menu.LayoutKey);
                 return;
@@ -250,7 +250,7 @@ public partial class MainWindowViewModel : ObservableObject
                 // A mean luma of 12 or less is treated as a black frame, the menu not drawn yet.
                 if (frame != null && frame.MeanLuma() > 12d)
                 {
-                    await OcrMenuAsync(menu, false, group);
+                    await ReadMenuTextAsync(group, menu, false);
                     return;
                 }
             }
@@ -499,7 +499,7 @@ public partial class MainWindowViewModel : ObservableObject
             // Only films and episodes are checked, and each title set once; titles missing from
             // the map are skipped.
             foreach (int vtsn in jobsOfGroup
-                .Where(j => j.Role is ContentRole.Film or ContentRole.Episode)
+                .Where(j => j.Role is ContentRole.Movie or ContentRole.Episode)
                 .Select(j => group.Map.GetTitle(j.DvdTitle)?.Vtsn)
                 .OfType<int>().Distinct())
             {
@@ -559,8 +559,8 @@ public partial class MainWindowViewModel : ObservableObject
         }
 
         string text = $"   + disc menu ({level})";
-        // Unripped buttons are only counted for WholeMenu or above.
-        if (level >= MenuExportLevel.WholeMenu)
+        // Unripped buttons are only counted for Still or above.
+        if (level >= MenuExportLevel.Still)
         {
             List<RipJob> jobs = group.Items.Select(q => q.Job).ToList();
             int unripped = MenuExporter.CountUnrippedButtons(group.Map, group.Planner, jobs);

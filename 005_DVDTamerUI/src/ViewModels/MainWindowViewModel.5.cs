@@ -90,7 +90,7 @@ public partial class MainWindowViewModel
 
         // The export level never changes here; result.Level is what gets reported, because that's
         // the level that was written.
-        var level = MenuExportLevel.ButtonsAndVobs;
+        var level = MenuExportLevel.Full;
         try
         {
             // IsRipping is set for the whole export, so the command's own IsRipping check stops a
@@ -107,7 +107,7 @@ public partial class MainWindowViewModel
             }
 
             jobs.AddRange(group.Planner.ProposeAllEpisodes());
-            jobs.AddRange(group.Planner.ProposeAllExtras(includeAux: true));
+            jobs.AddRange(group.Planner.ProposeAllExtras(includeUnreferenced: true));
 
             // The list is copied first so the menu check sees the planned files, not the disc-menu
             // titles this loop is adding.
@@ -195,6 +195,115 @@ public partial class MainWindowViewModel
         {
             IsRipping = false;
         }
+    }
+
+    /// <summary>
+    /// Rip everything queued, disc by disc, into each disc's destination, then write each disc's
+    /// menu beside its files. Names that are only guesses are shown for a check first.
+    /// </summary>
+    [RelayCommand]
+    private async Task RipAsync()
+    {
+        if (!CanRip) return;
+        var level = SelectedMenuLevel.Level;
+        // A menu needs every title its buttons lead to, so those are queued before anything else.
+        if (level >= MenuExportLevel.Still) await QueueRestForMenusAsync();
+
+        var check = AllItems.Where(q => q.NeedsCheck && q.Job.Status != RipJobStatus.Done).ToList();
+        if (check.Count > 0 && MainWindow is not null
+            && !await NameCheckDialog.ShowAsync(MainWindow, check, CanPlayItem, PreviewItemAsync)) return;
+
+        var format = SelectedOutput?.Key ?? OutputFormats.Mkv;
+        if (!await CheckEncoderAsync(format)) return;
+        var groups = QueueGroups.Where(g => g.Items.Any(q => q.Job.Status != RipJobStatus.Done)).ToList();
+        if (format.StartsWith(OutputFormats.HandBrakePrefix, StringComparison.Ordinal)
+            && HandBrakePresets.Find(format[OutputFormats.HandBrakePrefix.Length..]) is { } preset
+            && PresetDropsDiscTracks(preset, groups.Select(g => (g, g.Items.Select(q => q.Job).ToList()))) is { } drop
+            && MainWindow is not null)
+        {
+            var choice = await MessageDialog.ChooseAsync(MainWindow, "HandBrake preset", drop, "Keep every track", "Rip with the preset as it is");
+            if (choice is null) return;
+            if (choice == 0) HandBrakePresets.KeepAllTracks(preset.Name);
+        }
+
+        IsRipping = true;
+        _ripCts = new CancellationTokenSource();
+        var ct = _ripCts.Token;
+        _menuResults.Clear();
+        var naming = SettingsService.Current.LibraryNaming();
+        var several = groups.Count > 1;
+        var summary = "";
+        try
+        {
+            foreach (var g in groups)
+            {
+                if (g.OutputRoot is not { Length: > 0 } root)
+                {
+                    summary += $"{g.DisplayName}: no destination set, nothing ripped{Environment.NewLine}";
+                    continue;
+                }
+                var jobs = g.Items.Select(q => q.Job).ToList();
+                // A job that failed or was stopped last time is tried again.
+                foreach (var job in jobs.Where(j => j.Status != RipJobStatus.Done)) job.Status = RipJobStatus.Queued;
+                g.Planner.ApplyNames(jobs, naming);
+                if (g.FilesDirectly) PlexPathBuilder.Flatten(jobs, g.Planner.Identity.Kind, naming.Scheme);
+                RipLog.Write($"rip {g.DisplayName} ({g.SourcePath}) to {root} as {format}");
+                var stage = StagingFor(g, root);
+                try
+                {
+                    await new RipQueueRunner(g.Disc, g.Map, format).RunAsync(jobs, stage ?? root, TempFolderFor(root),
+                        job => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                        {
+                            g.Items.FirstOrDefault(q => q.Job == job)?.Refresh();
+                            Status = (several ? g.DisplayName + ": " : "") + $"{job.Status} {Path.GetFileName(job.RelativePath)} {job.Progress:P0}";
+                        }), ct);
+                }
+                finally
+                {
+                    // What finished before a cancel still goes to the destination.
+                    if (stage is not null) await CopyToDestinationAsync(g, stage, root, jobs, several);
+                    foreach (var item in g.Items) item.Refresh();
+                }
+                await ExportMenuAsync(g, root, level, format == OutputFormats.Mkv, several, ct);
+                summary += $"{g.DisplayName}: {jobs.Count(j => j.Status == RipJobStatus.Done)} of {jobs.Count} ripped to {root}"
+                           + Environment.NewLine + MenuSummary(g, level);
+            }
+            foreach (var r in _menuResults)
+                summary += (r.Written ? "Menu written: " + r.BundlePath : "Menu not written: " + string.Join("; ", r.Warnings)) + Environment.NewLine;
+            Status = "Rip finished.";
+        }
+        catch (OperationCanceledException)
+        {
+            Status = "Rip cancelled: the queue is as it was.";
+            summary = "";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or DestinationException)
+        {
+            Status = "Rip stopped: " + ex.Message;
+            summary += Status;
+        }
+        finally
+        {
+            IsRipping = false;
+            _ripCts.Dispose();
+            _ripCts = null;
+        }
+        RipLog.Write(summary.Length > 0 ? summary : Status);
+        // A disc that isn't on screen and has everything ripped leaves the queue.
+        foreach (var g in QueueGroups.Where(IsFinishedOtherGroup).ToList())
+        {
+            QueueGroups.Remove(g);
+            g.Dispose();
+        }
+        if (summary.Length > 0 && MainWindow is not null) await MessageDialog.ShowAsync(MainWindow, "Rip finished", summary);
+    }
+
+    /// <summary>Plays a queued item's title for the name check, switching to its disc first.</summary>
+    private async Task PreviewItemAsync(QueueItemViewModel item)
+    {
+        if (GroupOf(item) is not { } g) return;
+        if (g != _current) await LoadDiscAsync(g.SourcePath);
+        await PreviewTitleAsync(Titles.FirstOrDefault(t => t.Ttn == item.Job.DvdTitle));
     }
 
     /// <summary>

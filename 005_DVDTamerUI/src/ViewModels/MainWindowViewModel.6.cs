@@ -7,27 +7,6 @@ namespace DVDTamer.UI.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private string _tipText = "";
-
-    [ObservableProperty]
-    private bool _tipHasAction;
-
-    [ObservableProperty]
-    private string _copyText = "";
-
-    [ObservableProperty]
-    private double _copyFraction;
-
-    [ObservableProperty]
-    private string _copyDetail = "";
-
-    [ObservableProperty]
-    private MenuLevelChoice _selectedMenuLevel;
-
-    [ObservableProperty]
-    private OutputChoice? _selectedOutput;
-
     partial void OnHasDiscChanged(bool value)
     {
         NamingChanged();
@@ -97,7 +76,7 @@ public partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowTmdbAttribution));
     }
 
-    partial void OnCopyTextChanged(string value)
+    partial void OnCopyTextChanged(string? value)
     {
         // Copy progress also changes the naming state, drop hint and IsCopying, so all are raised
         // together.

@@ -15,16 +15,17 @@ namespace DVDTamer.UI.ViewModels;
 
 public partial class MainWindowViewModel : ObservableObject
 {
-    async Task SyncNowAsync()
+    [RelayCommand]
+    async Task NavActivateAsync()
     {
         await _sync.ActivateAsync();
         // Give the menu a moment to move; if the player is still in the menus, tracking is lost.
-        if (_tracker?.Status == TrackStatus.Following)
+        if (_tracker?.Status is TrackStatus.Expected or TrackStatus.Confirmed)
         {
             await Task.Delay(2500);
             // The state is checked again after the delay because tracking may have moved on or
             // stopped while waiting; Title 0 is taken as still being in the menus.
-            if (_tracker?.Status == TrackStatus.Following && MediaPlayer is { Title: 0 })
+            if (_tracker?.Status is TrackStatus.Expected or TrackStatus.Confirmed && MediaPlayer is { Title: 0 })
             {
                 _tracker.Lost("the player stayed in the menus; press an arrow key to re-sync");
             }
@@ -93,7 +94,7 @@ public partial class MainWindowViewModel : ObservableObject
             }
 
             LogScreenRead(group, $"{menu.Name} [{menu.LayoutKey}]{(force ? " (Read menu text)" : "")}: {read}");
-            ApplyMenuLabels(group, menu, labels, LabelOrigin.Ocr);
+            ApplyMenuLabels(group, menu, labels, LabelOrigin.Screen);
             OcrStatus = $"Menu text read ({ocr.Name}): {labels.ButtonText.Count} of {menu.Buttons.Count} buttons labeled.";
         }
         catch (Exception ex)
@@ -103,6 +104,7 @@ public partial class MainWindowViewModel : ObservableObject
         }
     }
 
+    [RelayCommand]
     async Task OpenPreferencesAsync()
     {
         if (MainWindow is null)
@@ -119,6 +121,7 @@ public partial class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>Plays the given title, starting the disc first (and waiting for it) if nothing is playing.</summary>
+    [RelayCommand]
     async Task PreviewTitleAsync(TitleRowViewModel? row)
     {
         if (row is null || MediaPlayer is null || !HasDisc)

@@ -11,27 +11,14 @@ using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DVDTamer.Core;
-using DVDTamer.Core.Ahk;
-using DVDTamer.Core.Blu;
-using DVDTamer.Core.Extraction;
-using DVDTamer.Core.Integrations;
 using DVDTamer.Core.Menus;
 using DVDTamer.Core.Naming;
 using DVDTamer.Core.Ripping;
-using DVDTamer.Core.Scripting;
 using DVDTamer.Core.Services;
-using DVDTamer.Core.Streams;
-using DVDTamer.Core.Subtitling;
-using DVDTamer.Core.Subtitling.Ocr;
-using DVDTamer.Core.Subtitling.Style;
-using DVDTamer.Core.Subtitling.Sup;
-using DVDTamer.Core.Subtitling.Waveform;
 using DVDTamer.Core.Sync;
 using DVDTamer.Playback;
 using DVDTamer.UI.Dialogs;
 using LibVLCSharp.Shared;
-using OpenVideoMenu.Blu;
-using OpenVideoMenu.Blu.Structure;
 using OpenVideoMenu.Dvd;
 using OpenVideoMenu.Dvd.Machine;
 using OpenVideoMenu.Dvd.Structure;
@@ -75,7 +62,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// <summary>
     /// Completed jobs don't count. A queue holding only finished items leaves Rip disabled.
     /// </summary>
-    private bool HasWork => QueueGroups.Any(g => g.Items.Any(q => q.Job.Status != RipJobStatus.Completed));
+    private bool HasWork => QueueGroups.Any(g => g.Items.Any(q => q.Job.Status != RipJobStatus.Done));
 
     /// <summary>
     /// Rip is blocked while another rip runs, while any disc holds its rip for naming, and while
@@ -219,7 +206,7 @@ public partial class MainWindowViewModel : ObservableObject
         OnPropertyChanged(nameof(ActivityValue));
         OnPropertyChanged(nameof(ActivityTitle));
         OnPropertyChanged(nameof(ActivityDetail));
-        OnPropertyChanged(nameof(ActivityNote));
+        OnPropertyChanged(nameof(IsBusy));
     }
 
     private int QueuedCount => QueueGroups.Sum(g => g.Items.Count);
@@ -329,7 +316,7 @@ public partial class MainWindowViewModel : ObservableObject
     private bool isTvShow;
 
     [ObservableProperty]
-    private string tipText;
+    private string? tipText;
 
     [ObservableProperty]
     private string copyDetail = "";
@@ -338,7 +325,7 @@ public partial class MainWindowViewModel : ObservableObject
     private bool tipHasAction;
 
     [ObservableProperty]
-    private string copyText;
+    private string? copyText;
     [ObservableProperty]
     private double copyFraction;
     public ObservableCollection<OutputChoice> OutputChoices { get; } = new();
@@ -365,8 +352,10 @@ public partial class MainWindowViewModel : ObservableObject
         // CaptureFrame the view assigns later is still the one used.
         _sync = new MenuSyncService(() => CaptureFrame());
         // Settings are loaded here, after the field initialisers have already read
-        // SettingsService.Current for the menu level defaults.
+        // SettingsService.Current, so the menu level defaults are read again once loaded.
         SettingsService.Load();
+        _defaultMenuLevelSeen = SettingsService.Current.DefaultMenuLevel;
+        selectedMenuLevel = MenuLevelChoice.For(_defaultMenuLevelSeen);
         Task.Run(LocalWork.CleanUpLeftovers);
         // Only adding or removing whole groups raises this. Changes inside a group's items don't
         // reach QueueChanged through this handler.
@@ -381,9 +370,12 @@ public partial class MainWindowViewModel : ObservableObject
         CheckQueueTips();
     }
 
+    /// <summary>Items added to or removed from a disc's queue change the heading, the rip state and the tips.</summary>
+    private void OnItemsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => QueueChanged();
+
     private IEnumerable<QueueItemViewModel> AllItems => QueueGroups.SelectMany(g => g.Items);
 
-    private IList<QueueItemViewModel> CurrentItems => _current?.Items ?? Array.Empty<QueueItemViewModel>();
+    private IList<QueueItemViewModel> CurrentItems => (IList<QueueItemViewModel>?)_current?.Items ?? Array.Empty<QueueItemViewModel>();
 
     [CommunityToolkit.Mvvm.Input.RelayCommand]
     private static void OpenTvdb() => OpenSite("https://thetvdb.com");

@@ -107,7 +107,7 @@ public partial class PreferencesViewModel : ObservableObject
     /// </summary>
     public static IReadOnlyList<OcrProviderChoice> OcrChoices { get; } =
         Enum.GetValues<OcrProviderChoice>()
-            .Where(c => c != OcrProviderChoice.WindowsPro || OperatingSystem.IsWindows())
+            .Where(c => c != OcrProviderChoice.Windows || OperatingSystem.IsWindows())
             .ToList();
 
     public static IReadOnlyList<MenuLevelChoice> MenuLevelChoices { get; } = MenuLevelChoice.All;
@@ -261,8 +261,8 @@ public partial class PreferencesViewModel : ObservableObject
         var show = new DiscIdentity { Kind = DiscKind.TvShow, Title = "The West Wing", Year = 1999, Season = 1, TvdbId = 72521 };
         NamingPreview = string.Join(Environment.NewLine, new[]
         {
-            PlexPathBuilder.Build(movie, new RipJob { Role = ContentRole.Title }, libraryNaming),
-            PlexPathBuilder.Build(movie, new RipJob { Role = ContentRole.Extra, ExtraType = PlexExtraType.Featurette, ExtraName = "Making The Matrix" }, libraryNaming),
+            PlexPathBuilder.Build(movie, new RipJob { Role = ContentRole.Movie }, libraryNaming),
+            PlexPathBuilder.Build(movie, new RipJob { Role = ContentRole.Extra, ExtraType = PlexExtraType.Featurettes, ExtraName = "Making The Matrix" }, libraryNaming),
             PlexPathBuilder.Build(show, new RipJob { Role = ContentRole.Episode, Episode = 5, EpisodeTitle = "The Crackpots and These Women" }, libraryNaming),
             PlexPathBuilder.Build(show, new RipJob { Role = ContentRole.Episode, Episode = 6, EpisodeEnd = 7, EpisodeTitle = "Mr. Willis of Ohio" }, libraryNaming),
             PlexPathBuilder.Build(show, new RipJob { Role = ContentRole.Extra, ExtraType = PlexExtraType.BehindTheScenes, ExtraName = "Behind the Camera" }, libraryNaming),
@@ -442,8 +442,8 @@ public partial class PreferencesViewModel : ObservableObject
         s.TvFolderName = string.IsNullOrWhiteSpace(TvFolderName) ? "TV Shows" : TvFolderName.Trim();
         s.HandBrakeCliPath = Clean(HandBrakeCliPath);
         s.FfmpegPath = Clean(FfmpegPath);
-        // A null menu level is saved as MenuExportLevel.None.
-        s.DefaultMenuLevel = DefaultMenuLevel?.Level ?? MenuExportLevel.None;
+        // A null menu level is saved as MenuExportLevel.Off.
+        s.DefaultMenuLevel = DefaultMenuLevel?.Level ?? MenuExportLevel.Off;
         var scheme = CurrentScheme();
         // Presets are kept by id; only "Custom" keeps its own templates.
         var match = NamingPresets.Matching(scheme);

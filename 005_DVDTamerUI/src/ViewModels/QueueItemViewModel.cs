@@ -19,6 +19,14 @@ public sealed record EpisodeChoice(int Number, string Name)
     /// </summary>
     public string Code => $"e{Number:00}";
     public override string ToString() => $"{Number}. {Name}";
+
+    /// <summary>The text the episode picker shows for this choice.</summary>
+    public string Line => ToString();
+
+    /// <summary>The menu scan's guess for this episode, shown as a hint beside it; null when it has none.</summary>
+    public string? Suggestion { get; init; }
+
+    public bool HasSuggestion => Suggestion is not null;
 }
 
 /// <summary>
@@ -66,10 +74,10 @@ public sealed partial class QueueItemViewModel : ObservableObject
     /// </summary>
     public string CheckTip => Job.NameSource switch
     {
-        NameSource.Positional => "Named from the episode list by disc order only; the numbering hasn't been confirmed. Pick the right episode if it's off.",
-        NameSource.Scan when Job.SpecialEpisode is not null => "Matched to one of the show's specials by the background menu scan's reading. Change the type to keep it an ordinary extra.",
-        NameSource.Scan => "Read by the background menu scan, which can mix up screens. Showing this menu, or clicking it, reads it for real.",
-        NameSource.Digits => "No words on the disc name this (a picture button, or no menu leads to it). Type a name if you know what it is.",
+        NameSource.MetadataByOrder => "Named from the episode list by disc order only; the numbering hasn't been confirmed. Pick the right episode if it's off.",
+        NameSource.ScoutOcr when Job.SpecialEpisode is not null => "Matched to one of the show's specials by the background menu scan's reading. Change the type to keep it an ordinary extra.",
+        NameSource.ScoutOcr => "Read by the background menu scan, which can mix up screens. Showing this menu, or clicking it, reads it for real.",
+        NameSource.Placeholder => "No words on the disc name this (a picture button, or no menu leads to it). Type a name if you know what it is.",
         _ => "",
     };
 
@@ -209,6 +217,15 @@ public sealed partial class QueueItemViewModel : ObservableObject
         // Clearing the field to blank counts as handing the name back to naming, not as a typed
         // empty name.
         Job.NameManual = !string.IsNullOrWhiteSpace(value);
+        _onNamingChanged();
+    }
+
+    // A typed episode number is kept over naming's own; clearing it hands the number back.
+    partial void OnEpisodeChanged(string value)
+    {
+        if (_syncing) return;
+        Job.Episode = int.TryParse(value, out var number) && number > 0 ? number : null;
+        Job.EpisodeManual = Job.Episode is not null;
         _onNamingChanged();
     }
 

@@ -28,12 +28,12 @@ public partial class MainWindow : Window
             Foreground = new ImmutableSolidColorBrush(0xFFE6E6E6),
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Label"));
         texts.Children.Add(title);
 
         var status = new TextBlock { FontSize = 11 };
         status.Bind(TextBlock.TextProperty, new Binding("Status"));
-        status.Bind(TextBlock.ForegroundProperty, new Binding("IsHidden") { Converter = Brushes.HiddenOrNormal });
+        status.Bind(TextBlock.ForegroundProperty, new Binding("IsHidden") { Converter = ViewModels.Brushes.HiddenOrNormal });
         texts.Children.Add(status);
 
         var actions = new StackPanel
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
         play.Classes.Add("link");
         ToolTip.SetTip(play, "Play in the player");
         // The row's DataContext is the disc, so the command is found through the enclosing Window.
-        play.Bind(Button.CommandProperty, WindowCommand("PlayCommand"));
+        play.Bind(Button.CommandProperty, WindowCommand("PreviewTitleCommand"));
         // An empty path binds the row's own item, so the command receives the disc that was
         // clicked.
         play.Bind(Button.CommandParameterProperty, new Binding());
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         // The label comes from each item, so it can differ per disc.
         enqueue.Bind(ContentControl.ContentProperty, new Binding("QueueLabel"));
         ToolTip.SetTip(enqueue, "Add to the queue");
-        enqueue.Bind(Button.CommandProperty, WindowCommand("EnqueueCommand"));
+        enqueue.Bind(Button.CommandProperty, WindowCommand("QueueTitleCommand"));
         enqueue.Bind(Button.CommandParameterProperty, new Binding());
         actions.Children.Add(enqueue);
 

@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
-using DVDTamer.Core;
 using DVDTamer.UI.ViewModels;
 using System;
 
@@ -15,14 +14,12 @@ namespace DVDTamer.UI.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
-    {
         /// <summary>
         /// Builds one disc's block in the queue: a header with the title, destination folder and
         /// actions, then either an empty hint or the disc's items. Every binding without an
         /// explicit source resolves against the disc being templated.
         /// </summary>
-        public static object Build_2(IServiceProvider serviceProvider)
+        private static Control BuildQueueDiscBlock()
         {
             var discPanel = new StackPanel
             {
@@ -37,9 +34,9 @@ public partial class MainWindow : Window
                 Padding = new Thickness(8, 5, 8, 5),
                 BorderThickness = new Thickness(3, 0, 0, 0)
             };
-            // The left edge is three pixels wide and its colour comes from IsCurrentDisc through
+            // The left edge is three pixels wide and its colour comes from IsCurrent through
             // the converter, so only the current disc is marked.
-            header.Bind(Border.BorderBrushProperty, new Binding("IsCurrentDisc")
+            header.Bind(Border.BorderBrushProperty, new Binding("IsCurrent")
             {
                 Converter = ViewModels.Brushes.CurrentDisc
             });
@@ -77,7 +74,7 @@ public partial class MainWindow : Window
             DockPanel.SetDock(changeButton, Dock.Right);
             changeButton.Classes.Add("link");
             ToolTip.SetTip(changeButton, "Change where this disc's files go");
-            changeButton.Bind(Button.CommandProperty, new Binding("DataContext.ChangeDiscOutputCommand")
+            changeButton.Bind(Button.CommandProperty, new Binding("DataContext.ChangeDestinationCommand")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
             });
@@ -93,7 +90,7 @@ public partial class MainWindow : Window
                 FontWeight = FontWeight.SemiBold,
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
-            titleText.Bind(TextBlock.TextProperty, new Binding("DiscTitle"));
+            titleText.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
             titlePanel.Children.Add(titleText);
 
             var outputText = new TextBlock
@@ -103,8 +100,8 @@ public partial class MainWindow : Window
             };
             outputText.Bind(TextBlock.TextProperty, new Binding("OutputFolderDisplay"));
             outputText.Classes.Add("dim");
-            // The tooltip shows OutputFolder while the visible text shows OutputFolderDisplay.
-            outputText.Bind(ToolTip.TipProperty, new Binding("OutputFolder"));
+            // The tooltip shows OutputRoot while the visible text shows OutputFolderDisplay.
+            outputText.Bind(ToolTip.TipProperty, new Binding("OutputRoot"));
             titlePanel.Children.Add(outputText);
 
             var emptyText = new TextBlock
@@ -121,12 +118,11 @@ public partial class MainWindow : Window
             var itemsList = new ItemsControl
             {
                 Margin = new Thickness(6, 2, 0, 0),
-                ItemTemplate = new FuncDataTemplate<QueueItemViewModel>((item, scope) => (Control)Build_3(serviceProvider))
+                ItemTemplate = BuildJobTemplate()
             };
             itemsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
             discPanel.Children.Add(itemsList);
 
             return discPanel;
         }
-    }
 }

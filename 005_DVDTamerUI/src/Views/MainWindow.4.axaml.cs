@@ -44,7 +44,7 @@ public partial class MainWindow : Window
                             Content = "✕",
                             [!Button.CommandProperty] = new Binding
                             {
-                                Path = "DataContext." + nameof(MainWindowViewModel.RemoveJobCommand),
+                                Path = "DataContext." + nameof(MainWindowViewModel.RemoveQueueItemCommand),
                                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                                 {
                                     AncestorType = typeof(Window),
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
                             Content = "details",
                             [DockPanel.DockProperty] = Dock.Right,
                             [!ToggleButton.IsCheckedProperty] = new Binding(
-                                nameof(QueueItemViewModel.StepByStep))
+                                nameof(QueueItemViewModel.ShowDetails))
                             {
                                 Mode = BindingMode.TwoWay,
                             },
@@ -75,9 +75,9 @@ public partial class MainWindow : Window
                             Content = "↺",
                             [DockPanel.DockProperty] = Dock.Right,
                             [!Visual.IsVisibleProperty] = new Binding(
-                                nameof(QueueItemViewModel.TitleIsOverridden)),
+                                nameof(QueueItemViewModel.IsManual)),
                             [!Button.CommandProperty] = new Binding(
-                                nameof(QueueItemViewModel.ResetTitleCommand)),
+                                nameof(QueueItemViewModel.ResetNamingCommand)),
                             [ToolTip.TipProperty] = "Back to automatic naming",
                         },
                         // TV jobs show their episode choice: a picker over the season list.
@@ -88,11 +88,11 @@ public partial class MainWindow : Window
                             PlaceholderText = "ep",
                             [DockPanel.DockProperty] = Dock.Right,
                             [!Visual.IsVisibleProperty] = new Binding(
-                                nameof(QueueItemViewModel.ShowEpisodeChoice)),
+                                nameof(QueueItemViewModel.HasEpisodeChoices)),
                             [!ItemsControl.ItemsSourceProperty] = new Binding(
                                 nameof(QueueItemViewModel.EpisodeChoices)),
                             [!SelectingItemsControl.SelectedItemProperty] = new Binding(
-                                nameof(QueueItemViewModel.EpisodeBox))
+                                nameof(QueueItemViewModel.SelectedEpisode))
                             {
                                 Mode = BindingMode.TwoWay,
                             },
@@ -137,9 +137,9 @@ public partial class MainWindow : Window
                             VerticalAlignment = VerticalAlignment.Center,
                             Margin = new Thickness(0, 0, 2, 0),
                             [!Visual.IsVisibleProperty] = new Binding(
-                                nameof(QueueItemViewModel.ShowReadingMark)),
+                                nameof(QueueItemViewModel.NeedsCheck)),
                             [!ToolTip.TipProperty] = new Binding(
-                                nameof(QueueItemViewModel.ReadingResult)),
+                                nameof(QueueItemViewModel.CheckTip)),
                         },
                         new TextBox
                         {
@@ -158,7 +158,7 @@ public partial class MainWindow : Window
                 new TextBlock
                 {
                     [!TextBlock.TextProperty] = new Binding(
-                        nameof(QueueItemViewModel.DetailsLinkText)),
+                        nameof(QueueItemViewModel.RelativePath)),
                     Foreground = new ImmutableSolidColorBrush(0xFF7CB342u),
                     FontSize = 11,
                     TextWrapping = TextWrapping.Wrap,
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
                 {
                     Spacing = 4,
                     [!Visual.IsVisibleProperty] = new Binding(
-                        nameof(QueueItemViewModel.StepByStep)),
+                        nameof(QueueItemViewModel.ShowDetails)),
                     Margin = new Thickness(0, 2, 0, 2),
                     Children =
                     {
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
                             // properties default to. The header's switch and name box state TwoWay
                             // outright.
                             [!TextBlock.TextProperty] = new Binding(
-                                nameof(QueueItemViewModel.ReviewNote)),
+                                nameof(QueueItemViewModel.Source)),
                             Classes = { "dim" },
                             TextWrapping = TextWrapping.Wrap,
                         },
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
                                     Width = 56,
                                     PlaceholderText = "Ep",
                                     [!Visual.IsVisibleProperty] = new Binding(
-                                        nameof(QueueItemViewModel.ShowEpisode)),
+                                        nameof(QueueItemViewModel.IsEpisode)),
                                 },
                                 new ComboBox
                                 {
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
                                     [!SelectingItemsControl.SelectedItemProperty] = new Binding(
                                         nameof(QueueItemViewModel.ExtraType)),
                                     [!Visual.IsVisibleProperty] = new Binding(
-                                        nameof(QueueItemViewModel.ShowExtraType)),
+                                        nameof(QueueItemViewModel.IsExtra)),
                                 },
                             },
                         },
@@ -222,12 +222,12 @@ public partial class MainWindow : Window
                 new TextBlock
                 {
                     [!TextBlock.TextProperty] = new Binding(
-                        nameof(QueueItemViewModel.Warning)),
+                        nameof(QueueItemViewModel.Status)),
                     Foreground = new ImmutableSolidColorBrush(0xFFFFB74Du),
                     FontSize = 11,
                     TextWrapping = TextWrapping.Wrap,
                     [!Visual.IsVisibleProperty] = new Binding(
-                        nameof(QueueItemViewModel.Warning))
+                        nameof(QueueItemViewModel.Status))
                     {
                         Converter = StringConverters.IsNotNullOrEmpty,
                     },
@@ -235,11 +235,11 @@ public partial class MainWindow : Window
                 new ProgressBar
                 {
                     [!RangeBase.ValueProperty] = new Binding(
-                        nameof(QueueItemViewModel.Fraction)),
+                        nameof(QueueItemViewModel.Progress)),
                     Maximum = 1,
                     Height = 3,
                     [!Visual.IsVisibleProperty] = new Binding(
-                        nameof(QueueItemViewModel.Fraction))
+                        nameof(QueueItemViewModel.Progress))
                     {
                         Converter = ViewModels.Brushes.InProgress,
                     },

@@ -1,7 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using DVDTamer.UI.ViewModels;
 
 namespace DVDTamer.UI.Views;
@@ -13,6 +15,10 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+
+        // The row templates are built in code, so they are attached here rather than in the XAML.
+        TitleList.ItemTemplate = DiscRowTemplate;
+        QueueList.ItemTemplate = new FuncDataTemplate<DiscGroupViewModel>((_, _) => BuildQueueDiscBlock());
 
         DataContextChanged += (_, _) => Wire();
 

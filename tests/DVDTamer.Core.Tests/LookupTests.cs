@@ -1,0 +1,59 @@
+using DVDTamer.Core.Naming;
+using OpenVideoMenu.Dvd.Machine;
+using OpenVideoMenu.Dvd.Structure;
+
+[Collection("Stand-in services")]
+public class LookupTests
+{
+    [Fact]
+    public async Task Tvmaze_finds_the_show_and_its_season_without_a_key()
+    {
+        var providers = MetadataProviders.Configured(DiscKind.TvShow);
+        var tvmaze = Assert.Single(providers.Where(p => p.Name == "TVmaze"));
+        var hit = (await tvmaze.SearchAsync("Test Show", DiscKind.TvShow, null))[0];
+        Assert.Equal(("Test Show", (int?)2001), (hit.Name, hit.Year));
+        var season = await tvmaze.GetSeasonAsync(hit.Id, 1);
+        Assert.Equal(["Episode One", "Episode Two", "Episode Three"], season.Take(3).Select(e => e.Name));
+    }
+
+    [Fact]
+    public async Task Keyed_catalogues_answer_through_their_clients()
+    {
+        var tmdb = new TmdbProvider("standin-key");
+        var film = (await tmdb.SearchAsync("Billy Elliot", DiscKind.Movie, 2000))[0];
+        Assert.Equal(TimeSpan.FromMinutes(110), await tmdb.GetRuntimeAsync(film.Id));
+        var tvdb = new TvdbProvider("standin-key");
+        var show = (await tvdb.SearchAsync("Test Show", DiscKind.TvShow, null))[0];
+        Assert.Equal("Episode Two", (await tvdb.GetSeasonAsync(show.Id, 1))[1].Name);
+    }
+
+    [Fact]
+    public async Task Refresh_fills_title_year_and_episode_names_and_a_miss_leaves_the_identity()
+    {
+        using var disc = new DvdDisc(TestDisc.Root);
+        var planner = DiscPlanner.Create(DiscMapBuilder.Build(disc));
+        Assert.Equal((DiscKind.TvShow, "Test Show", (int?)1), (planner.Identity.Kind, planner.Identity.Title, planner.Identity.Season));
+        await planner.RefreshMetadataAsync(MetadataProviders.Configured(DiscKind.TvShow));
+        Assert.Equal((int?)2001, planner.Identity.Year);
+        Assert.Equal("Episode Three", planner.SeasonEpisodes.Single(e => e.Number == 3).Name);
+
+        var other = DiscPlanner.Create(DiscMapBuilder.Build(disc));
+        other.Identity.Title = "Nothing Like It";
+        other.TitleLocked = true;
+        var message = await other.RefreshMetadataAsync(MetadataProviders.Configured(DiscKind.TvShow));
+        Assert.StartsWith("No show named", message);
+        Assert.Equal(("Nothing Like It", (int?)null), (other.Identity.Title, other.Identity.Year));
+    }
+
+    [Fact]
+    public void Scores_prefer_the_plain_title_and_shortened_queries_need_corroboration()
+    {
+        var hits = new[] { new MetadataHit("TMDb", "2", "Billy Elliot the Musical Live", 2014, DiscKind.Movie),
+                           new MetadataHit("TMDb", "1", "Billy Elliot", 2000, DiscKind.Movie) };
+        var (best, score) = MetadataProviders.Scored(hits, "Billy Elliot", 2000).First();
+        Assert.Equal(("1", true), (best.Id, score >= .97));
+        Assert.Equal("The Test Show: Complete", MetadataProviders.Searches("The Test Show: Complete", 6).First());
+        Assert.True(MetadataProviders.Corroborates("Test Show", "The Test Show Complete"));
+        Assert.False(MetadataProviders.Corroborates("Test Show Returns", "The Test Show Complete"));
+    }
+}

@@ -1,0 +1,43 @@
+using System.Diagnostics;
+using DVDTamer.Core.Menus;
+using DVDTamer.Core.Naming;
+using DVDTamer.Core.Ripping;
+using OpenVideoMenu;
+using OpenVideoMenu.Dvd.Machine;
+using OpenVideoMenu.Dvd.Structure;
+
+[Collection("Core settings")]
+public class MenuExportTests
+{
+    [Fact]
+    public async Task Menus_are_exported_over_existing_rips_as_a_valid_bundle()
+    {
+        using var disc = new DvdDisc(TestDisc.Root);
+        var map = DiscMapBuilder.Build(disc);
+        var planner = DiscPlanner.Create(map);
+        var jobs = map.StartMenu!.Buttons.SelectMany(b => planner.ProposeForButton(map.StartMenu, b)).ToList();
+        planner.ApplyNames(jobs);
+        // Files where the queue would have written them, made before this catalogue.
+        var root = CoreTestEnvironment.NewFolder("rips");
+        var clip = Path.Combine(root, "clip.mkv");
+        var psi = new ProcessStartInfo("ffmpeg") { RedirectStandardError = true };
+        foreach (var a in new[] { "-v", "error", "-f", "lavfi", "-i", "testsrc=d=1:s=320x240", "-c:v", "mpeg2video", clip })
+            psi.ArgumentList.Add(a);
+        using (var p = Process.Start(psi)!) { p.StandardError.ReadToEnd(); p.WaitForExit(); }
+        foreach (var job in jobs)
+        {
+            var file = Path.Combine(root, Path.ChangeExtension(job.RelativePath, ".mkv"));
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.Copy(clip, file);
+        }
+        File.Delete(clip);
+
+        var notes = await ExistingRip.AttachAsync(jobs, root, (_, _) => Task.FromResult<TimeSpan?>(null));
+        Assert.Equal(3, notes.Count);
+        var result = await MenuExporter.ExportAsync(disc, map, planner, jobs, root, MenuExportLevel.Full, keepsDiscTracks: false);
+        Assert.True(result.Written, string.Join(" ", result.Warnings));
+        Assert.True(Bundle.Validate(result.BundlePath!).Ok);
+        // Beside the files: in the season folder that holds their extras folder.
+        Assert.StartsWith(Path.GetDirectoryName(result.BundlePath)! + "/", jobs[0].OutputFile);
+    }
+}
