@@ -61,6 +61,7 @@ def movie_by(service, ident):
 
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
+    timeout = 60
 
     def log_message(self, fmt, *args):
         sys.stderr.write("%s %s\n" % (self.headers.get("Host", "-"), fmt % args))
@@ -229,7 +230,8 @@ class Handler(BaseHTTPRequestHandler):
             with os.fdopen(fd, "wb") as f:
                 f.write(image)
             run = subprocess.run(["tesseract", name, "stdout", "-l", "eng", "--psm", "11", "tsv"],
-                                 capture_output=True, text=True)
+                                 capture_output=True, text=True,
+                                 env=dict(os.environ, OMP_THREAD_LIMIT="1"))
         finally:
             os.unlink(name)
         if run.returncode != 0:
@@ -260,14 +262,23 @@ class Handler(BaseHTTPRequestHandler):
                                 "readResult": {"blocks": [{"lines": out}] if out else []}})
 
 
+class Server(ThreadingHTTPServer):
+    """Hands each connection to its thread before the TLS handshake, so one slow client holds up no other."""
+    daemon_threads = True
+    context = None
+
+    def get_request(self):
+        sock, addr = self.socket.accept()
+        return self.context.wrap_socket(sock, server_side=True, do_handshake_on_connect=False), addr
+
+
 def main():
     cert, key = sys.argv[1], sys.argv[2]
     host = sys.argv[3] if len(sys.argv) > 3 else "127.0.0.1"
     port = int(sys.argv[4]) if len(sys.argv) > 4 else 443
-    server = ThreadingHTTPServer((host, port), Handler)
-    ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    ctx.load_cert_chain(cert, key)
-    server.socket = ctx.wrap_socket(server.socket, server_side=True)
+    server = Server((host, port), Handler)
+    server.context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    server.context.load_cert_chain(cert, key)
     server.serve_forever()
 
 

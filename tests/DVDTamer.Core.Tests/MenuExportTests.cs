@@ -40,4 +40,17 @@ public class MenuExportTests
         // Beside the files: in the season folder that holds their extras folder.
         Assert.StartsWith(Path.GetDirectoryName(result.BundlePath)! + "/", jobs[0].OutputFile);
     }
+
+    [Fact]
+    public async Task Track_check_tells_which_files_and_presets_keep_the_disc_tracks()
+    {
+        using var disc = new DvdDisc(TestDisc.Root);
+        var vts = disc.TitleSets[1];
+        var tracks = await TrackCheck.ProbeAsync(EncoderLocator.FindFfmpeg()!, Path.Combine(TestDisc.VideoTs, "VTS_01_1.VOB"), default);
+        Assert.Equal("audio", Assert.Single(tracks!).Type);
+        Assert.Null(TrackCheck.Mismatch(vts, tracks!));
+        Assert.Equal("0 of 1 audio tracks", TrackCheck.Mismatch(vts, []));
+        Assert.Null(TrackCheck.PresetDrops(vts, new HandBrakePreset("", "Keep", false, "av_mkv")));
+        Assert.NotNull(TrackCheck.PresetDrops(vts, new HandBrakePreset("", "French", false, "av_mkv") { AudioSelection = "all", AudioLanguages = ["fra"] }));
+    }
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 /// <summary>
 /// Starts the online-services stand-in (stubs/services/start.sh: TMDb, TheTVDB, TVmaze and Azure
@@ -9,11 +10,11 @@ public sealed class StandIn
     /// <summary>The Azure endpoint the stand-in answers as.</summary>
     public const string AzureEndpoint = "https://standin.cognitiveservices.azure.com/";
 
+    static string SourceFile([CallerFilePath] string path = "") => path;
+
     public StandIn()
     {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "DVDTamer.sln")))
-            dir = Path.GetDirectoryName(dir) ?? throw new InvalidOperationException("DVDTamer.sln not found above the test folder");
+        var dir = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile())!, "..", ".."));
         var psi = new ProcessStartInfo("sh") { RedirectStandardError = true, RedirectStandardOutput = true };
         psi.ArgumentList.Add(Path.Combine(dir, "stubs", "services", "start.sh"));
         using var p = Process.Start(psi)!;

@@ -10,7 +10,13 @@ namespace DVDTamer.Playback.Tests;
 /// One class, so only one libVLC instance plays at a time.</summary>
 public class PlaybackTests
 {
-    public PlaybackTests() => SystemLibVlc.UseVersionedNames();
+    public PlaybackTests()
+    {
+        SystemLibVlc.UseVersionedNames();
+        // Tesseract's OpenMP threads spin for minutes on a loaded machine (parallel test runs);
+        // one thread reads the menu in well under a second. Child processes inherit this.
+        Environment.SetEnvironmentVariable("OMP_THREAD_LIMIT", "1");
+    }
 
     [Fact]
     public async Task HeadlessPlayer_shows_the_disc_menu_without_a_window()

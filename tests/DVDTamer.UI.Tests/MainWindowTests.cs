@@ -52,12 +52,14 @@ public class MainWindowTests
         var job = Assert.Single(vm.QueueGroups[0].Items);
         Assert.Equal(2, job.Job.DvdTitle);
 
+        // Every row's binding names meet the view models (a row being removed loses its window, so checked before).
+        Assert.True(errors.Seen.Count == 0, string.Join("\n", errors.Seen));
+
         var queueList = window.FindControl<ItemsControl>("QueueList")!;
         var remove = queueList.GetLogicalDescendants().OfType<Button>().Where(b => b.CommandParameter == job);
         Click(Assert.Single(remove, b => Equals(b.Content, "✕")));
         Assert.Empty(vm.QueueGroups[0].Items);
         window.Close();
-        Assert.Empty(errors.Seen);
     });
 
     static void Click(Button button)

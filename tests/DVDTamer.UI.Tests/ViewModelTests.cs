@@ -38,7 +38,7 @@ public class ViewModelTests
         vm.QueueHighlightedCommand.Execute(null);
         Assert.Equal(1, Assert.Single(vm.QueueGroups[0].Items).Job.DvdTitle);
         // The background reading names the titles from the menu's buttons.
-        await WaitAsync(() => !vm.QueueGroups[0].Scouting, 240);
+        await WaitAsync(() => !vm.QueueGroups[0].Scouting, 300);
         Assert.Contains(vm.Titles, t => t.Label.Contains("Episode Two"));
         vm.Shutdown();
     });
@@ -105,6 +105,7 @@ public class ViewModelTests
         Assert.All(items, q => Assert.True(File.Exists(q.Job.OutputFile)));
         var bundle = Assert.Single(Directory.GetFiles(root, "*.ovmz", SearchOption.AllDirectories));
         Assert.Contains("/Season 01/", bundle);
+        Directory.Delete(root, true);
     });
 
     [Fact]
@@ -122,5 +123,6 @@ public class ViewModelTests
         Assert.Contains(jobs, j => j.Status != RipJobStatus.Done);
         var kept = jobs.Where(j => j.Status == RipJobStatus.Done).Select(j => Path.GetFullPath(j.OutputFile!));
         Assert.Equal(kept.Order(), Directory.GetFiles(root, "*", SearchOption.AllDirectories).Select(Path.GetFullPath).Order());
+        Directory.Delete(root, true);
     });
 }

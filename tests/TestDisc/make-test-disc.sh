@@ -26,7 +26,7 @@ title 3 10 maroon
 
 # Menu background: heading and three labels.
 label() { echo "drawtext=fontfile=$font:text='$1':fontsize=40:fontcolor=white:x=200:y=$2"; }
-ff -f lavfi -i "color=c=black:s=720x480:r=30000/1001:d=2" -f lavfi -i "anullsrc=r=48000:cl=stereo" -t 2 \
+ff -f lavfi -i "color=c=0x202838:s=720x480:r=30000/1001:d=2" -f lavfi -i "anullsrc=r=48000:cl=stereo" -t 2 \
    -vf "drawtext=fontfile=$font:text='Test Show':fontsize=56:fontcolor=yellow:x=(w-tw)/2:y=60,$(label 'Episode One' 170),$(label 'Episode Two' 250),$(label 'Episode Three' 330)" \
    -target ntsc-dvd -aspect 4:3 menu_bg.mpg
 

@@ -14,7 +14,7 @@ public static class DiscIdentityGuesser
     public sealed record Guess(string Title, int? Season, int? DiscNumber, int? Year, string Source);
 
     /// <summary>"S01D02", "s1 d2", "S01E01" style markers.</summary>
-    private static readonly Regex SeasonDisc = new(@"\bS(?:eason)?\s*(?<s>\d{1,2})\s*[-_ ]?\s*(?:D(?:isc|isk)?\s*(?<d>\d{1,2})|E\d{1,3})?\b", RegexOptions.IgnoreCase);
+    private static readonly Regex SeasonDisc = new(@"\bS(?<s>\d{1,2})\s*[-_ ]?\s*(?:D(?:isc|isk)?\s*(?<d>\d{1,2})|E\d{1,3})?\b", RegexOptions.IgnoreCase);
 
     /// <summary>"Season 1", "Series 2", "Season One".</summary>
     private static readonly Regex SeasonWord = new(@"\b(?:season|series)\s*(?<s>\d{1,2}|one|two|three|four|five|six|seven|eight|nine|ten)\b", RegexOptions.IgnoreCase);
@@ -124,7 +124,8 @@ public static class DiscIdentityGuesser
             Mark(dw);
         }
         // A year at the very start is a title ("1917", "2001 A Space Odyssey" keeps its number).
-        if (YearWord.Matches(text).LastOrDefault(m => m.Index > 0) is { } ym)
+        // A year still to come is part of a title ("Blade Runner 2049").
+        if (YearWord.Matches(text).LastOrDefault(m => m.Index > 0 && int.Parse(m.Groups["y"].Value) <= DateTime.Now.Year + 1) is { } ym)
         {
             year = int.Parse(ym.Groups["y"].Value);
             Mark(ym);
