@@ -14,6 +14,8 @@ static class CoreTestEnvironment
         // Made up front, as on a used system: .NET only hands out these folders once they exist.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, "config")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, "data")).FullName);
+        // Tesseract (the OCR tests) inherits this: its OpenMP threads spin for minutes on a loaded machine.
+        Environment.SetEnvironmentVariable("OMP_THREAD_LIMIT", "1");
     }
 
     /// <summary>A fresh empty folder under the test home.</summary>

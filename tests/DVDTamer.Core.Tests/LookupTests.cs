@@ -9,7 +9,7 @@ public class LookupTests
     public async Task Tvmaze_finds_the_show_and_its_season_without_a_key()
     {
         var providers = MetadataProviders.Configured(DiscKind.TvShow);
-        var tvmaze = Assert.Single(providers.Where(p => p.Name == "TVmaze"));
+        var tvmaze = Assert.Single(providers, p => p.Name == "TVmaze");
         var hit = (await tvmaze.SearchAsync("Test Show", DiscKind.TvShow, null))[0];
         Assert.Equal(("Test Show", (int?)2001), (hit.Name, hit.Year));
         var season = await tvmaze.GetSeasonAsync(hit.Id, 1);

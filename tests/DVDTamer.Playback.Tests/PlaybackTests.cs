@@ -65,7 +65,7 @@ public class PlaybackTests
         using var disc = new DvdDisc(TestDisc.Root);
         var scout = new MenuScout(DiscMapBuilder.Build(disc), new TesseractOcrProvider());
         var labels = new SortedDictionary<int, string>();
-        var reports = new Reports(_ => { });
+        var reports = new Reports();
 
         var result = await scout.RunAsync(TestDisc.Root,
             (_, read) => { foreach (var (button, text) in read.ButtonText) labels[button] = text; return Task.CompletedTask; },
@@ -113,14 +113,13 @@ public class PlaybackTests
     }
 
     /// <summary>Records progress reports as they are made (Progress&lt;T&gt; would post them later).</summary>
-    private sealed class Reports(Action<ScoutProgress> also) : IProgress<ScoutProgress>
+    private sealed class Reports : IProgress<ScoutProgress>
     {
         public List<ScoutProgress> Seen { get; } = [];
 
         public void Report(ScoutProgress value)
         {
             lock (Seen) Seen.Add(value);
-            also(value);
         }
     }
 }

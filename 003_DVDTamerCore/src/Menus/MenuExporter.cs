@@ -28,7 +28,7 @@ public static class MenuExporter
         var done = jobs.Where(j =>
             j.Status == RipJobStatus.Done && !string.IsNullOrWhiteSpace(j.OutputFile)
             && (!requireFiles || File.Exists(j.OutputFile))).ToList();
-        // At level None the notes are returned empty. When there are no finished files, a single
+        // At level Off the notes are returned empty. When there are no finished files, a single
         // note says so.
         if (level == MenuExportLevel.Off || done.Count == 0)
             return new MenuExportResult(null, level, 0, 0,

@@ -77,11 +77,10 @@ public static class TrackCheck
         int kept = selection switch
         {
             "all" => disc.Count(l => Wanted(l, languages)),
-            "none" => 0,
-            // "first" keeps one track; "foreign" only the odd foreign-language one.
-            _ => Math.Min(1, disc.Count(l => Wanted(l, languages))),
+            "first" => Math.Min(1, disc.Count(l => Wanted(l, languages))),
+            // "none" keeps nothing; "foreign" only the odd foreign-language one.
+            _ => 0,
         };
-        if (selection == "foreign") kept = 0;
         return kept >= disc.Count ? null : $"{disc.Count - kept} of {disc.Count}";
     }
 

@@ -70,6 +70,6 @@ public sealed class TvMazeProvider : IMetadataProvider
             else if (numbered && ep.TryGetProperty("season", out var s) && s.TryGetInt32(out var sn) && sn == season)
                 list.Add(new MetadataEpisode(season, num.GetInt32(), name));
         }
-        return list.GroupBy(e => e.Number).Select(g => g.First()).OrderBy(e => e.Number).ToList();
+        return list;
     }
 }

@@ -65,8 +65,8 @@ public static class OcrProviders
     {
         reason = null;
         var azure = new AzureOcrProvider();
-        // Only the Local choice (and any value the switch doesn't list) uses the combined
-        // provider, and only Local gives it a local engine to fall back on.
+        // Only the Auto choice (and any value the switch doesn't list) uses the combined
+        // provider, and only Auto gives it a local engine to fall back on.
         var best = choice == OcrProviderChoice.Auto ? Local : null;
         // Azure first when it's configured, with the best local engine as its fallback.
         var combined = azure.IsAvailable(out _) ? (best is null ? (IOcrProvider)azure : new FallbackOcrProvider(azure, best)) : best;

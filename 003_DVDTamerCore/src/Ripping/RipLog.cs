@@ -11,7 +11,7 @@ public static class RipLog
     private static readonly object Gate = new();
 
     /// <summary>The log file, beside the other logs (the scout's) under the local application data.</summary>
-    public static string FilePath { get; } = Path.Combine(
+    private static readonly string FilePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         "DVDTamer", "logs", "rip.log");
 

@@ -3,8 +3,8 @@
 namespace Windows.Globalization;
 
 /// <summary>A BCP-47 language, used to ask for an OCR engine in that language.</summary>
-internal sealed class Language(string languageTag)
+internal sealed class Language
 {
-    /// <summary>The tag it was made from, such as "en-US".</summary>
-    public string LanguageTag { get; } = languageTag;
+    /// <summary>The language for a tag such as "en-US".</summary>
+    public Language(string languageTag) { }
 }

@@ -6,6 +6,4 @@ namespace Windows.Storage.Streams;
 internal sealed class ArrayBuffer(byte[] bytes) : IBuffer
 {
     public byte[] Bytes { get; } = bytes;
-
-    public uint Length => (uint)Bytes.Length;
 }

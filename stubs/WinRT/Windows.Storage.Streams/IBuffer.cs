@@ -3,8 +3,4 @@
 namespace Windows.Storage.Streams;
 
 /// <summary>A run of bytes handed to a Windows Runtime stream.</summary>
-internal interface IBuffer
-{
-    /// <summary>How many bytes the buffer holds.</summary>
-    uint Length { get; }
-}
+internal interface IBuffer;
