@@ -55,7 +55,7 @@ public static class Bundle
                 problems.Add($"{path}: \"{entry}\" is not beside the manifest.");
         }
 
-        return new PackResult(bundlePath, problems);
+        return new PackResult(problems);
     }
 
     /// <summary>

@@ -15,24 +15,11 @@ public sealed class ButtonNav
     [JsonExtensionData] public Dictionary<string, JsonElement>? Extensions { get; set; }
 
     /// <summary>The link for a direction, so navigation can follow a pressed arrow.</summary>
-    public string? this[Direction direction]
+    public string? this[Direction direction] => direction switch
     {
-        get => direction switch
-        {
-            Direction.Up => Up,
-            Direction.Down => Down,
-            Direction.Left => Left,
-            _ => Right,
-        };
-        set
-        {
-            switch (direction)
-            {
-                case Direction.Up: Up = value; break;
-                case Direction.Down: Down = value; break;
-                case Direction.Left: Left = value; break;
-                default: Right = value; break;
-            }
-        }
-    }
+        Direction.Up => Up,
+        Direction.Down => Down,
+        Direction.Left => Left,
+        _ => Right,
+    };
 }

@@ -1,6 +1,5 @@
 namespace OpenVideoMenu;
 
-/// <summary>What packing a bundle wrote, and what it had to leave out.</summary>
-/// <param name="BundlePath">The <c>.ovmz</c> file written.</param>
+/// <summary>What packing a bundle had to leave out, so an exporter can report it.</summary>
 /// <param name="Problems">Files the manifest names that could not be packed, or a manifest that could not be read.</param>
-public sealed record PackResult(string BundlePath, IReadOnlyList<string> Problems);
+public sealed record PackResult(IReadOnlyList<string> Problems);

@@ -2,8 +2,8 @@ namespace OpenVideoMenu.Dvd.Art;
 
 /// <summary>
 /// One decoded DVD sub-picture unit (SPU): its place on screen and its pixels as 2-bit colour
-/// indices (0 background, 1 pattern, 2 emphasis 1, 3 emphasis 2), with the colours and
-/// contrasts its display control sequence sets. Menus draw their button highlights with it.
+/// indices (0 background, 1 pattern, 2 emphasis 1, 3 emphasis 2). Menus draw their button
+/// highlights with it, in the colours of the button's own colour table.
 /// </summary>
 public sealed class Subpicture
 {
@@ -14,12 +14,6 @@ public sealed class Subpicture
 
     /// <summary>Row-major 2-bit indices, Width × Height.</summary>
     public byte[] Pixels { get; private init; } = [];
-
-    /// <summary>The SPU's own palette indices, nibbles e2 e1 p b (command 0x03).</summary>
-    public ushort Colors { get; private init; }
-
-    /// <summary>The SPU's own contrasts, nibbles e2 e1 p b (command 0x04).</summary>
-    public ushort Contrasts { get; private init; }
 
     /// <summary>The index (0-3) at a screen point; 0 outside the unit.</summary>
     public int At(int x, int y)
@@ -36,7 +30,6 @@ public sealed class Subpicture
         int size = Math.Min(spu.Length, (spu[0] << 8) | spu[1]);
         int dcsq = (spu[2] << 8) | spu[3];
         int x0 = -1, x1 = -1, y0 = -1, y1 = -1, top = -1, bottom = -1;
-        ushort colors = 0, contrasts = 0;
         var seen = new HashSet<int>();
         // The display control sequences chain through their next-offset words; the last points at itself.
         while (dcsq + 4 <= size && seen.Add(dcsq))
@@ -49,12 +42,10 @@ public sealed class Subpicture
                 switch (spu[p++])
                 {
                     case 0x00: case 0x01: case 0x02: break;
-                    case 0x03:
+                    case 0x03: case 0x04:
+                        // The unit's own colours and contrasts: highlights use the button's instead.
                         if (p + 2 > size) return null;
-                        colors = (ushort)((spu[p] << 8) | spu[p + 1]); p += 2; break;
-                    case 0x04:
-                        if (p + 2 > size) return null;
-                        contrasts = (ushort)((spu[p] << 8) | spu[p + 1]); p += 2; break;
+                        p += 2; break;
                     case 0x05:
                         if (p + 6 > size) return null;
                         x0 = (spu[p] << 4) | (spu[p + 1] >> 4);
@@ -106,7 +97,7 @@ public sealed class Subpicture
             }
             field.Align();
         }
-        return new Subpicture { X = x0, Y = y0, Width = width, Height = height, Pixels = pixels, Colors = colors, Contrasts = contrasts };
+        return new Subpicture { X = x0, Y = y0, Width = width, Height = height, Pixels = pixels };
     }
 
     /// <summary>Reads a field's RLE data a nibble at a time; lines end on a byte boundary.</summary>

@@ -53,8 +53,8 @@ public sealed partial class DvdMenuCompiler
     private readonly Dictionary<string, string> _namedByPoint = [];
     private readonly Dictionary<string, Shared> _reached = [];
     private readonly HashSet<(int Vts, int Pgcn)> _unrippedOrphans = [];
-    private bool _compiled;
 
+    /// <summary>Reads every program of the disc once, so the compile knows which registers matter.</summary>
     public DvdMenuCompiler(DvdDisc disc, IPlaybackMapper media, DvdCompileOptions options)
     {
         _disc = disc;
@@ -106,13 +106,11 @@ public sealed partial class DvdMenuCompiler
     public IReadOnlyCollection<(int Vts, int Pgcn)> UnrippedOrphans => _unrippedOrphans;
 
     /// <summary>
-    /// Runs the whole compile once: the menu keys, first play, the given menus, and then every
+    /// Runs the whole compile (once per compiler): the menu keys, first play, the given menus, then every
     /// menu, named program, key and resume follow-on they lead to, until nothing is left.
     /// </summary>
-    public void Compile(IEnumerable<(MenuCellKey Key, HighlightInfo Highlight)>? menus = null)
+    public void Compile(IEnumerable<(MenuCellKey Key, HighlightInfo Highlight)> menus)
     {
-        if (_compiled) return;
-        _compiled = true;
         RegisterKeys();
 
         var fp = Root();
@@ -127,7 +125,7 @@ public sealed partial class DvdMenuCompiler
         fp.Hl = HlKind.Known;
         FirstPlay = Normalize(Finish(Follow(fp)), fallToNone: false);
 
-        foreach (var (key, hl) in menus ?? [])
+        foreach (var (key, hl) in menus)
             MenuFor(key, hl);
 
         while (true)

@@ -19,6 +19,7 @@ public sealed class MenuManifestBuilder
     private readonly DvdWarnings _warnings = new();
     private DvdMenuCompiler? _compiler;
 
+    /// <summary>A builder over the disc, its map and the media made from it; nothing is compiled until asked for.</summary>
     public MenuManifestBuilder(DvdDisc disc, DiscMap map, Dictionary<string, MediaEntry> media, CellMediaIndex cells,
         DvdManifestOptions options)
     {

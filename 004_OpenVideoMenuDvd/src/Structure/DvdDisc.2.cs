@@ -48,8 +48,7 @@ public sealed partial class DvdDisc
         return new DvdScanInfo(_pinned.TryGetValue((vts, SmallestVobu(sector)), out var pin) ? pin : Scan(vts, sector, null, false));
     }
 
-    /// <summary>Forgets a pinned position, so the sector is scanned again under the current
-    /// <see cref="ParentalLevel"/>.</summary>
+    /// <summary>Forgets a pinned position, so the sector reports the title a scan finds again.</summary>
     /// <param name="ttn">The title the sector now reports.</param>
     public void PositionResetParental(uint sector, out int ttn)
     {
