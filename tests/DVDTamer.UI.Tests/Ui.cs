@@ -45,8 +45,12 @@ public sealed class BindingErrors : ILogSink, IDisposable
 
     public void Log(LogEventLevel level, string area, object? source, string messageTemplate) => Seen.Add(messageTemplate);
 
-    public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues) =>
-        Seen.Add(string.Join(" | ", propertyValues));
+    public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+    {
+        var text = string.Join(" | ", propertyValues);
+        // A row's climb to its window fails for a moment while the row is built or removed outside the window.
+        if (!text.Contains("Ancestor not found", StringComparison.Ordinal)) Seen.Add(text);
+    }
 
     public void Dispose() => Logger.Sink = _previous;
 }
