@@ -1,6 +1,13 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using DVDTamer.Core.Menus;
 using DVDTamer.Core.Naming;
 using DVDTamer.Core.Ripping;
+using DVDTamer.UI.Dialogs;
 using DVDTamer.UI.ViewModels;
 
 namespace DVDTamer.UI.Tests;
@@ -41,6 +48,17 @@ public class ViewModelTests
         await WaitAsync(() => !vm.QueueGroups[0].Scouting, 300);
         Assert.Contains(vm.Titles, t => t.Label.Contains("Episode Two"));
         vm.Shutdown();
+    });
+
+    [Fact]
+    public void A_folder_that_is_no_DVD_gives_a_message_not_a_crash() => Ui.Run(async () =>
+    {
+        var vm = new MainWindowViewModel();
+        var folder = Directory.CreateTempSubdirectory("dvdtamer-nodvd-").FullName;
+        await vm.LoadDiscAsync(folder);
+        Assert.False(vm.HasDisc);
+        Assert.StartsWith("Could not read this disc", vm.Status);
+        Directory.Delete(folder);
     });
 
     [Fact]
@@ -106,6 +124,37 @@ public class ViewModelTests
         var bundle = Assert.Single(Directory.GetFiles(root, "*.ovmz", SearchOption.AllDirectories));
         Assert.Contains("/Season 01/", bundle);
         Directory.Delete(root, true);
+    });
+
+    [Fact]
+    public void A_name_to_check_opens_the_name_check_first_and_Back_returns_to_the_queue_unripped() => Ui.Run(async () =>
+    {
+        var (vm, root) = await QueueAllThreeAsync(MenuExportLevel.Off);
+        var items = vm.QueueGroups[0].Items;
+        Assert.Contains(items, q => q.NeedsCheck);
+        // The dialog needs the program's main window as its owner; the test session starts with no desktop lifetime.
+        var owner = new Window();
+        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        lifetime.SetValue(Application.Current, new ClassicDesktopStyleApplicationLifetime { MainWindow = owner });
+        owner.Show();
+        try
+        {
+            var rip = vm.RipCommand.ExecuteAsync(null);
+            await WaitAsync(() => owner.OwnedWindows.OfType<NameCheckDialog>().Any(), 10);
+            var check = owner.OwnedWindows.OfType<NameCheckDialog>().Single();
+            check.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, "Back to the queue"))
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await rip;
+        }
+        finally
+        {
+            lifetime.SetValue(Application.Current, null);
+            owner.Close();
+        }
+
+        Assert.All(items, q => Assert.Equal(RipJobStatus.Queued, q.Job.Status));
+        Assert.Empty(Directory.GetFileSystemEntries(root));
+        Directory.Delete(root);
     });
 
     [Fact]

@@ -30,6 +30,7 @@ public static class TestDisc
         if (Directory.Exists(outDir))
             Directory.Delete(outDir, true);
         Directory.CreateDirectory(outDir);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(outDir, true);
         var psi = new ProcessStartInfo("bash") { RedirectStandardError = true, RedirectStandardOutput = true };
         psi.ArgumentList.Add(script);
         psi.ArgumentList.Add(outDir);

@@ -139,7 +139,11 @@ public sealed partial class DiscGroupViewModel : ObservableObject, IDisposable
     /// <summary>Names every queued job again (numbering depends on the whole queue) and shows the result.</summary>
     public void RecomputeNames()
     {
-        Planner.ApplyNames(Items.Select(q => q.Job).ToList(), SettingsService.Current.LibraryNaming());
+        var jobs = Items.Select(q => q.Job).ToList();
+        var naming = SettingsService.Current.LibraryNaming();
+        Planner.ApplyNames(jobs, naming);
+        // Files that go straight into the folder keep those paths, also when names change mid-rip.
+        if (FilesDirectly) PlexPathBuilder.Flatten(jobs, Planner.Identity.Kind, naming.Scheme);
         foreach (var item in Items) item.Refresh();
         NamingChanged?.Invoke();
     }

@@ -227,6 +227,8 @@ public partial class MainWindowViewModel
         }
 
         IsRipping = true;
+        // What's queued is named by now, so the rest of the menu reading stops for the rip.
+        foreach (var g in groups) g.ScoutCts?.Cancel();
         _ripCts = new CancellationTokenSource();
         var ct = _ripCts.Token;
         _menuResults.Clear();
@@ -264,7 +266,7 @@ public partial class MainWindowViewModel
                     if (stage is not null) await CopyToDestinationAsync(g, stage, root, jobs, several);
                     foreach (var item in g.Items) item.Refresh();
                 }
-                await ExportMenuAsync(g, root, level, format == OutputFormats.Mkv, several, ct);
+                if (level != MenuExportLevel.Off) await ExportMenuAsync(g, root, level, format == OutputFormats.Mkv, several, ct);
                 summary += $"{g.DisplayName}: {jobs.Count(j => j.Status == RipJobStatus.Done)} of {jobs.Count} ripped to {root}"
                            + Environment.NewLine + MenuSummary(g, level);
             }

@@ -343,7 +343,7 @@ public partial class MainWindowViewModel : ObservableObject
     private bool _loadingOutputs;
     private MenuExportLevel _defaultMenuLevelSeen = SettingsService.Current.DefaultMenuLevel;
 
-    /// <summary>What "Make Menus From Rip" last wrote.</summary>
+    /// <summary>What the last rip's menu exports wrote, for its summary.</summary>
     private readonly List<MenuExportResult> _menuResults = new();
 
     public MainWindowViewModel()

@@ -103,7 +103,7 @@ public partial class PreferencesViewModel : ObservableObject
     private string settingsWarning = "";
 
     /// <summary>
-    /// WindowsPro is offered only on Windows; elsewhere the list omits it.
+    /// Windows OCR is offered only on Windows; elsewhere the list omits it.
     /// </summary>
     public static IReadOnlyList<OcrProviderChoice> OcrChoices { get; } =
         Enum.GetValues<OcrProviderChoice>()

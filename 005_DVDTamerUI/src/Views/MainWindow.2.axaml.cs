@@ -10,7 +10,7 @@ namespace DVDTamer.UI.Views;
 
 public partial class MainWindow : Window
 {
-    // One row per disc: title and status on the left, play / queue links on the right.
+    // One row per title on the disc: name and status on the left, play / queue links on the right.
     private static readonly FuncDataTemplate<object> DiscRowTemplate = new((_, _) => BuildDiscRow());
 
     private static Control BuildDiscRow()
@@ -48,16 +48,16 @@ public partial class MainWindow : Window
         var play = new Button { Content = "▶" };
         play.Classes.Add("link");
         ToolTip.SetTip(play, "Play in the player");
-        // The row's DataContext is the disc, so the command is found through the enclosing Window.
+        // The row's DataContext is the title, so the command is found through the enclosing Window.
         play.Bind(Button.CommandProperty, WindowCommand("PreviewTitleCommand"));
-        // An empty path binds the row's own item, so the command receives the disc that was
+        // An empty path binds the row's own item, so the command receives the title that was
         // clicked.
         play.Bind(Button.CommandParameterProperty, new Binding());
         actions.Children.Add(play);
 
         var enqueue = new Button();
         enqueue.Classes.Add("link");
-        // The label comes from each item, so it can differ per disc.
+        // The label comes from each item, so it can differ per title.
         enqueue.Bind(ContentControl.ContentProperty, new Binding("QueueLabel"));
         ToolTip.SetTip(enqueue, "Add to the queue");
         enqueue.Bind(Button.CommandProperty, WindowCommand("QueueTitleCommand"));
