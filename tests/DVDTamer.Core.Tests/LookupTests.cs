@@ -46,6 +46,22 @@ public class LookupTests
     }
 
     [Fact]
+    public async Task AutomaticAfterAPickedMatchGoesBackToTheDiscsOwnTitleAndYear()
+    {
+        using var disc = new DvdDisc(TestDisc.Root);
+        var planner = DiscPlanner.Create(DiscMapBuilder.Build(disc));
+        var providers = MetadataProviders.Configured(DiscKind.TvShow);
+        await planner.RefreshMetadataAsync(providers);
+        planner.ChooseMatch((await DiscPlanner.SearchAsync(providers, "West Wing", DiscKind.TvShow))[0].Hit);
+        await planner.RefreshMetadataAsync(providers);
+        Assert.Equal(("The West Wing", (int?)1999), (planner.Identity.Title, planner.Identity.Year));
+        planner.ClearMatchChoice();
+        await planner.RefreshMetadataAsync(providers);
+        Assert.Equal(("Test Show", (int?)2001, "Test Show"), (planner.Identity.Title, planner.Identity.Year, planner.Match?.Name));
+        Assert.DoesNotContain("your choice", planner.Identity.Source);
+    }
+
+    [Fact]
     public void Scores_prefer_the_plain_title_and_shortened_queries_need_corroboration()
     {
         var hits = new[] { new MetadataHit("TMDb", "2", "Billy Elliot the Musical Live", 2014, DiscKind.Movie),

@@ -14,6 +14,10 @@ public class NamingTests
         // A drive's mount point says nothing: the label names the disc.
         var label = DiscIdentityGuesser.FromPath("/media/VIDEO_TS", "TEST_SHOW_S1_D2");
         Assert.Equal(("Test Show", 1, 2, "volume label"), (label.Title, label.Season, label.DiscNumber, label.Source));
+        // A year at the start is a title; a name that is only a long number says nothing.
+        var film = DiscIdentityGuesser.FromPath("/discs/1917/VIDEO_TS", null);
+        Assert.Equal(("1917", (int?)null), (film.Title, film.Year));
+        Assert.Equal("Test Show", DiscIdentityGuesser.FromPath("/discs/20041117.iso", "TEST_SHOW").Title);
     }
 
     [Fact]

@@ -27,7 +27,7 @@ public static class DiscIdentityGuesser
 
     /// <summary>Folder and label names that say nothing about the disc.</summary>
     private static readonly Regex Generic = new(
-        @"^(video[ _]?ts|audio[ _]?ts|dvd[ _]?video|dvd[ _]?rom|dvdvolume|dvd|cdrom\d*|sr\d+|media|mnt|run|volumes|disc|disk|untitled|volume|no[ _]?name|movie[ _]?disc|\d*)$",
+        @"^(video[ _]?ts|audio[ _]?ts|dvd[ _]?video|dvd[ _]?rom|dvdvolume|dvd|cdrom\d*|sr\d+|media|mnt|run|volumes|disc|disk|untitled|volume|no[ _]?name|movie[ _]?disc|\d{5,})$",
         RegexOptions.IgnoreCase);
 
     private static readonly string[] Numbers = ["one", "two", "three", "four", "five", "six", "seven", "eight", "nine", "ten"];

@@ -1144,8 +1144,12 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
     {
         MatchChosen = false;
         ChosenMatch = null;
-        // With Match null, ResolveIdentity takes the title from the disc's guesses again.
+        // With Match null, ResolveIdentity takes the title and its source from the disc's guesses
+        // again; the kind and year the pick brought go back to the disc's own.
         Match = null;
+        Identity.Kind = GuessKind(FolderGuess);
+        Identity.Title = ""; Identity.Year = null;
+        ResolveIdentity();
     }
 
     /// <summary>Search across every provider and merge the hits, keeping each title's best score.</summary>
