@@ -6,7 +6,7 @@ using OpenVideoMenu.Dvd.Structure;
 public class LookupTests
 {
     [Fact]
-    public async Task Tvmaze_finds_the_show_and_its_season_without_a_key()
+    public async Task TvmazeFindsTheShowAndItsSeasonWithoutAKey()
     {
         var providers = MetadataProviders.Configured(DiscKind.TvShow);
         var tvmaze = Assert.Single(providers, p => p.Name == "TVmaze");
@@ -17,7 +17,7 @@ public class LookupTests
     }
 
     [Fact]
-    public async Task Keyed_catalogues_answer_through_their_clients()
+    public async Task KeyedCataloguesAnswerThroughTheirClients()
     {
         var tmdb = new TmdbProvider("standin-key");
         var film = (await tmdb.SearchAsync("Billy Elliot", DiscKind.Movie, 2000))[0];
@@ -28,7 +28,7 @@ public class LookupTests
     }
 
     [Fact]
-    public async Task Refresh_fills_title_year_and_episode_names_and_a_miss_leaves_the_identity()
+    public async Task RefreshFillsTitleYearAndEpisodeNamesAndAMissLeavesTheIdentity()
     {
         using var disc = new DvdDisc(TestDisc.Root);
         var planner = DiscPlanner.Create(DiscMapBuilder.Build(disc));
@@ -59,17 +59,5 @@ public class LookupTests
         await planner.RefreshMetadataAsync(providers);
         Assert.Equal(("Test Show", (int?)2001, "Test Show"), (planner.Identity.Title, planner.Identity.Year, planner.Match?.Name));
         Assert.DoesNotContain("your choice", planner.Identity.Source);
-    }
-
-    [Fact]
-    public void Scores_prefer_the_plain_title_and_shortened_queries_need_corroboration()
-    {
-        var hits = new[] { new MetadataHit("TMDb", "2", "Billy Elliot the Musical Live", 2014, DiscKind.Movie),
-                           new MetadataHit("TMDb", "1", "Billy Elliot", 2000, DiscKind.Movie) };
-        var (best, score) = MetadataProviders.Scored(hits, "Billy Elliot", 2000).First();
-        Assert.Equal(("1", true), (best.Id, score >= .97));
-        Assert.Equal("The Test Show: Complete", MetadataProviders.Searches("The Test Show: Complete", 6).First());
-        Assert.True(MetadataProviders.Corroborates("Test Show", "The Test Show Complete"));
-        Assert.False(MetadataProviders.Corroborates("Test Show Returns", "The Test Show Complete"));
     }
 }

@@ -10,7 +10,7 @@ using OpenVideoMenu.Dvd.Structure;
 public class MenuExportTests
 {
     [Fact]
-    public async Task Menus_are_exported_over_existing_rips_as_a_valid_bundle()
+    public async Task MenusAreExportedOverExistingRipsAsAValidBundle()
     {
         using var disc = new DvdDisc(TestDisc.Root);
         var map = DiscMapBuilder.Build(disc);
@@ -42,7 +42,7 @@ public class MenuExportTests
     }
 
     [Fact]
-    public async Task Track_check_tells_which_files_and_presets_keep_the_disc_tracks()
+    public async Task TrackCheckTellsWhichFilesAndPresetsKeepTheDiscTracks()
     {
         using var disc = new DvdDisc(TestDisc.Root);
         var vts = disc.TitleSets[1];

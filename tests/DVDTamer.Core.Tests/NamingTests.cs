@@ -5,7 +5,7 @@ using DVDTamer.Core.Ripping;
 public class NamingTests
 {
     [Fact]
-    public void Identity_is_guessed_from_folder_iso_name_and_volume_label()
+    public void IdentityIsGuessedFromFolderIsoNameAndVolumeLabel()
     {
         var show = DiscIdentityGuesser.FromPath("/discs/Test Show S1 D2/VIDEO_TS", null);
         Assert.Equal(("Test Show", 1, 2, "folder name"), (show.Title, show.Season, show.DiscNumber, show.Source));
@@ -21,7 +21,7 @@ public class NamingTests
     }
 
     [Fact]
-    public void Identity_is_guessed_from_menu_headings()
+    public void IdentityIsGuessedFromMenuHeadings()
     {
         var guess = DiscIdentityGuesser.FromScreen([
             new OcrLine("MAIN MENU", new PixelRect(200, 20, 300, 60)),
@@ -32,7 +32,7 @@ public class NamingTests
     }
 
     [Fact]
-    public void Library_paths_follow_each_naming_preset()
+    public void LibraryPathsFollowEachNamingPreset()
     {
         var show = new DiscIdentity { Kind = DiscKind.TvShow, Title = "Test Show", Year = 2001, Season = 1, TvdbId = 74101 };
         var movie = new DiscIdentity { Kind = DiscKind.Movie, Title = "Star Trek: First Contact", Year = 1996, TmdbId = 199 };
@@ -51,7 +51,7 @@ public class NamingTests
     }
 
     [Fact]
-    public void A_bad_custom_template_gives_its_syntax_error()
+    public void ABadCustomTemplateGivesItsSyntaxError()
     {
         Assert.Null(NamingTemplate.SyntaxError(NamingPresets.PlexIds.Scheme.MovieFolder));
         Assert.Contains("{Titel}", NamingTemplate.SyntaxError("{Titel} ({Year})") ?? "");

@@ -21,7 +21,7 @@ public class OcrTests
     });
 
     [Fact]
-    public async Task Tesseract_reads_the_menu_and_the_labeler_names_each_button()
+    public async Task TesseractReadsTheMenuAndTheLabelerNamesEachButton()
     {
         using var disc = new DvdDisc(TestDisc.Root);
         var menu = DiscMapBuilder.Build(disc).StartMenu!;
@@ -32,7 +32,7 @@ public class OcrTests
     }
 
     [Fact]
-    public async Task Azure_reads_the_menu_through_the_stand_in()
+    public async Task AzureReadsTheMenuThroughTheStandIn()
     {
         var azure = new AzureOcrProvider(StandIn.AzureEndpoint, "standin-key");
         var page = await azure.RecognizeAsync(MenuFrame.Value);
@@ -48,7 +48,7 @@ public class OcrTests
 public class OcrChoiceTests
 {
     [Fact]
-    public void Select_falls_back_as_documented_when_an_engine_is_missing()
+    public void SelectFallsBackAsDocumentedWhenAnEngineIsMissing()
     {
         // No Azure endpoint is set in the tests' own settings: Auto falls back to the local engine.
         Assert.Equal("Tesseract", OcrProviders.Select(OcrProviderChoice.Auto, out _)?.Name);

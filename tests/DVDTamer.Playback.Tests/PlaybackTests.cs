@@ -19,7 +19,7 @@ public class PlaybackTests
     }
 
     [Fact]
-    public async Task HeadlessPlayer_shows_the_disc_menu_without_a_window()
+    public async Task HeadlessPlayerShowsTheDiscMenuWithoutAWindow()
     {
         using var player = new HeadlessPlayer();
         player.Play(TestDisc.Root);
@@ -30,7 +30,7 @@ public class PlaybackTests
     }
 
     [Fact]
-    public async Task MenuSync_down_down_enter_plays_title_3_and_the_menu_call_brings_the_menu_back()
+    public async Task MenuSyncDownDownEnterPlaysTitle3AndTheMenuCallBringsTheMenuBack()
     {
         using var disc = new DvdDisc(TestDisc.Root);
         var map = DiscMapBuilder.Build(disc);
@@ -60,7 +60,7 @@ public class PlaybackTests
     }
 
     [Fact]
-    public async Task MenuScout_reads_each_button_label_with_tesseract()
+    public async Task MenuScoutReadsEachButtonLabelWithTesseract()
     {
         using var disc = new DvdDisc(TestDisc.Root);
         var scout = new MenuScout(DiscMapBuilder.Build(disc), new TesseractOcrProvider());
@@ -77,7 +77,7 @@ public class PlaybackTests
     }
 
     [Fact]
-    public async Task MenuScout_stops_when_cancelled()
+    public async Task MenuScoutStopsWhenCancelled()
     {
         using var disc = new DvdDisc(TestDisc.Root);
         var scout = new MenuScout(DiscMapBuilder.Build(disc), new TesseractOcrProvider());
@@ -91,7 +91,7 @@ public class PlaybackTests
     }
 
     [Fact]
-    public void WindowsOcr_is_unavailable_off_Windows_and_local_ocr_falls_back_to_tesseract()
+    public void WindowsOcrIsUnavailableOffWindowsAndLocalOcrFallsBackToTesseract()
     {
         var windows = new WindowsOcrProvider();
         OcrProviders.Register(windows);

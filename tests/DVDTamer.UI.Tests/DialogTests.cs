@@ -14,7 +14,7 @@ namespace DVDTamer.UI.Tests;
 public class DialogTests
 {
     [Fact]
-    public void Destination_welcome_about_preset_import_and_tool_dialogs_open_from_the_program_and_do_their_job() => Ui.Run(async () =>
+    public void DestinationWelcomeAboutPresetImportAndToolDialogsOpenFromTheProgramAndDoTheirJob() => Ui.Run(async () =>
     {
         // The dialogs need the program's main window as their owner; the test session starts with no desktop lifetime.
         var owner = new Window();

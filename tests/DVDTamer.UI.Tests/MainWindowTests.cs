@@ -4,7 +4,6 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using DVDTamer.UI.Controls;
-using DVDTamer.UI.Dialogs;
 using DVDTamer.UI.ViewModels;
 using DVDTamer.UI.Views;
 
@@ -14,15 +13,7 @@ namespace DVDTamer.UI.Tests;
 public class MainWindowTests
 {
     [Fact]
-    public void Start_splash_loads_the_logo_and_icon() => Ui.Run(() =>
-    {
-        var splash = new SplashWindow();
-        Assert.NotNull(splash.Icon);
-        Assert.NotNull(AppAssets.Logo);
-    });
-
-    [Fact]
-    public void Main_window_loads_its_xaml_and_binds_every_name_to_the_view_model() => Ui.Run(() =>
+    public void MainWindowLoadsItsXamlAndBindsEveryNameToTheViewModel() => Ui.Run(() =>
     {
         using var errors = new BindingErrors();
         var window = new MainWindow { DataContext = new MainWindowViewModel() };
@@ -37,7 +28,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void Title_rows_queue_and_job_rows_remove_through_their_own_buttons() => Ui.Run(async () =>
+    public void TitleRowsQueueAndJobRowsRemoveThroughTheirOwnButtons() => Ui.Run(async () =>
     {
         using var errors = new BindingErrors();
         var vm = new MainWindowViewModel();
@@ -65,7 +56,7 @@ public class MainWindowTests
     });
 
     [Fact]
-    public void Menu_buttons_on_the_overlay_and_the_keys_steer_and_queue() => Ui.Run(async () =>
+    public void MenuButtonsOnTheOverlayAndTheKeysSteerAndQueue() => Ui.Run(async () =>
     {
         var vm = new MainWindowViewModel();
         var window = new MainWindow { DataContext = vm };

@@ -10,7 +10,7 @@ namespace DVDTamer.UI.Tests;
 public class PreferencesWindowTests
 {
     [Fact]
-    public void Every_field_typed_in_the_window_is_saved_and_read_back() => Ui.Run(() =>
+    public void EveryFieldTypedInTheWindowIsSavedAndReadBack() => Ui.Run(() =>
     {
         using var errors = new BindingErrors();
         var first = Open();

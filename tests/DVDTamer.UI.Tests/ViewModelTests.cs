@@ -33,7 +33,7 @@ public class ViewModelTests
     }
 
     [Fact]
-    public void Open_the_test_disc_lists_its_titles_guesses_the_show_and_reads_the_menu() => Ui.Run(async () =>
+    public void OpenTheTestDiscListsItsTitlesGuessesTheShowAndReadsTheMenu() => Ui.Run(async () =>
     {
         var vm = await OpenAsync(vlc: true);
         Assert.True(vm.HasDisc);
@@ -51,7 +51,7 @@ public class ViewModelTests
     });
 
     [Fact]
-    public void A_folder_that_is_no_DVD_gives_a_message_not_a_crash() => Ui.Run(async () =>
+    public void AFolderThatIsNoDvdGivesAMessageNotACrash() => Ui.Run(async () =>
     {
         var vm = new MainWindowViewModel();
         var folder = Directory.CreateTempSubdirectory("dvdtamer-nodvd-").FullName;
@@ -62,7 +62,7 @@ public class ViewModelTests
     });
 
     [Fact]
-    public void Queue_titles_edit_names_remove_and_clear() => Ui.Run(async () =>
+    public void QueueTitlesEditNamesRemoveAndClear() => Ui.Run(async () =>
     {
         var vm = await OpenAsync();
         var disc = vm.QueueGroups[0];
@@ -109,7 +109,7 @@ public class ViewModelTests
     }
 
     [Fact]
-    public void Rip_writes_three_files_at_their_library_paths_and_the_menu_beside_them() => Ui.Run(async () =>
+    public void RipWritesThreeFilesAtTheirLibraryPathsAndTheMenuBesideThem() => Ui.Run(async () =>
     {
         var (vm, root) = await QueueAllThreeAsync(MenuExportLevel.Full);
         await vm.RipCommand.ExecuteAsync(null);
@@ -127,7 +127,7 @@ public class ViewModelTests
     });
 
     [Fact]
-    public void A_name_to_check_opens_the_name_check_first_and_Back_returns_to_the_queue_unripped() => Ui.Run(async () =>
+    public void ANameToCheckOpensTheNameCheckFirstAndBackReturnsToTheQueueUnripped() => Ui.Run(async () =>
     {
         var (vm, root) = await QueueAllThreeAsync(MenuExportLevel.Off);
         var items = vm.QueueGroups[0].Items;
@@ -158,7 +158,7 @@ public class ViewModelTests
     });
 
     [Fact]
-    public void Cancel_stops_the_rip_keeps_the_queue_and_leaves_nothing_half_written() => Ui.Run(async () =>
+    public void CancelStopsTheRipKeepsTheQueueAndLeavesNothingHalfWritten() => Ui.Run(async () =>
     {
         var (vm, root) = await QueueAllThreeAsync(MenuExportLevel.Off);
         var jobs = vm.QueueGroups[0].Items.Select(q => q.Job).ToList();

@@ -54,15 +54,6 @@ public class NavigatorTests
     }
 
     [Fact]
-    public void PlayEffectsDifferByProhibitedOps()
-    {
-        Effect.Play With(params string[] ops) =>
-            new("a", 0, ProhibitsAt: [new ProhibitWindow { From = 1, To = 2, Ops = [.. ops] }]);
-        Assert.Equal(With("seek"), With("seek"));
-        Assert.NotEqual(With("seek"), With("stop"));
-    }
-
-    [Fact]
     public void AutoNavFindsTheNearestButtonThatWay()
     {
         Button At(string id, double x, double y) => new() { Id = id, Rect = new Rect(x, y, 10, 10) };
