@@ -19,6 +19,8 @@ namespace DVDTamer.Playback;
 public sealed class HeadlessPlayer : IDisposable
 {
     private readonly object _lock = new();
+    // Held by libVLC between its lock and unlock callbacks, and by Capture while copying.
+    private readonly SemaphoreSlim _frameGate = new(1, 1);
     private nint _buffer;
     private uint _w, _h;
     private long _frames;
@@ -46,10 +48,11 @@ public sealed class HeadlessPlayer : IDisposable
         {
             // One plane only: libVLC decodes every picture directly into the current shared
             // buffer.
+            _frameGate.Wait();
             Marshal.WriteIntPtr(planes, _buffer);
             return IntPtr.Zero;
         };
-        _unlock = (_, _, _) => { };
+        _unlock = (_, _, _) => _frameGate.Release();
         // Interlocked because the display callback runs on libVLC's thread while Capture reads the
         // count.
         _display = (_, _) => Interlocked.Increment(ref _frames);
@@ -122,7 +125,9 @@ public sealed class HeadlessPlayer : IDisposable
             // The pixel count is recomputed from the stored size so the copy matches the buffer
             // allocated in OnFormat.
             var pixels = new byte[(int)_w * (int)_h * 4];
-            Marshal.Copy(_buffer, pixels, 0, pixels.Length);
+            _frameGate.Wait();
+            try { Marshal.Copy(_buffer, pixels, 0, pixels.Length); }
+            finally { _frameGate.Release(); }
             return new RawFrame(pixels, (int)_w, (int)_h);
         }
     }
