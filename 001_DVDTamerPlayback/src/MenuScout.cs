@@ -234,7 +234,7 @@ public sealed class MenuScout
                 // Without OCR the progress counts screens reached; with it, screens actually read.
                 progress?.Report(new ScoutProgress(_ocr == null ? result.Reached : result.Read, result.Reachable,
                     $"Read {(_ocr == null ? result.Reached : result.Read)} of {result.Reachable} menu screens"));
-                if (wanted.Count == 0) break;
+                if (wanted.Count == 0) continue;
             }
 
             // Take the next step toward whatever remains — but a button that has already
