@@ -39,6 +39,12 @@ public class MenuExportTests
         Assert.True(Bundle.Validate(result.BundlePath!).Ok);
         // Beside the files: in the season folder that holds their extras folder.
         Assert.StartsWith(Path.GetDirectoryName(result.BundlePath)! + "/", jobs[0].OutputFile);
+
+        // An extra numbered as one of the show's specials is shelved with the specials.
+        jobs[2].Role = ContentRole.Extra;
+        jobs[2].SpecialEpisode = 1;
+        var shelf = new MediaCatalog(map, planner, jobs, root).Fallback();
+        Assert.Single(Assert.Single(shelf, g => g.Label == "Specials").Items);
     }
 
     [Fact]

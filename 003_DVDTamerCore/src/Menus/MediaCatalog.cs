@@ -317,7 +317,7 @@ public sealed class MediaCatalog
             groups.Add(new() { Label = "Episodes", Items = items });
         }
 
-        var specials = surfaced.Where(m => m.Job.Role == ContentRole.Episode
+        var specials = surfaced.Where(m => (m.Job.Role == ContentRole.Episode || m.Job.Role == ContentRole.Extra)
                                             && m.Job.SpecialEpisode is not null).ToList();
         if (specials.Count > 0)
             groups.Add(new() { Label = "Specials", Items = [.. specials.Select(Item)] });
