@@ -132,7 +132,7 @@ public static class MenuStreams
         // The unit ends at the first navigation packet (stream 0xBF, substream 0) after navSector.
         var unitEnd = int.MaxValue;
         var spus = new SortedDictionary<int, List<(int Sector, byte[] Dcsq)>>();
-        var bufs = new Dictionary<int, (byte[] Bytes, int Got)>();
+        var bufs = new Dictionary<int, (byte[] Bytes, int Got, int Start)>();
         foreach (var p in Packets(bytes))
         {
             // unitEnd is only used after the loop, so SPUs read before it was found are still
@@ -147,7 +147,7 @@ public static class MenuStreams
                 if (p.Length < 2) continue;
                 var s = (bytes[p.Offset] << 8) | bytes[p.Offset + 1];
                 if (s < 4) continue;
-                b = (new byte[s], 0);
+                b = (new byte[s], 0, p.Sector);
             }
             var n = Math.Min(p.Length, b.Bytes.Length - b.Got);
             Array.Copy(bytes, p.Offset, b.Bytes, b.Got, n);
@@ -155,7 +155,7 @@ public static class MenuStreams
             if ((b.Got += n) < b.Bytes.Length) { bufs[p.Sub] = b; continue; }
             bufs.Remove(p.Sub);
             if (!spus.TryGetValue(p.Sub, out var l)) spus[p.Sub] = l = [];
-            l.Add((p.Sector, b.Bytes));
+            l.Add((b.Start, b.Bytes));
         }
 
         // Last SPU before the unit end; the stream's first SPU if none qualifies.
