@@ -169,7 +169,11 @@ public static class ActionShare
             {
                 if (name is null)
                 {
-                    name = $"shared-{++next}";
+                    do
+                    {
+                        name = $"shared-{++next}";
+                    }
+                    while (actions.ContainsKey(name));
                     // A clone is stored because the original node is swapped for a run action in
                     // the loop below.
                     actions[name] = free[0].DeepClone();
