@@ -166,6 +166,12 @@ public static class ActionTidy
                         Int(i.Audio); Int(i.Subtitle); Int(i.Angle);
                     }
                     break;
+                case SaveResumeAction x:
+                    foreach (var i in new[] { x.Item }.Concat(x.Queue ?? []))
+                    {
+                        Int(i?.Audio); Int(i?.Subtitle); Int(i?.Angle);
+                    }
+                    break;
             }
         }
         if (manifest.Menus is { } menus)
