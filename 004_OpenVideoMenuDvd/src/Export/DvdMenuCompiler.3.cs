@@ -640,7 +640,7 @@ public sealed partial class DvdMenuCompiler
             return false;
         // An arrival still carrying an old run did not really meet the others; each arrival is
         // then followed separately, and Then gets a placeholder store so it is never empty.
-        if (arrivals.Count == 0 || arrivals.Any(a => a.Run is { Old: _ }))
+        if (arrivals.Count == 0 || arrivals.Any(a => a.Run is { Old: not null }))
         {
             // the paths do not meet: each arrival carries on by itself
             if (inRun)
@@ -668,9 +668,11 @@ public sealed partial class DvdMenuCompiler
         {
             // The joined run takes its leave-by-call state from the first arrival and combines the
             // written and seen sets of every arrival.
-            sought.LeftByCall = arrivals[0].Run!.LeftByCall;
+            sought.LeftByCall = arrivals[0].Run?.LeftByCall ?? sought.LeftByCall;
             foreach (var a in arrivals)
             {
+                if (a.Run is null)
+                    continue;
                 sought.Written.UnionWith(a.Run!.Written);
                 sought.Seen.UnionWith(a.Run!.Seen);
             }
