@@ -394,7 +394,7 @@ public sealed partial class DvdMenuCompiler
                         if (!_disc.ScanningInformation(_disc.SmallestVobu(sector)).S4To7.SequenceEqual(expected.S4to7))
                             return false;
                     }
-                    media = _media.Alias(media, $"aspect-{_disc.ScanningInformation(sector).S5}/{expected.Fine}");
+                    media = _media.Alias(media, $"aspect-{_disc.ScanningInformation(_disc.SmallestVobu(sector)).S5}/{expected.Fine}");
                 }
                 return true;
             }
@@ -579,7 +579,7 @@ public sealed partial class DvdMenuCompiler
 
     private void PlayerHasPosition(M m)
     {
-        if (TracksPosition) m.Out.AddRange(PlayerPositionFlags(0));
+        if (TracksPosition) m.Out.AddRange(PlayerPositionFlags(1));
     }
 
     private Test TestFor(M m, DvdCondition c)
