@@ -162,7 +162,7 @@ public sealed partial class DvdMenuCompiler
         public M Clone() => new M
         {
             Shared = Shared, Domain = Domain, Vtsn = Vtsn, Pgcn = Pgcn, Pgn = Pgn, Cell = Cell,
-            Unit = Unit, Phase = Phase, Line = Line, Instruction = Instruction,
+            Unit = Unit, Phase = Phase, Line = Line, Instruction = Instruction, ParentalRequest = ParentalRequest,
             G = (ushort[][])G.Clone(), S = (ushort[][])S.Clone(), Global = Global, Hl = Hl,
             LeadIn = new(LeadIn), Run = Run?.Clone(), Out = [],
             Visits = new(Visits), Seen = new(Seen), LineGuard = LineGuard, NamedStart = NamedStart,
