@@ -252,8 +252,8 @@ public static class NavPackReader
             // before it.
             var at = buttonAreaOffset + ((g - 1) * perGroup + (n - 1)) * 18;
             if (at + 18 > b.Length) return null;
-            return ((b[at] & 0x3F) << 4 | b[at + 1] >> 4, (b[at + 3] & 0x3F) << 4 | b[at + 4] >> 4,
-                (b[at + 1] & 0b11) << 8 | b[at + 2], (b[at + 4] & 0b11) << 8 | b[at + 5]);
+            return ((b[at] & 0x3F) << 4 | b[at + 1] >> 4, (b[at + 1] & 0b11) << 8 | b[at + 2],
+                (b[at + 3] & 0x3F) << 4 | b[at + 4] >> 4, (b[at + 4] & 0b11) << 8 | b[at + 5]);
         }
 
         var buttons = new List<DvdButton>(numButtons);
