@@ -258,6 +258,11 @@ public sealed class VlcImageView : UserControl
 			if (_nativeBuffer == IntPtr.Zero)
 				return;
 
+			// A copy queued before a size change may still hold the old bitmap; it is skipped until
+			// the bitmap matching the current buffer is in place.
+			if (bmp.PixelSize.Width != (int)_width || bmp.PixelSize.Height != (int)_height)
+				return;
+
 			// The bitmap lock is taken inside the buffer lock, so the decoder cannot reallocate
 			// the source during the copy.
 			using var framebuffer = bmp.Lock();
