@@ -395,8 +395,7 @@ public partial class MainWindowViewModel : ObservableObject
             // The progress callback is not guarded by a lock; lastShown and the bound properties
             // are written from whatever context the Progress instance posts to, which is the
             // thread that created it (the caller's context here).
-            var copiedPath = await Task.Run(() => LocalWork.CopyDiscAsync(path,
-                new Progress<double>(f =>
+            var progress = new Progress<double>(f =>
                 {
                     // Progress can arrive many times a second; the screen is updated at most twice
                     // a second. Completion always gets through so the bar can finish at 100%.
@@ -413,7 +412,8 @@ public partial class MainWindowViewModel : ObservableObject
                         : "";
                     CopyDetail = $"{f:P0}  ·  {gigabytes * f:0.0} of {gigabytes:0.0} GB" + left;
                     Status = $"{CopyText}: {f:P0}";
-                }), ct), ct);
+                });
+            var copiedPath = await Task.Run(() => LocalWork.CopyDiscAsync(path, progress, ct), ct);
             // A null result means there was no room for the copy, not a failure; the disc is then
             // read from the network path as it is.
             if (copiedPath is null)
