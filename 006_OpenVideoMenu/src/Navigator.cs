@@ -1106,7 +1106,8 @@ public static class Navigator
             // A stop from a cue keeps @lastChapter, as does a stop still before the hold's end.
             if (!fromCue && (held is null || !(at < held.Until)))
                 s.Player["@lastChapter"] = ChapterAt(manifest, playing.Item.Media, at);
-            s.LastStop = ResumePointOf(playing, at, ChapterNow(s));
+            if (!s.ResumeSet)
+                s.LastStop = ResumePointOf(playing, at, ChapterNow(s));
         }
 
         // Returning shows no intro, so the buttons take input at once.

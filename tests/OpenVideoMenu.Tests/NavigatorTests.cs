@@ -43,6 +43,18 @@ public class NavigatorTests
         Assert.Equal(new Effect.Play("ep1", 6), Assert.Single(effects));
         // The stop was in chapter 2 (4 s to 8 s).
         Assert.Equal(2, resumed.Player["@lastChapter"].Number);
+
+        // A cue that saves the resume point and then goes back keeps the point it saved.
+        var m = Samples.Load(Samples.Menus.Replace("""
+            "chapter": 2}
+            """, """
+            "chapter": 2, "cues": [{"at": 5, "action": {"type": "do", "steps": [
+              {"type": "saveResume", "media": "ep1", "at": 2}, {"type": "back"}]}}]}
+            """));
+        (s, _) = Navigator.Step(m, new NavState(), new NavEvent.Start());
+        (s, _) = Navigator.Step(m, s, new NavEvent.Activate("b2"));
+        (s, _) = Navigator.Step(m, s, new NavEvent.Cue("item/0"));
+        Assert.Equal(("ep1", 2.0), (s.LastStop?.Media, s.LastStop?.Position));
     }
 
     [Fact]
