@@ -37,6 +37,9 @@ public sealed class VlcImageView : UserControl
 		AvaloniaProperty.Register<VlcImageView, Stretch>(nameof(VideoStretch), Stretch.Fill);
 
 	private readonly object _bufferLock = new();
+	// Held by libvlc between its lock and unlock callbacks, and by the copies out of the buffer,
+	// which take it before _bufferLock.
+	private readonly SemaphoreSlim _frameGate = new(1, 1);
 	private readonly Image _image;
 
 	private MediaPlayer? _attached;
@@ -172,14 +175,12 @@ public sealed class VlcImageView : UserControl
 	{
 		// Writes the single plane pointer libvlc decodes into; the null return means no
 		// per-picture identifier is passed on to unlock or display.
+		_frameGate.Wait();
 		Marshal.WriteIntPtr(planes, _nativeBuffer);
 		return IntPtr.Zero;
 	}
 
-	private void OnUnlock(nint opaque, nint picture, nint planes)
-	{
-		// Nothing to flush — the buffer is read on the UI thread after display, not here.
-	}
+	private void OnUnlock(nint opaque, nint picture, nint planes) => _frameGate.Release();
 
 	private void OnDisplay(nint opaque, nint picture)
 	{
@@ -251,40 +252,48 @@ public sealed class VlcImageView : UserControl
 		if (bmp is null)
 			return;
 
-		lock (_bufferLock)
+		_frameGate.Wait();
+		try
 		{
-			// The buffer may already be freed by cleanup or detach by the time this posted copy
-			// runs.
-			if (_nativeBuffer == IntPtr.Zero)
-				return;
-
-			// A copy queued before a size change may still hold the old bitmap; it is skipped until
-			// the bitmap matching the current buffer is in place.
-			if (bmp.PixelSize.Width != (int)_width || bmp.PixelSize.Height != (int)_height)
-				return;
-
-			// The bitmap lock is taken inside the buffer lock, so the decoder cannot reallocate
-			// the source during the copy.
-			using var framebuffer = bmp.Lock();
-
-			int srcPitch = (int)_pitch;
-			int height = (int)_height;
-			nint src = _nativeBuffer;
-			nint dst = framebuffer.Address;
-
-			// Equal strides allow one bulk copy; otherwise the narrower copy uses the source pitch
-			// per row.
-			if (framebuffer.RowBytes == srcPitch)
+			lock (_bufferLock)
 			{
-				long total = (long)srcPitch * height;
-				System.Buffer.MemoryCopy((void*)src, (void*)dst, total, total);
+				// The buffer may already be freed by cleanup or detach by the time this posted copy
+				// runs.
+				if (_nativeBuffer == IntPtr.Zero)
+					return;
+
+				// A copy queued before a size change may still hold the old bitmap; it is skipped until
+				// the bitmap matching the current buffer is in place.
+				if (bmp.PixelSize.Width != (int)_width || bmp.PixelSize.Height != (int)_height)
+					return;
+
+				// The bitmap lock is taken inside the buffer lock, so the decoder cannot reallocate
+				// the source during the copy.
+				using var framebuffer = bmp.Lock();
+
+				int srcPitch = (int)_pitch;
+				int height = (int)_height;
+				nint src = _nativeBuffer;
+				nint dst = framebuffer.Address;
+
+				// Equal strides allow one bulk copy; otherwise the narrower copy uses the source pitch
+				// per row.
+				if (framebuffer.RowBytes == srcPitch)
+				{
+					long total = (long)srcPitch * height;
+					System.Buffer.MemoryCopy((void*)src, (void*)dst, total, total);
+				}
+				else
+				{
+					// Destination rows are not contiguous with the source — copy them one at a time.
+					for (int y = 0; y < height; y++)
+						System.Buffer.MemoryCopy((void*)(src + y * srcPitch), (void*)(dst + y * framebuffer.RowBytes), srcPitch, srcPitch);
+				}
 			}
-			else
-			{
-				// Destination rows are not contiguous with the source — copy them one at a time.
-				for (int y = 0; y < height; y++)
-					System.Buffer.MemoryCopy((void*)(src + y * srcPitch), (void*)(dst + y * framebuffer.RowBytes), srcPitch, srcPitch);
-			}
+		}
+		finally
+		{
+			_frameGate.Release();
 		}
 
 		_image.InvalidateVisual();
@@ -300,33 +309,41 @@ public sealed class VlcImageView : UserControl
 			byte[]? bytes;
 			int w, h;
 
-			lock (_bufferLock)
+			_frameGate.Wait();
+			try
 			{
-				// Both checks are needed: the buffer exists from format time, but _hasFrame only
-				// turns true after the first display.
-				if (!_hasFrame || _nativeBuffer == nint.Zero)
-					return null;
-
-				w = (int)_width;
-				h = (int)_height;
-				if (w <= 0 || h <= 0)
-					return null;
-
-				// Output rows are tightly packed at four bytes per pixel, whatever pitch libvlc
-				// used.
-				int dstPitch = w * 4;
-				int srcPitch = (int)_pitch;
-				bytes = new byte[dstPitch * h];
-
-				if (srcPitch == dstPitch)
+				lock (_bufferLock)
 				{
-					Marshal.Copy(_nativeBuffer, bytes, 0, bytes.Length);
+					// Both checks are needed: the buffer exists from format time, but _hasFrame only
+					// turns true after the first display.
+					if (!_hasFrame || _nativeBuffer == nint.Zero)
+						return null;
+
+					w = (int)_width;
+					h = (int)_height;
+					if (w <= 0 || h <= 0)
+						return null;
+
+					// Output rows are tightly packed at four bytes per pixel, whatever pitch libvlc
+					// used.
+					int dstPitch = w * 4;
+					int srcPitch = (int)_pitch;
+					bytes = new byte[dstPitch * h];
+
+					if (srcPitch == dstPitch)
+					{
+						Marshal.Copy(_nativeBuffer, bytes, 0, bytes.Length);
+					}
+					else
+					{
+						for (int row = 0; row < h; row++)
+							Marshal.Copy(_nativeBuffer + row * srcPitch, bytes, row * dstPitch, dstPitch);
+					}
 				}
-				else
-				{
-					for (int row = 0; row < h; row++)
-						Marshal.Copy(_nativeBuffer + row * srcPitch, bytes, row * dstPitch, dstPitch);
-				}
+			}
+			finally
+			{
+				_frameGate.Release();
 			}
 
 			// PNG encoding runs outside the lock so the decode thread is not blocked on it.
@@ -349,27 +366,35 @@ public sealed class VlcImageView : UserControl
 	/// </summary>
 	public RawFrame? CaptureRawFrame()
 	{
-		lock (_bufferLock)
+		_frameGate.Wait();
+		try
 		{
-			if (!_hasFrame || _nativeBuffer == IntPtr.Zero || _width == 0 || _height == 0)
-				return null;
-
-			int w = (int)_width, h = (int)_height;
-			int rowBytes = w * 4;
-			int srcPitch = (int)_pitch;
-			byte[] bytes = new byte[rowBytes * h];
-
-			if (srcPitch == rowBytes)
+			lock (_bufferLock)
 			{
-				Marshal.Copy(_nativeBuffer, bytes, 0, bytes.Length);
-			}
-			else
-			{
-				for (int y = 0; y < h; y++)
-					Marshal.Copy(_nativeBuffer + y * srcPitch, bytes, y * rowBytes, rowBytes);
-			}
+				if (!_hasFrame || _nativeBuffer == IntPtr.Zero || _width == 0 || _height == 0)
+					return null;
 
-			return new RawFrame(bytes, w, h);
+				int w = (int)_width, h = (int)_height;
+				int rowBytes = w * 4;
+				int srcPitch = (int)_pitch;
+				byte[] bytes = new byte[rowBytes * h];
+
+				if (srcPitch == rowBytes)
+				{
+					Marshal.Copy(_nativeBuffer, bytes, 0, bytes.Length);
+				}
+				else
+				{
+					for (int y = 0; y < h; y++)
+						Marshal.Copy(_nativeBuffer + y * srcPitch, bytes, y * rowBytes, rowBytes);
+				}
+
+				return new RawFrame(bytes, w, h);
+			}
+		}
+		finally
+		{
+			_frameGate.Release();
 		}
 	}
 }
