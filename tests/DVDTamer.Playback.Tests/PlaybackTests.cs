@@ -6,7 +6,7 @@ using OpenVideoMenu.Dvd.Structure;
 
 namespace DVDTamer.Playback.Tests;
 
-/// <summary>The jobs of 001/002 on the test disc, through the real Debian libVLC 3 and Tesseract.
+/// <summary>The playback and Windows OCR jobs on the test disc, through the real Debian libVLC 3 and Tesseract.
 /// One class, so only one libVLC instance plays at a time.</summary>
 public class PlaybackTests
 {

@@ -4,7 +4,7 @@ using OpenVideoMenu.Dvd.Structure;
 
 namespace OpenVideoMenu.Dvd.Tests;
 
-/// <summary>Issue 4: menu art made with ffmpeg and the disc's sub-picture.</summary>
+/// <summary>Menu art made with ffmpeg and the disc's sub-picture.</summary>
 public class ArtTests
 {
     [Fact]

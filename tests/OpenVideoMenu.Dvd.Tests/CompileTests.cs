@@ -4,7 +4,7 @@ using OpenVideoMenu.Dvd.Structure;
 
 namespace OpenVideoMenu.Dvd.Tests;
 
-/// <summary>Issue 4: the test disc's menus compiled into a manifest, and that manifest run by 006's Navigator.</summary>
+/// <summary>The test disc's menus compiled into a manifest, and that manifest run by OpenVideoMenu's Navigator.</summary>
 public class CompileTests
 {
     internal static Manifest Compile(DvdDisc disc, ManifestPasses passes = ManifestPasses.All)

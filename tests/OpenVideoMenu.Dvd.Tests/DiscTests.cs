@@ -4,7 +4,7 @@ using OpenVideoMenu.Dvd.Structure;
 
 namespace OpenVideoMenu.Dvd.Tests;
 
-/// <summary>Issue 3 jobs on the test disc: open it, read its menu, run its VM, map it.</summary>
+/// <summary>The test disc: open it, read its menu, run its VM, map it.</summary>
 public class DiscTests
 {
     static (int Vtsn, int Chapters, double Seconds)[] Inventory(DvdDisc d) =>

@@ -6,7 +6,7 @@ using OpenVideoMenu.Dvd.Structure;
 
 namespace OpenVideoMenu.Dvd.Tests;
 
-/// <summary>Issue 4: a converted disc exported as an .ovmz bundle.</summary>
+/// <summary>A converted disc exported as an .ovmz bundle.</summary>
 public class ExportTests
 {
     static MenuManifestBuilder Builder(DvdDisc disc, string folder)

@@ -5,7 +5,7 @@ using OpenVideoMenu.Dvd.Verify;
 
 namespace OpenVideoMenu.Dvd.Tests;
 
-/// <summary>Issue 5: an exported manifest checked against the disc by walking both side by side.</summary>
+/// <summary>An exported manifest checked against the disc by walking both side by side.</summary>
 public class VerifyTests
 {
     static VerifyExport Export(DvdDisc disc)
