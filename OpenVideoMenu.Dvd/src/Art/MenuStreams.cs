@@ -159,10 +159,10 @@ public static class MenuStreams
         }
 
         // Last SPU before the unit end; the stream's first SPU if none qualifies.
-        static Subpicture Ara(List<(int Sector, byte[] Dcsq)> list, int unitEnd)
+        static Subpicture LastBeforeUnitEnd(List<(int Sector, byte[] Dcsq)> list, int unitEnd)
             => Subpicture.Decode(list.LastOrDefault(x => x.Sector < unitEnd).Dcsq ?? list[0].Dcsq);
         // Streams whose SPU does not decode are dropped here.
-        var all = spus.Values.Select(list => Ara(list, unitEnd)).Where(s => s != null).ToList()!;
+        var all = spus.Values.Select(list => LastBeforeUnitEnd(list, unitEnd)).Where(s => s != null).ToList()!;
         // Prefer the subpicture whose area covers every button rectangle.
         if (buttons.Count > 0)
         {
@@ -172,7 +172,7 @@ public static class MenuStreams
         }
         // Fallback: if no subpicture covers all buttons (or no buttons), use stream 0x20.
         return spus.TryGetValue(0x20, out var baseList)
-            ? Ara(baseList, unitEnd)
+            ? LastBeforeUnitEnd(baseList, unitEnd)
             : all.FirstOrDefault()!;
     }
 

@@ -8,7 +8,7 @@ namespace OpenVideoMenu.Dvd.Export;
 
 public sealed partial class DvdMenuCompiler
 {
-    private void Apply(M m, DvdOp op, ref DvdOp? flow)
+    private void Apply(PathState m, DvdOp op, ref DvdOp? flow)
     {
         switch (op)
         {
@@ -66,7 +66,7 @@ public sealed partial class DvdMenuCompiler
         }
     }
 
-    private void NavTimer(M m, SetNavTimerOp t)
+    private void NavTimer(PathState m, SetNavTimerOp t)
     {
         // Dry runs only probe the flow and emit no timer.
         if (m.Dry is not null) return;
@@ -91,7 +91,7 @@ public sealed partial class DvdMenuCompiler
         Emit(m, new TimerAction { After = sec, Action = body });
     }
 
-    private static void SetHighlightKnown(M m, int button)
+    private static void SetHighlightKnown(PathState m, int button)
     {
         // A button of 0 leaves the earlier highlight state unchanged.
         if (button <= 0) return;
@@ -100,7 +100,7 @@ public sealed partial class DvdMenuCompiler
         m.Hl = HlKind.Known;
     }
 
-    private void SetSprm(M m, int n, Operand source)
+    private void SetSprm(PathState m, int n, Operand source)
     {
         var src = Known(m, source);
         string name = "s" + n;
@@ -150,7 +150,7 @@ public sealed partial class DvdMenuCompiler
         }
     }
 
-    private void SetGprm(M m, SetGprmOp s)
+    private void SetGprm(PathState m, SetGprmOp s)
     {
         int r = s.Register;
         string name = Use("g" + r);
@@ -281,7 +281,7 @@ public sealed partial class DvdMenuCompiler
     }
 
 
-    private static void Emit(M m, MenuAction a, bool toOut = false)
+    private static void Emit(PathState m, MenuAction a, bool toOut = false)
     {
         // Inline state writes straight to output; otherwise, while a run has cells, actions wait
         // in Pending unless toOut asks for direct output.
@@ -290,7 +290,7 @@ public sealed partial class DvdMenuCompiler
         else m.Out.Add(a);
     }
 
-    private bool ApplyLink(M m, DvdLink link)
+    private bool ApplyLink(PathState m, DvdLink link)
     {
         var pgc = PgcOf(m);
         switch (link.Cmd)
@@ -454,6 +454,6 @@ public sealed partial class DvdMenuCompiler
     /// <summary>
     /// Only menu domains select a language unit; other domains pass −1.
     /// </summary>
-    private Pgc? PgcOf(M m) => _disc.GetPgc(m.Domain, m.Vtsn, m.Pgcn,
+    private Pgc? PgcOf(PathState m) => _disc.GetPgc(m.Domain, m.Vtsn, m.Pgcn,
         m.Domain is DvdDomain.VmgMenu or DvdDomain.VtsMenu ? m.Unit : -1);
 }

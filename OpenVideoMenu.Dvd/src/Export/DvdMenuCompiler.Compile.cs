@@ -375,7 +375,7 @@ public sealed partial class DvdMenuCompiler
     };
 
     /// <summary>A register set as part of a state key: "?" for unknown.</summary>
-    private static string kl(ushort[][] rows) =>
+    private static string RegisterSetKey(ushort[][] rows) =>
         string.Join(",", rows.Select(r => r is null ? "?" : string.Join("|", r)));
 
     // ---- domains and titles ----------------------------------------------
@@ -384,7 +384,7 @@ public sealed partial class DvdMenuCompiler
     /// Enters a menu domain at the PGC <paramref name="pgcnOfUnit"/> gives for the language unit
     /// in use; false (and the run ended) when the domain has no such menu.
     /// </summary>
-    private bool EnterMenuDomain(M m, DvdDomain domain, int vtsn, Func<int, int> pgcnOfUnit)
+    private bool EnterMenuDomain(PathState m, DvdDomain domain, int vtsn, Func<int, int> pgcnOfUnit)
     {
         if (domain == DvdDomain.VmgMenu) vtsn = 0;
         var units = _disc.MenuUnits(domain, vtsn);
@@ -410,7 +410,7 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>Jumps to a title's chapter (a global title number); false (and the run ended) when the disc lacks it.</summary>
-    private bool EnterTitle(M m, int ttn, int ptt)
+    private bool EnterTitle(PathState m, int ttn, int ptt)
     {
         var title = _disc.GetTitle(ttn);
         var entry = title is null ? null : _disc.GetPtt(title.Vtsn, title.VtsTtn, ptt) ?? _disc.GetPtt(title.Vtsn, title.VtsTtn, 1);
@@ -439,7 +439,7 @@ public sealed partial class DvdMenuCompiler
     /// cell after the current one) on the media the run plays, or the cell's own media when no
     /// run is open.
     /// </summary>
-    private void LeaveTitle(M m, bool call, int resumeCell)
+    private void LeaveTitle(PathState m, bool call, int resumeCell)
     {
         if (m.Domain != DvdDomain.Title || m.Dry is not null) return;
         if (m.Run is { } run) run.LeftByCall = call;
@@ -477,7 +477,7 @@ public sealed partial class DvdMenuCompiler
     /// The title a title-domain PGC entry starts when it is the first PGC of a title other than
     /// the one the open run plays; -1 when the run simply chains on into it.
     /// </summary>
-    private int InlineTitleEntries(M m)
+    private int InlineTitleEntries(PathState m)
     {
         var vtsTtn = _disc.FindVtsTtnForPgc(m.Vtsn, m.Pgcn);
         if (vtsTtn == 0 || m.Pgn > 1) return -1;
@@ -488,7 +488,7 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>SPRMs 4-6 as a title-domain PGC sets them on entry.</summary>
-    private void TitleRegisters(M m)
+    private void TitleRegisters(PathState m)
     {
         var vtsTtn = _disc.FindVtsTtnForPgc(m.Vtsn, m.Pgcn);
         if (vtsTtn > 0)
@@ -501,7 +501,7 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>SPRM 7 (the chapter) when a title's program changes.</summary>
-    private void SetChapter(M m)
+    private void SetChapter(PathState m)
     {
         var vtsTtn = Single(m.S[5]) is { } known ? known : _disc.FindVtsTtnForPgc(m.Vtsn, m.Pgcn);
         if (vtsTtn < 1 || !_disc.TitleSets.TryGetValue(m.Vtsn, out var vts) || vtsTtn > vts.Ptts.Count) return;
@@ -514,7 +514,7 @@ public sealed partial class DvdMenuCompiler
     /// A system register the player sets itself (title, chapter ...): known from here on, and
     /// written out when the disc reads it.
     /// </summary>
-    private void StaticSprm(M m, int sprm, int value)
+    private void StaticSprm(PathState m, int sprm, int value)
     {
         if (Single(m.S[sprm]) == value) return;
         m.S[sprm] = One(value);
@@ -564,7 +564,7 @@ public sealed partial class DvdMenuCompiler
     // ---- runs of title cells ---------------------------------------------
 
     /// <summary>Adds a title cell to the open run (opening one); a cell the run already played ends it as a loop.</summary>
-    private void PlayTitleCell(M m, Pgc pgc, CellPlayback cell)
+    private void PlayTitleCell(PathState m, Pgc pgc, CellPlayback cell)
     {
         if (m.Run is { } open && open.Cells.FindIndex(c => c.Vtsn == m.Vtsn && c.Pgcn == m.Pgcn && c.Cell == m.Cell) is var again and >= 0)
         {
@@ -580,7 +580,7 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>Closes the open run before a fork, so each branch plays on from a clean break.</summary>
-    private void SplitRun(M m)
+    private void SplitRun(PathState m)
     {
         if (m.Run is not { Cells.Count: > 0 } run) return;
         EndRun(m, trail: false);
@@ -593,7 +593,7 @@ public sealed partial class DvdMenuCompiler
     /// <paramref name="trail"/> marks a run left by a call, which stops where the call leaves it
     /// and so waits out no still at its end.
     /// </summary>
-    private void EndRun(M m, bool trail)
+    private void EndRun(PathState m, bool trail)
     {
         if (m.Run is not { } run) return;
         m.Run = null;
@@ -676,7 +676,7 @@ public sealed partial class DvdMenuCompiler
     /// lead-in (with transitions on) and the path goes on; otherwise the path goes to the cell's
     /// menu, with the button the highlight names, through the transition the lead-in makes.
     /// </summary>
-    private void StopAtMenu(M m, HighlightInfo hl)
+    private void StopAtMenu(PathState m, HighlightInfo hl)
     {
         var pgc = PgcOf(m);
         var cell = pgc?.Cells[m.Cell - 1];
@@ -705,12 +705,12 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>After a button's command when the highlight is a variable: the player focuses what SPRM 8 names.</summary>
-    private void FocusFromRegister(M m) => Emit(m, S8ToFocus(), true);
+    private void FocusFromRegister(PathState m) => Emit(m, S8ToFocus(), true);
 
     // ---- shared program points -------------------------------------------
 
     /// <summary>A program point as a key: a PGC's entry by its program, a command list by its line, a cell by its number.</summary>
-    private static string EntryKey(M m) => $"{m.Domain}:{m.Vtsn}:{(m.Domain == DvdDomain.Title ? 0 : m.Unit)}:{m.Pgcn}:{m.Phase}:" + m.Phase switch
+    private static string EntryKey(PathState m) => $"{m.Domain}:{m.Vtsn}:{(m.Domain == DvdDomain.Title ? 0 : m.Unit)}:{m.Pgcn}:{m.Phase}:" + m.Phase switch
     {
         Phase.EnterPgc or Phase.PlayProgram => $"{m.Pgn}",
         Phase.Pre or Phase.Post => $"{m.Line}",
@@ -721,7 +721,7 @@ public sealed partial class DvdMenuCompiler
     /// Whether a PGC entry is a start point more than one compile root reaches: the first root
     /// compiles it in line, the later ones run it by name.
     /// </summary>
-    private bool Shares(M m)
+    private bool Shares(PathState m)
     {
         if (m.NamedStart || m.Inline || m.Joins.Count > 0 || m.Run is { Cells.Count: > 0 }) return false;
         var key = EntryKey(m);
@@ -731,7 +731,7 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>A link inside a PGC that lands on a point another root compiled already runs it by name.</summary>
-    private bool SharedLinkTarget(M m)
+    private bool SharedLinkTarget(PathState m)
     {
         if (!m.LinkedInPgc) return false;
         m.LinkedInPgc = false;
@@ -746,7 +746,7 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>The named action that runs the program from where the machine stands, queued for compiling the first time.</summary>
-    private string NamedFor(M m)
+    private string NamedFor(PathState m)
     {
         // A named program starts without knowing the highlight: a known one is handed over in s8.
         var hl = m.Hl;

@@ -436,14 +436,14 @@ public sealed partial class DvdMenuCompiler
             && p.First.X1 == p.Second.X1 && p.First.Y1 == p.Second.Y1);
 
     // A fresh machine state: new shared state and a copy of the global registers.
-    private DvdMenuCompiler.M Root()
+    private DvdMenuCompiler.PathState Root()
     {
         // Each root replaces _shared, so earlier machines stop sharing state with the new one.
         _shared = new Shared();
-        return new M { Shared = _shared, G = (ushort[][])_globalG.Clone(), Global = _globalG };
+        return new PathState { Shared = _shared, G = (ushort[][])_globalG.Clone(), Global = _globalG };
     }
 
-    private M AtMenu(CompiledMenu menu)
+    private PathState AtMenu(CompiledMenu menu)
     {
         var m = Root();
         m.Domain = menu.Key.Domain;
@@ -457,6 +457,6 @@ public sealed partial class DvdMenuCompiler
 
     /// <summary>Where the graph is standing: the program being followed, and
     /// which of its entry points is running.</summary>
-    private static ProgramPoint PointOf(M m) => new(m.Domain, m.Vtsn, m.Pgcn,
+    private static ProgramPoint PointOf(PathState m) => new(m.Domain, m.Vtsn, m.Pgcn,
         m.Phase, m.Phase == Phase.EnableButtons ? 0 : m.Phase == Phase.PlayCell ? m.Cell : m.Line, m.Pgn, m.Phase == Phase.EnableButtons ? 0 : m.Cell);
 }

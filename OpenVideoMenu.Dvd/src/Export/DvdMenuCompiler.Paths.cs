@@ -13,14 +13,14 @@ public sealed partial class DvdMenuCompiler
     // ---- running one path -------------------------------------------------
 
     /// <summary>Runs a machine to its end and returns what it appended.</summary>
-    private List<MenuAction> Follow(M m)
+    private List<MenuAction> Follow(PathState m)
     {
         List<MenuAction> done = m.Out;
         Go(m);
         return done;
     }
 
-    private void Go(M m)
+    private void Go(PathState m)
     {
         while (true)
         {
@@ -79,7 +79,7 @@ public sealed partial class DvdMenuCompiler
                         return;
                     }
                     m.NamedStart = false;
-                    var key = $"{m.Domain}:{m.Vtsn}:{m.Unit}:{m.Pgcn}:{m.Pgn}:{kl(m.G)}:{kl(m.S)}:{m.Hl}";
+                    var key = $"{m.Domain}:{m.Vtsn}:{m.Unit}:{m.Pgcn}:{m.Pgn}:{RegisterSetKey(m.G)}:{RegisterSetKey(m.S)}:{m.Hl}";
                     var pgcKey = $"{m.Domain}:{m.Vtsn}:{m.Pgcn}";
                     m.Visits[pgcKey] = m.Visits.TryGetValue(pgcKey, out int visits) ? visits + 1 : 1;
                     // A state seen before with the same registers is a loop; the per-PGC limit of
@@ -390,14 +390,14 @@ public sealed partial class DvdMenuCompiler
         }
     }
 
-    private static void ToPost(M m)
+    private static void ToPost(PathState m)
     {
         m.Phase = Phase.Post;
         m.Line = 1;
         m.LineGuard = 0;
     }
 
-    private void Cut(M m, string why)
+    private void Cut(PathState m, string why)
     {
         // Only the first cut on a shared state is counted and warned about; at most 200 warnings
         // are kept.
@@ -413,7 +413,7 @@ public sealed partial class DvdMenuCompiler
 
     // ---- program controls (PGC pre/post lists) ----------------------------
 
-    private bool Execute(M m, DvdInstruction ins, CommandSource source)
+    private bool Execute(PathState m, DvdInstruction ins, CommandSource source)
     {
         DvdOp? flow = null;
 
@@ -518,7 +518,7 @@ public sealed partial class DvdMenuCompiler
 
     /// <summary>A conditional that guards nothing but plain register stores becomes one
     /// `if` around those stores, and the machine carries on without forking.</summary>
-    private bool ConditionalSet(M m, DvdCondition c, DvdInstruction ins, CommandSource source)
+    private bool ConditionalSet(PathState m, DvdCondition c, DvdInstruction ins, CommandSource source)
     {
         var test = TestFor(m, c);
         var set = m.Clone();
@@ -542,7 +542,7 @@ public sealed partial class DvdMenuCompiler
 
     /// <summary>Runs ahead over the lines a list's condition jumps past: they must not
     /// break and must not jump outside the skipped region.</summary>
-    private bool TrySkip(M m, DvdCondition c, DvdInstruction ins, int join)
+    private bool TrySkip(PathState m, DvdCondition c, DvdInstruction ins, int join)
     {
         var pgc = PgcOf(m);
         var script = m.Phase == Phase.Pre ? pgc?.PreCommands
@@ -592,7 +592,7 @@ public sealed partial class DvdMenuCompiler
     /// <summary>Follows both outcomes of a condition to the first point the code
     /// reaches either way; when both paths arrive there, they meet and the machine
     /// carries on from that point.</summary>
-    private bool TryJoin(M m, DvdCondition c, DvdInstruction ins, DvdOp? flow, CommandSource source)
+    private bool TryJoin(PathState m, DvdCondition c, DvdInstruction ins, DvdOp? flow, CommandSource source)
     {
         var here = Points(newer: true);
         // The meeting point is the first point on the true path's list that the false path also
@@ -601,15 +601,15 @@ public sealed partial class DvdMenuCompiler
         if (here.Count == 0 || there.Count == 0)
             return false;
 
-        ProgramPoint? meet_ = null;
+        ProgramPoint? meet = null;
         foreach (var p in here)
             if (there.Contains(p))
             {
-                meet_ = p;
+                meet = p;
                 break;
             }
-        _options.Trace?.Invoke($"  join? {c} at {PointOf(m)}: yes {here.Count} pts, no {there.Count} pts, meet {meet_}");
-        if (meet_ is not { } at)
+        _options.Trace?.Invoke($"  join? {c} at {PointOf(m)}: yes {here.Count} pts, no {there.Count} pts, meet {meet}");
+        if (meet is not { } at)
             return false;
 
         bool inRun = m.Run is { Cells.Count: > 0 };
@@ -711,7 +711,7 @@ public sealed partial class DvdMenuCompiler
         }
 
         // The real machine for one outcome, with that outcome's stores applied.
-        M Engine(bool fork, out DvdOp? f)
+        PathState Engine(bool fork, out DvdOp? f)
         {
             var e = m.Clone();
             Refine(e, c, fork);

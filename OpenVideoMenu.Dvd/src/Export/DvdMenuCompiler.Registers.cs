@@ -10,7 +10,7 @@ namespace OpenVideoMenu.Dvd.Export;
 /// </summary>
 public sealed partial class DvdMenuCompiler
 {
-    private static void Merge(M m, IReadOnlyList<M> arrivals)
+    private static void Merge(PathState m, IReadOnlyList<PathState> arrivals)
     {
         if (arrivals.Count == 0) return;
         var first = arrivals[0];
@@ -46,7 +46,7 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>Walk on? A Link leaves; an unsatisfied `if` forks the run.</summary>
-    private bool Continue(M m, DvdOp? flow, CommandSource source)
+    private bool Continue(PathState m, DvdOp? flow, CommandSource source)
     {
         switch (flow)
         {
@@ -123,7 +123,7 @@ public sealed partial class DvdMenuCompiler
     /// <summary>
     /// Resumes the playback the menu interrupted, with the button to highlight in SPRM 8.
     /// </summary>
-    private bool Resume(M m, CommandSource source, int button)
+    private bool Resume(PathState m, CommandSource source, int button)
     {
         if (m.Dry is null)
         {
@@ -198,7 +198,7 @@ public sealed partial class DvdMenuCompiler
     /// <summary>
     /// System registers numbered 24 or higher count as the constant 0.
     /// </summary>
-    private static ushort[]? Candidates(M m, Operand o) => o.Kind switch
+    private static ushort[]? Candidates(PathState m, Operand o) => o.Kind switch
     {
         OperandKind.Immediate => One(o.Value),
         OperandKind.Gprm => m.G[o.Value],
@@ -209,13 +209,13 @@ public sealed partial class DvdMenuCompiler
         _ => (uint)o.Value < 24 ? m.S[o.Value] : One(0)
     };
 
-    private ushort? Known(M m, Operand o) => Single(Candidates(m, o));
+    private ushort? Known(PathState m, Operand o) => Single(Candidates(m, o));
 
     /// <summary>
     /// The result is decided only when every pair of candidates agrees. Example: {1,2} &lt; {5} is
     /// true, but {1,6} &lt; {5} is undecided and gives null.
     /// </summary>
-    private bool? Evaluate(M m, DvdCondition c)
+    private bool? Evaluate(PathState m, DvdCondition c)
     {
         var a = Candidates(m, c.Left);
         var b = Candidates(m, c.Right);
@@ -248,14 +248,14 @@ public sealed partial class DvdMenuCompiler
     };
 
     /// <summary>A known register compares as a number; an unknown one as its variable.</summary>
-    private Value ValueOf(M m, Operand o)
+    private Value ValueOf(PathState m, Operand o)
         => Known(m, o) is { } k ? k : Value.Of(VarOf(m, o));
 
     // ------------------------------------------------------------------
     // Menu actions.
     // ------------------------------------------------------------------
 
-    private void FocusToS8(M m)
+    private void FocusToS8(PathState m)
     {
         if (!Actions.ContainsKey(FocusAction))
         {
@@ -310,7 +310,7 @@ public sealed partial class DvdMenuCompiler
         return new RunAction { Action = S8FocusAction };
     }
 
-    private string VarOf(M m, Operand o)
+    private string VarOf(PathState m, Operand o)
     {
         if (o.Kind == OperandKind.Gprm) return Use($"g{o.Value}");
 
@@ -408,7 +408,7 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>Plays a PGC's programs at random, or shuffles them.</summary>
-    private void PlayRandomPrograms(M m, Pgc pgc)
+    private void PlayRandomPrograms(PathState m, Pgc pgc)
     {
         EndRun(m, trail: false);
         m.Navigations++;
@@ -577,12 +577,12 @@ public sealed partial class DvdMenuCompiler
 
     private bool TracksPosition => _sprmsRead.Overlaps((int[])[4, 5, 6, 7]);
 
-    private void PlayerHasPosition(M m)
+    private void PlayerHasPosition(PathState m)
     {
         if (TracksPosition) m.Out.AddRange(PlayerPositionFlags(1));
     }
 
-    private Test TestFor(M m, DvdCondition c)
+    private Test TestFor(PathState m, DvdCondition c)
     {
         var resolved = Known(m, c.Left);
         // When the left side is known, the operands are swapped and the operator mirrored, so the
@@ -593,7 +593,7 @@ public sealed partial class DvdMenuCompiler
     }
 
     /// <summary>Keep only the candidates that could have satisfied (or failed) this condition.</summary>
-    private static void Refine(M m, DvdCondition c, bool held)
+    private static void Refine(PathState m, DvdCondition c, bool held)
     {
         var left = Candidates(m, c.Left);
         var right = Candidates(m, c.Right);
@@ -613,7 +613,7 @@ public sealed partial class DvdMenuCompiler
         }
     }
 
-    private static void Learn(M m, Operand o, ushort[] v)
+    private static void Learn(PathState m, Operand o, ushort[] v)
     {
         // An empty refinement would mean no candidate fits, so the previous set is kept. SPRM 8 is
         // never narrowed here.

@@ -105,11 +105,11 @@ public sealed partial class DvdMenuCompiler
         /// made during playback matches only inline states, and any other join matches only states
         /// with no title run.
         /// </summary>
-        public bool Matches(M m) =>
+        public bool Matches(PathState m) =>
             (entry == 0 || m.Entry == entry) && PointOf(m) == at && m.Dry == null && m.Navigations == navigations &&
             (duringPlayback ? m.Inline : m.Run == null);
 
-        public readonly List<M> Arrived = [];
+        public readonly List<PathState> Arrived = [];
     }
 
     /// <summary>
@@ -118,7 +118,7 @@ public sealed partial class DvdMenuCompiler
     /// </summary>
     private sealed class NavigationFlag { public bool Set; }
 
-    private sealed class M
+    private sealed class PathState
     {
         public Shared Shared = null!;
         public int Pgcn = 1, Pgn = 1, Cell = 1, Line = 1;
@@ -159,7 +159,7 @@ public sealed partial class DvdMenuCompiler
         /// every fork that shares it. Global, Shared, Navigated and Joins are shared by reference,
         /// and Out starts empty in each fork.
         /// </summary>
-        public M Clone() => new M
+        public PathState Clone() => new PathState
         {
             Shared = Shared, Domain = Domain, Vtsn = Vtsn, Pgcn = Pgcn, Pgn = Pgn, Cell = Cell,
             Unit = Unit, Phase = Phase, Line = Line, Instruction = Instruction, ParentalRequest = ParentalRequest,
