@@ -42,7 +42,7 @@ public readonly record struct Scalar : IEquatable<Scalar>
 /// <summary>
 /// A numeric field written either as a literal or as a numeric variable reference: a literal is
 /// any JSON number (or numeric string), and a variable reference is <c>{"var": "name"}</c>
-/// (level 3; 02-semantics.md §5).
+/// (level 3).
 /// </summary>
 [JsonConverter(typeof(ValueConverter))]
 public sealed record Value
@@ -74,7 +74,7 @@ public sealed record Value
 
 /// <summary>
 /// A button reference: an id is any JSON string (textual-id prefixes are information, absent in the
-/// open spec), a variable reference is <c>{"var": "name"}</c> (level 3; 02-semantics.md §6.4).
+/// open spec), a variable reference is <c>{"var": "name"}</c> (level 3).
 /// </summary>
 [JsonConverter(typeof(ButtonRefConverter))]
 public sealed record ButtonRef

@@ -404,17 +404,17 @@ public static class Navigator
     /// <summary>Move the overlay's own focus; auto-nav is the same rule the menus use.</summary>
     private static void MoveOverlay(Manifest manifest, Working s, Direction dir, List<Effect> effects)
     {
-        if (OverlayOf(manifest, s) is not { } menu || s.Overlay is null)
+        if (OverlayOf(manifest, s) is not { } overlay || s.Overlay is null)
             return;
         // The overlay's focus must be one of its buttons.
-        var from = FindButton(menu.Buttons, s.Overlay.Focus)!;
+        var from = FindButton(overlay.Buttons, s.Overlay.Focus)!;
         var target = from.Nav?[dir];
-        if (string.IsNullOrEmpty(target) && menu.AutoNav == true)
-            target = NearestButton(menu.Buttons, from, dir)?.Id;
+        if (string.IsNullOrEmpty(target) && overlay.AutoNav == true)
+            target = NearestButton(overlay.Buttons, from, dir)?.Id;
         if (string.IsNullOrEmpty(target) || target == from.Id)
             return;
         s.Overlay = s.Overlay with {Focus = target};
-        if (FindButton(menu.Buttons, target)!.AutoAction == true)
+        if (FindButton(overlay.Buttons, target)!.AutoAction == true)
             ActivateOverlay(manifest, s, target, effects);
     }
 
@@ -422,16 +422,16 @@ public static class Navigator
     private static void ActivateOverlay(Manifest manifest, Working s, string buttonId,
         List<Effect> effects)
     {
-        if (OverlayOf(manifest, s) is not { } menu || s.Overlay is null)
+        if (OverlayOf(manifest, s) is not { } overlay || s.Overlay is null)
             return;
-        var button = FindButton(menu.Buttons, buttonId);
+        var button = FindButton(overlay.Buttons, buttonId);
         if (button is null)
             return;
         s.Overlay = s.Overlay with {Focus = button.Id};
         effects.Add(new Effect.OverlayActivated(s.Overlay.Cue, button.Id));
         // the playhead counts as at the end of the overlay's window
-        PlayedTo(manifest, s, menu.To, before: true);
-        Run(manifest, s, button.Action, effects, pushHistory: false, cueAt: menu.To);
+        PlayedTo(manifest, s, overlay.To, before: true);
+        Run(manifest, s, button.Action, effects, pushHistory: false, cueAt: overlay.To);
     }
 
     private static void OpenRoot(Manifest manifest, Working s, List<Effect> effects)
@@ -862,11 +862,11 @@ public static class Navigator
                     break;
                 }
 
-                case ActivateAction popOut:
+                case ActivateAction activate:
                     // activates a button of the menu on screen
                     var highlighted = s.Menu is null
                         ? null
-                        : FindButton(Shown(manifest, s).Buttons, popOut.Button);
+                        : FindButton(Shown(manifest, s).Buttons, activate.Button);
                     // With no menu or no such button shown, nothing happens and the chain ends.
                     if (highlighted is null)
                         break;
@@ -927,13 +927,13 @@ public static class Navigator
         List<Effect> effects, double? cueAt = null)
     {
         // Only a cue's action during playback interrupts. items must hold at least one item.
-        var over = cueAt is not null && s.Mode == NavMode.Playing ? s.Playing : null;
+        var outer = cueAt is not null && s.Mode == NavMode.Playing ? s.Playing : null;
         // with replace, a cue's playback takes over, keeping the same return
-        if (over is not null && manifest.CuePlayback == "replace")
+        if (outer is not null && manifest.CuePlayback == "replace")
         {
             // Replace keeps the outer ReturnTo but drops its queue, after-action and place. The
             // new after-action runs when the new playback completes.
-            s.Playing = new Playback(items[0], items.Skip(1).ToList(), after, over.ReturnTo, ResumeTo: null);
+            s.Playing = new Playback(items[0], items.Skip(1).ToList(), after, outer.ReturnTo, ResumeTo: null);
             s.Mode = NavMode.Playing;
             s.Overlay = null;
             s.Seq++;
@@ -944,9 +944,9 @@ public static class Navigator
         // the outer playback and cueAt, so FinishPlayback takes it up there. Otherwise ReturnTo is
         // the on-screen menu. Only when there is none is ClipReturn called, and that pops the
         // history.
-        s.Playing = over is not null
-            ? new Playback(items[0], items.Skip(1).ToList(), null, over.ReturnTo,
-                new Interrupted(over, cueAt!.Value))
+        s.Playing = outer is not null
+            ? new Playback(items[0], items.Skip(1).ToList(), null, outer.ReturnTo,
+                new Interrupted(outer, cueAt!.Value))
             : new Playback(items[0], items.Skip(1).ToList(), after,
                 CurrentPosition(s) ?? ClipReturn(manifest, s), null);
         s.Mode = NavMode.Playing;

@@ -407,14 +407,14 @@ internal sealed class Validator
             Error(path, "Needs exactly one comparison: eq, ne, lt, le, gt, ge or has.");
             return;
         }
-        var op1 = ops[0];
-        var valueType = ValueType(t[op1], $"{path}/{op1}");
+        var comparison = ops[0];
+        var valueType = ValueType(t[comparison], $"{path}/{comparison}");
         // Both errors can fire for one comparison: a text variable with {"lt": 3} gets "compares
         // integers" and "Compares text with an integer".
-        if (op1 is not ("eq" or "ne") && (varType == true || valueType == true))
-            Error($"{path}/{op1}", $"\"{op1}\" compares integers; text can only be compared with eq or ne.");
+        if (comparison is not ("eq" or "ne") && (varType == true || valueType == true))
+            Error($"{path}/{comparison}", $"\"{comparison}\" compares integers; text can only be compared with eq or ne.");
         if (varType is not null && valueType is not null && varType != valueType)
-            Error($"{path}/{op1}", $"Compares {Kind(varType.Value)} with {Kind(valueType.Value)}.");
+            Error($"{path}/{comparison}", $"Compares {Kind(varType.Value)} with {Kind(valueType.Value)}.");
     }
 
     private void ButtonRef(JsonElement value, string path, HashSet<string> buttons, string where)
@@ -706,7 +706,7 @@ internal sealed class Validator
             UnknownKeys(t, KnownKeys["timeout"], path + "/timeout");
             if (!(t["after"] is { } after && IsFiniteNumber(after) && after.GetDouble() > 0))
                 Error(path + "/timeout/after", "Must be a positive number of seconds.");
-            if (t["restartOnInput"] is { } rested && !IsBoolean(rested))
+            if (t["restartOnInput"] is { } restartOnInput && !IsBoolean(restartOnInput))
                 Error(path + "/timeout/restartOnInput", "Must be true or false.");
             Action(t["action"], path + "/timeout/action", mediaIds, menus, buttonIds);
         }
@@ -764,12 +764,12 @@ internal sealed class Validator
             if (set["autoNav"] is { } autoNav && !IsBoolean(autoNav))
                 Error(sp + "/autoNav", "Must be true or false.");
 
-            var id = Buttons(set, sp, canvas, mediaIds, menus, "this button set");
-            if (id is null) { i++; continue; }
-            if (set["defaultButton"] is { } d) ButtonRef(d, sp + "/defaultButton", id, "this button set");
+            var buttonIds = Buttons(set, sp, canvas, mediaIds, menus, "this button set");
+            if (buttonIds is null) { i++; continue; }
+            if (set["defaultButton"] is { } d) ButtonRef(d, sp + "/defaultButton", buttonIds, "this button set");
             // A set's button ids join the menu's, so the menu's back, keys and timeout can
             // activate them.
-            own.UnionWith(id);
+            own.UnionWith(buttonIds);
             i++;
         }
     }
@@ -983,16 +983,16 @@ internal sealed class Validator
         var i = 0;
         foreach (var item in value.EnumerateArray())
         {
-            var id = $"{path}/{i++}";
-            if (!Obj.TryFrom(item, out var window)) { Error(id, "Must be a window {from, to?, ops}."); continue; }
-            UnknownKeys(window, KnownKeys["prohibitWindow"], id);
+            var windowPath = $"{path}/{i++}";
+            if (!Obj.TryFrom(item, out var window)) { Error(windowPath, "Must be a window {from, to?, ops}."); continue; }
+            UnknownKeys(window, KnownKeys["prohibitWindow"], windowPath);
             var fromOk = window["from"] is { } f && IsFiniteNumber(f) && f.GetDouble() >= 0;
-            if (!fromOk) Error(id + "/from", "Must be a non-negative number of seconds.");
+            if (!fromOk) Error(windowPath + "/from", "Must be a non-negative number of seconds.");
             // Windows are not checked for overlap or order; "to" may be left out.
             if (window["to"] is { } t && !(fromOk && IsFiniteNumber(t) && t.GetDouble() > window["from"]!.Value.GetDouble()))
-                Error(id + "/to", "Must be a number of seconds after from.");
-            if (window["ops"] is { } o) Prohibits(o, id + "/ops");
-            else Error(id + "/ops", "Required: a list of prohibitions.");
+                Error(windowPath + "/to", "Must be a number of seconds after from.");
+            if (window["ops"] is { } o) Prohibits(o, windowPath + "/ops");
+            else Error(windowPath + "/ops", "Required: a list of prohibitions.");
         }
     }
 
@@ -1002,14 +1002,14 @@ internal sealed class Validator
         var i = 0;
         foreach (var item in value.EnumerateArray())
         {
-            var id = $"{path}/{i++}";
-            if (!Obj.TryFrom(item, out var hold)) { Error(id, "Must be a hold {at, for}."); continue; }
-            UnknownKeys(hold, KnownKeys["hold"], id);
+            var holdPath = $"{path}/{i++}";
+            if (!Obj.TryFrom(item, out var hold)) { Error(holdPath, "Must be a hold {at, for}."); continue; }
+            UnknownKeys(hold, KnownKeys["hold"], holdPath);
             if (!(hold["at"] is { } at && IsFiniteNumber(at) && at.GetDouble() >= 0))
-                Error(id + "/at", "Must be a non-negative number of seconds.");
+                Error(holdPath + "/at", "Must be a non-negative number of seconds.");
             // "for" is either the exact text "input" or a positive number of seconds.
             if (!(hold["for"] is { } f && ((f.ValueKind == JsonValueKind.String && f.GetString() == "input") || (IsFiniteNumber(f) && f.GetDouble() > 0))))
-                Error(id + "/for", "Must be a positive number of seconds, or \"input\".");
+                Error(holdPath + "/for", "Must be a positive number of seconds, or \"input\".");
         }
     }
 
@@ -1158,7 +1158,7 @@ internal sealed class Validator
             case "resume":
                 // Only a direct "resume" is caught here. When it is, the otherwise branch is not
                 // validated further.
-                if (a["otherwise"] is { } otherwise && Obj.TryFrom(otherwise, out var rest) && rest["type"] is { ValueKind: JsonValueKind.String } body && body.GetString() == "resume")
+                if (a["otherwise"] is { } otherwise && Obj.TryFrom(otherwise, out var otherwiseObj) && otherwiseObj["type"] is { ValueKind: JsonValueKind.String } otherwiseType && otherwiseType.GetString() == "resume")
                     Error(path + "/otherwise/type", "Must not be another resume: there would still be nothing to resume.");
                 else if (a["otherwise"] is { } fallback)
                     Action(fallback, path + "/otherwise", mediaIds, menus, ownButtons);
@@ -1216,11 +1216,11 @@ internal sealed class Validator
                         }
                     }
                 }
-                if (a["after"] is { } fallthru)
+                if (a["after"] is { } afterAction)
                 {
                     // The "after" is followed through "run" chains, so a named action that is
                     // itself a play is rejected too.
-                    if (Obj.TryFrom(ResolveRun(fallthru), out var fallOut) && fallOut["type"] is { ValueKind: JsonValueKind.String } fallType && fallType.GetString() is ("play" or "playAll"))
+                    if (Obj.TryFrom(ResolveRun(afterAction), out var resolvedAfter) && resolvedAfter["type"] is { ValueKind: JsonValueKind.String } resolvedType && resolvedType.GetString() is ("play" or "playAll"))
                         Error(path + "/after", "After-playback action must not start another playback; use queue instead.");
                     else
                     {
@@ -1228,7 +1228,7 @@ internal sealed class Validator
                         // the outer nesting.
                         var saved = _cueDepth;
                         _cueDepth = 0; // the one after finally runs as the only action, not as a cue's branch
-                        Action(fallthru, path + "/after", mediaIds, menus);
+                        Action(afterAction, path + "/after", mediaIds, menus);
                         _cueDepth = saved;
                     }
                 }
@@ -1310,12 +1310,12 @@ internal sealed class Validator
         {
             var after = ResolveRun(postAction);
             Obj? direct = Obj.TryFrom(after, out var d) && d["type"] is { ValueKind: JsonValueKind.String } at ? d : null;
-            var behindSafe = direct is not null && direct["type"]!.Value.GetString() == "resume" ? ResolveRun(direct["otherwise"]) : null;
-            Obj? safe = Obj.TryFrom(behindSafe, out var s) && s["type"] is { ValueKind: JsonValueKind.String } bt ? s : null;
+            var otherwise = direct is not null && direct["type"]!.Value.GetString() == "resume" ? ResolveRun(direct["otherwise"]) : null;
+            Obj? otherwiseObj = Obj.TryFrom(otherwise, out var s) && s["type"] is { ValueKind: JsonValueKind.String } bt ? s : null;
 
             if (Obj.TryFrom(after, out var afterObj) && afterObj["type"] is { ValueKind: JsonValueKind.String } afterType && afterType.GetString() is ("play" or "playAll"))
                 Error(path + "/after", "After-playback action must not start another playback; use playAll instead.");
-            else if (safe is { } safeObj && safeObj["type"] is { ValueKind: JsonValueKind.String } safeType && safeType.GetString() is ("play" or "playAll"))
+            else if (otherwiseObj is { } safeObj && safeObj["type"] is { ValueKind: JsonValueKind.String } safeType && safeType.GetString() is ("play" or "playAll"))
                 Error(path + "/after/otherwise", "After-playback action must not start another playback; use playAll instead.");
             else
                 Action(postAction, path + "/after", mediaIds, menus);
@@ -1354,9 +1354,9 @@ internal sealed class Validator
                 // Action runs first, so a bad action can get its own errors plus this one. Every
                 // listed type is everything but play and playAll; unknown types have already
                 // failed in Action.
-                if (Obj.TryFrom(item["action"], out var action) && action["type"] is { ValueKind: JsonValueKind.String } at
-                    && at.GetString() is ("goto" or "back" or "seek" or "exit" or "resume" or "set" or "run" or "activate" or "if" or "do" or "saveResume" or "clearResume" or "cancelTimer" or "timer" or "requestParental"))
-                    Error(ip + "/action/type", $"Fallback items must play something (\"{at.GetString()}\" needs a menu-capable player).");
+                if (Obj.TryFrom(item["action"], out var action) && action["type"] is { ValueKind: JsonValueKind.String } actionType
+                    && actionType.GetString() is ("goto" or "back" or "seek" or "exit" or "resume" or "set" or "run" or "activate" or "if" or "do" or "saveResume" or "clearResume" or "cancelTimer" or "timer" or "requestParental"))
+                    Error(ip + "/action/type", $"Fallback items must play something (\"{actionType.GetString()}\" needs a menu-capable player).");
             }
             // Groups with missing or empty items were skipped by the continue above and never
             // count. A "hidden" that is not exactly true, including an invalid one, counts as
