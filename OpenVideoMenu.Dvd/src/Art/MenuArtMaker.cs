@@ -78,20 +78,20 @@ public sealed class MenuArtMaker
         var duration = cell?.Duration.TotalSeconds ?? 0;
         // A cell with fewer than three pictures is treated as a still menu; it gets music at most,
         // never a motion clip.
-        var lone = cell is null || MenuStreams.CountPictures(data, 3) < 3;
-        var buttons = menu.Highlight.ButtonsAt.TotalSeconds;
+        var isStill = cell is null || MenuStreams.CountPictures(data, 3) < 3;
+        var buttonsAt = menu.Highlight.ButtonsAt.TotalSeconds;
         // With a loop, the loop's cell decides PlaysOnce, since that is what keeps showing after
         // the first pass; a missing cell counts as not playing once.
         art.PlaysOnce = (loop is null ? cell : _disc.GetPgc(loop.Domain, loop.Vtsn, loop.Pgcn, loop.MenuUnit)
             ?.Cells.ElementAtOrDefault(loop!.Cell - 1)) is { StillTime: not 0 };
 
-        var image = $"menus/{id}.jpg";
+        var image = $"{Folder}/{id}.jpg";
         // No still time is chosen for a single picture, or for a menu that plays once with no
         // loop, so the decoder picks the frame itself. Otherwise the frame is at the moment the
         // buttons appear (or 1 second in), kept at least 0.2 seconds before the end: a 5-second
         // cell with buttons at 7 seconds gives 4.8.
-        var stillAt = lone || (art.PlaysOnce && loop is null) ? null
-            : (double?)Math.Clamp(buttons > 0 ? buttons : 1, 0, Math.Max(0, duration - 0.2));
+        var stillAt = isStill || (art.PlaysOnce && loop is null) ? null
+            : (double?)Math.Clamp(buttonsAt > 0 ? buttonsAt : 1, 0, Math.Max(0, duration - 0.2));
         if (decoder is not null && kinds.HasFlag(MenuArtKinds.Stills)
             && await Decoded(decoder.StillAsync(vob, Path.Combine(_assetRoot, image), stillAt, ct)))
             art.Image = image;
@@ -100,9 +100,9 @@ public sealed class MenuArtMaker
 
         if (decoder is not null)
         {
-            if (!lone && kinds.HasFlag(MenuArtKinds.Motion))
+            if (!isStill && kinds.HasFlag(MenuArtKinds.Motion))
             {
-                var video = $"menus/{id}.mp4";
+                var video = $"{Folder}/{id}.mp4";
                 var source = vob;
                 // The menu moves on while the person waits: the clip keeps going after the looping line begins,
                 // the way the menu does.
@@ -125,12 +125,12 @@ public sealed class MenuArtMaker
                 if (source != vob)
                     ArtProcess.TryDelete(source);
                 // Buttons shown from the very start (0.2 seconds or less) get no appear time.
-                if (buttons > 0.2)
-                    art.ButtonsAt = Math.Round(buttons, 2);
+                if (buttonsAt > 0.2)
+                    art.ButtonsAt = Math.Round(buttonsAt, 2);
             }
-            else if (lone && kinds.HasFlag(MenuArtKinds.Music) && duration > 0 && MenuStreams.HasAudio(data))
+            else if (isStill && kinds.HasFlag(MenuArtKinds.Music) && duration > 0 && MenuStreams.HasAudio(data))
             {
-                var audio = $"menus/{id}.m4a";
+                var audio = $"{Folder}/{id}.m4a";
                 if (await Decoded(decoder.AudioAsync(vob, Path.Combine(_assetRoot, audio), ct)))
                     art.Audio = audio;
             }
@@ -221,7 +221,7 @@ public sealed class MenuArtMaker
             // the subtraction is guarded so a pack below sector 1024 starts at 0 instead of
             // wrapping the unsigned value. For example, a pack at 500 in a cell starting at 300
             // reads from 300.
-            var first = Math.Max(cell.FirstSector, (uint)(hl.NavSector > 1024u ? hl.NavSector - 1024u : 0));
+            var first = Math.Max(cell.FirstSector, hl.NavSector > 1024u ? hl.NavSector - 1024u : 0);
             var last = Math.Min(cell.LastSector, hl.NavSector + 1024u);
             var data = _disc.ReadTitleSectors(vtsn, first, last);
             if (data is not null

@@ -155,14 +155,14 @@ public static class DvdCommands
     // LinkSub: b15-10 button, b4-0 link subcommand
     static EvalResult LinkSub(ulong w, bool cond)
     {
-        // m holds bits 15-10 and becomes the link's first data value; the 5-bit field at bits 4-0
+        // button holds bits 15-10 and becomes the link's first data value; the 5-bit field at bits 4-0
         // selects the link command.
-        int m = Bits(w, 15, 6);
-        int button = Bits(w, 4, 5);
+        int button = Bits(w, 15, 6);
+        int subCommand = Bits(w, 4, 5);
         // These subcommand values produce no link. The value 16 is still accepted, and
         // IsResumeLink relies on that.
-        if (button is 0 or 4 or 8 or 14 or 15 or > 16) return EvalResult.Nothing;
-        return cond ? new EvalResult(EvalKind.Link, 0, new DvdLink((LinkCmd)button, m, 0, 0)) : EvalResult.Nothing;
+        if (subCommand is 0 or 4 or 8 or 14 or 15 or > 16) return EvalResult.Nothing;
+        return cond ? new EvalResult(EvalKind.Link, 0, new DvdLink((LinkCmd)subCommand, button, 0, 0)) : EvalResult.Nothing;
     }
 
     // link instruction (condition 1; type 1, b60=0): link commands with
@@ -174,10 +174,10 @@ public static class DvdCommands
         {
             case 1: return LinkSub(w, cond);
             // Every case other than 1 checks the condition itself; case 1 passes it on to LinkSub.
-            case 4: if (!cond) return EvalResult.Nothing; return L(LinkCmd.LinkPGCN, Bits(w, 14, 15));
-            case 5: if (!cond) return EvalResult.Nothing; return L(LinkCmd.LinkPTTN, Bits(w, 9, 10), Bits(w, 15, 6));
-            case 6: if (!cond) return EvalResult.Nothing; return L(LinkCmd.LinkPGN, Bits(w, 6, 7), Bits(w, 15, 6));
-            case 7: if (!cond) return EvalResult.Nothing; return L(LinkCmd.LinkCN, Bits(w, 7, 8), Bits(w, 15, 6));
+            case 4: if (!cond) return EvalResult.Nothing; return Link(LinkCmd.LinkPGCN, Bits(w, 14, 15));
+            case 5: if (!cond) return EvalResult.Nothing; return Link(LinkCmd.LinkPTTN, Bits(w, 9, 10), Bits(w, 15, 6));
+            case 6: if (!cond) return EvalResult.Nothing; return Link(LinkCmd.LinkPGN, Bits(w, 6, 7), Bits(w, 15, 6));
+            case 7: if (!cond) return EvalResult.Nothing; return Link(LinkCmd.LinkCN, Bits(w, 7, 8), Bits(w, 15, 6));
             default: return EvalResult.Nothing;
         }
     }
@@ -190,29 +190,29 @@ public static class DvdCommands
         int cmd = Bits(w, 51, 4);
         return cmd switch
         {
-            1 => L(LinkCmd.Exit),
-            2 => L(LinkCmd.JumpTT, Bits(w, 22, 7)),
-            3 => L(LinkCmd.JumpVTS_TT, Bits(w, 22, 7)),
-            5 => L(LinkCmd.JumpVTS_PTT, Bits(w, 22, 7), Bits(w, 41, 10)),
+            1 => Link(LinkCmd.Exit),
+            2 => Link(LinkCmd.JumpTT, Bits(w, 22, 7)),
+            3 => Link(LinkCmd.JumpVTS_TT, Bits(w, 22, 7)),
+            5 => Link(LinkCmd.JumpVTS_PTT, Bits(w, 22, 7), Bits(w, 41, 10)),
             6 => Bits(w, 23, 2) switch
             {
-                0 => L(LinkCmd.JumpSS_FP),
-                1 => L(LinkCmd.JumpSS_VMGM_MENU, Bits(w, 19, 4)),
-                2 => L(LinkCmd.JumpSS_VTSM, Bits(w, 31, 8), Bits(w, 39, 8), Bits(w, 19, 4)),
-                _ => L(LinkCmd.JumpSS_VMGM_PGC, Bits(w, 46, 15)),
+                0 => Link(LinkCmd.JumpSS_FP),
+                1 => Link(LinkCmd.JumpSS_VMGM_MENU, Bits(w, 19, 4)),
+                2 => Link(LinkCmd.JumpSS_VTSM, Bits(w, 31, 8), Bits(w, 39, 8), Bits(w, 19, 4)),
+                _ => Link(LinkCmd.JumpSS_VMGM_PGC, Bits(w, 46, 15)),
             },
             8 => Bits(w, 23, 2) switch
             {
-                0 => L(LinkCmd.CallSS_FP, Bits(w, 31, 8)),
-                1 => L(LinkCmd.CallSS_VMGM_MENU, Bits(w, 19, 4), Bits(w, 31, 8)),
-                2 => L(LinkCmd.CallSS_VTSM, Bits(w, 19, 4), Bits(w, 31, 8)),
-                _ => L(LinkCmd.CallSS_VMGM_PGC, Bits(w, 46, 15), Bits(w, 31, 8)),
+                0 => Link(LinkCmd.CallSS_FP, Bits(w, 31, 8)),
+                1 => Link(LinkCmd.CallSS_VMGM_MENU, Bits(w, 19, 4), Bits(w, 31, 8)),
+                2 => Link(LinkCmd.CallSS_VTSM, Bits(w, 19, 4), Bits(w, 31, 8)),
+                _ => Link(LinkCmd.CallSS_VMGM_PGC, Bits(w, 46, 15), Bits(w, 31, 8)),
             },
             _ => EvalResult.Nothing,
         };
     }
 
-    static EvalResult L(LinkCmd c, int d1 = 0, int d2 = 0, int d3 = 0) => new(EvalKind.Link, 0, new DvdLink(c, d1, d2, d3));
+    static EvalResult Link(LinkCmd c, int d1 = 0, int d2 = 0, int d3 = 0) => new(EvalKind.Link, 0, new DvdLink(c, d1, d2, d3));
 
     // set-system command (condition 2): set with S1-S3 stream numbers,
     // then the optional link instruction (0 means none)
@@ -641,6 +641,6 @@ public static class DvdCommands
         // are meaningful. Specials 4-6 always carry the subcommand.
         if (guarded ? Bits(w, 51, 4) != 1 : special is not (4 or 5 or 6)) return false;
         // Subcommand 16 marks a resume. LinkSub accepts it, while it rejects everything above it.
-        return Bits(w, 4, 5) == 16;
+        return Bits(w, 4, 5) == (int)LinkCmd.LinkRSM;
     }
 }

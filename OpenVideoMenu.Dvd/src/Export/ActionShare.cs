@@ -197,12 +197,12 @@ public static class ActionShare
         Info Visit(JsonNode? node)
         {
             var sb = new StringBuilder();
-            var i = new Info();
+            var nodeInfo = new Info();
             switch (node)
             {
                 case JsonObject obj:
                     sb.Append('{');
-                    i.Size = 2;
+                    nodeInfo.Size = 2;
                     foreach (var (key, child) in obj)
                     {
                         var ci = Visit(child);
@@ -213,62 +213,62 @@ public static class ActionShare
                         // The size roughly tracks serialized length: two quotes, a colon and a
                         // comma around each key. Example: a key "type" with value "run" counts 4 +
                         // 4 + 5 = 13 bytes.
-                        i.Size += key.Length + 4 + ci.Size;
-                        i.Activates |= ci.Activates;
+                        nodeInfo.Size += key.Length + 4 + ci.Size;
+                        nodeInfo.Activates |= ci.Activates;
                     }
                     if (Type(obj) == "activate")
                     {
-                        i.Activates = true;
+                        nodeInfo.Activates = true;
                     }
 
                     break;
                 case JsonArray arr:
                     sb.Append('[');
-                    i.Size = 2;
+                    nodeInfo.Size = 2;
                     foreach (var child in arr)
                     {
                         var ci = Visit(child);
                         sb.Append(ci.Sig).Append(',');
-                        i.Size += ci.Size + 1;
-                        i.Activates |= ci.Activates;
+                        nodeInfo.Size += ci.Size + 1;
+                        nodeInfo.Activates |= ci.Activates;
                     }
 
                     break;
                 case null:
                     sb.Append("null");
-                    i.Size = 4;
+                    nodeInfo.Size = 4;
                     break;
                 default:
                     var json = node.ToJsonString();
                     sb.Append('=').Append(json);
-                    i.Size = json.Length;
+                    nodeInfo.Size = json.Length;
                     break;
             }
 
-            var key2 = sb.ToString();
-            if (!sigs.TryGetValue(key2, out i.Sig))
+            var signatureKey = sb.ToString();
+            if (!sigs.TryGetValue(signatureKey, out nodeInfo.Sig))
             {
                 // Signatures are numbered densely in order of first appearance and are valid only
                 // within this pass.
-                sigs[key2] = i.Sig = sigs.Count;
+                sigs[signatureKey] = nodeInfo.Sig = sigs.Count;
             }
             if (node is not null)
             {
-                info[node] = i;
+                info[node] = nodeInfo;
             }
 
             // Only known action types at or above MinBytes are collected, and never a subtree that
             // contains an activate action.
-            if (node is JsonObject o && Type(o) is { } t && ActionTypes.Contains(t) && !i.Activates && i.Size >= MinBytes)
+            if (node is JsonObject o && Type(o) is { } t && ActionTypes.Contains(t) && !nodeInfo.Activates && nodeInfo.Size >= MinBytes)
             {
-                if (!occurrences.TryGetValue(i.Sig, out var list))
+                if (!occurrences.TryGetValue(nodeInfo.Sig, out var list))
                 {
-                    occurrences[i.Sig] = list = [];
+                    occurrences[nodeInfo.Sig] = list = [];
                 }
                 list.Add(o);
             }
 
-            return i;
+            return nodeInfo;
         }
     }
 }

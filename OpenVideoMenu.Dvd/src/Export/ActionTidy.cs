@@ -126,14 +126,14 @@ public static class ActionTidy
     {
         var sites = Roots(manifest).ToList();
 
-        var reads = sites.SelectMany(r => Walk(r.Get())).ToList();
+        var actions = sites.SelectMany(r => Walk(r.Get())).ToList();
         var live = new HashSet<string>(StringComparer.Ordinal) { "_none" };
         HashSet<string> Read(Value? v) { if (v?.Var is { } k) { live.Add(k); } return live; }
         HashSet<string> Button(ButtonRef? r) { if (r?.Var is { } k) { live.Add(k); } return live; }
         HashSet<string> Int(IntOrVar? v) { if (v is { Var: { } k }) { live.Add(k); } return live; }
 
         // A random assignment is always kept.
-        foreach (var set in reads.OfType<SetAction>())
+        foreach (var set in actions.OfType<SetAction>())
         {
             if (set.Op == "random")
             {
@@ -141,21 +141,21 @@ public static class ActionTidy
             }
         }
 
-        void Arms(Test t)
+        void MarkTestReads(Test t)
         {
             switch (t)
             {
                 case Test.Compare c: live.Add(c.Var); Read(c.Value); break;
-                case Test.All a: foreach (var x in a.Tests) { Arms(x); } break;
-                case Test.Any o: foreach (var x in o.Tests) { Arms(x); } break;
-                case Test.Not n: Arms(n.Test); break;
+                case Test.All a: foreach (var x in a.Tests) { MarkTestReads(x); } break;
+                case Test.Any o: foreach (var x in o.Tests) { MarkTestReads(x); } break;
+                case Test.Not n: MarkTestReads(n.Test); break;
             }
         }
-        foreach (var a in reads)
+        foreach (var a in actions)
         {
             switch (a)
             {
-                case IfAction x: Arms(x.Test); break;
+                case IfAction x: MarkTestReads(x.Test); break;
                 case GotoAction x: Button(x.Button); break;
                 case PlayAction x:
                     Int(x.Audio); Int(x.Subtitle); Int(x.Angle);
@@ -190,7 +190,7 @@ public static class ActionTidy
         }
 
         // A kept assignment makes the variable it copies from live too.
-        var sets = reads.OfType<SetAction>().ToList();
+        var sets = actions.OfType<SetAction>().ToList();
         for (var changed = true; changed;)
         {
             changed = false;

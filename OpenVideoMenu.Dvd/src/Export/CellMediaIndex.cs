@@ -80,7 +80,7 @@ public sealed class CellMediaIndex : IPlaybackMapper
                 // Reaching the entry cell of the chapter after the last stops at once, before that
                 // cell is added.
                 if (after is { } a && pgcn == a.Pgcn && c == ProgramEntry(pgc, a.Pgn)) return Emit();
-                if (started && pgc.Cells[c - 1] is var cell && (!cell.IsAngleBlock || cell.BlockMode == 1)
+                if (started && pgc.Cells[c - 1] is var cell && (!cell.IsAngleBlock || cell.BlockMode == (int)CellBlockMode.First)
                     && !(onceEach && file.Cells.Contains((cell.FirstSector, cell.LastSector))))
                 {
                     // A chapter starts at the entry cell of a program that the PTT run lists.
@@ -118,7 +118,7 @@ public sealed class CellMediaIndex : IPlaybackMapper
         var scale = ClockScale(disc, vtsn);
         double time = 0;
         foreach (var cell in pgc.Cells)
-            if ((!cell.IsAngleBlock || cell.BlockMode == 1) && !(onceEach && file.Cells.Contains((cell.FirstSector, cell.LastSector))))
+            if ((!cell.IsAngleBlock || cell.BlockMode == (int)CellBlockMode.First) && !(onceEach && file.Cells.Contains((cell.FirstSector, cell.LastSector))))
             {
                 file.Cells.Add((cell.FirstSector, cell.LastSector));
                 file.Starts.Add(Math.Round(time, 3));
@@ -156,7 +156,7 @@ public sealed class CellMediaIndex : IPlaybackMapper
         var file = _files.First(x => x.Id == media);
         // Chapter times closer than 0.5 ms to the previous kept one are dropped; a single chapter
         // gives no chapter list.
-        var times = MediaCellsExtensions.Forward(file.ChapterTimes);
+        var times = MediaCellsExtensions.StrictlyRising(file.ChapterTimes);
         Composites[alias] = new MediaEntry
         {
             Segments = [new Segment { Media = media }], Duration = file.Duration, Kind = "other",
@@ -251,16 +251,16 @@ public sealed class CellMediaIndex : IPlaybackMapper
         if (runs.Count == 0) return null;
 
         // End time of each played cell on the plan's timeline; null for cells not in any run.
-        var starts = new double?[cells.Count];
+        var cellEnds = new double?[cells.Count];
         if (runs.Count == 1)
         {
             var (file, index, length, at) = runs[0];
             var start = file.Starts[index];
             var endI = index + length;
             // Null end means the single run goes to the end of its file.
-            var start1 = endI < file.Cells.Count ? (double?)file.Starts[endI] : null;
-            for (var j = 0; j < length; j++) starts[at + j] = j + 1 + index < file.Cells.Count ? file.Starts[index + j + 1] : file.Duration;
-            return new PlaybackPlan(file.Id, start, start1, starts, (start1 ?? file.Duration) - start);
+            var end = endI < file.Cells.Count ? (double?)file.Starts[endI] : null;
+            for (var j = 0; j < length; j++) cellEnds[at + j] = j + 1 + index < file.Cells.Count ? file.Starts[index + j + 1] : file.Duration;
+            return new PlaybackPlan(file.Id, start, end, cellEnds, (end ?? file.Duration) - start);
         }
         var segments = new List<Segment>();
         double total = 0;
@@ -274,17 +274,17 @@ public sealed class CellMediaIndex : IPlaybackMapper
             for (var j = 0; j < length; j++)
             {
                 var next = index + j + 1 < file.Cells.Count ? file.Starts[index + j + 1] : file.Duration;
-                starts[at + j] = Math.Round(total + next - start, 3);
+                cellEnds[at + j] = Math.Round(total + next - start, 3);
             }
             total += end - start;
         }
         // An end within 1 ms of the file's duration is left open as well.
         if (segments[^1].End is { } me && Math.Abs(me - runs[^1].file.Duration) < .001) segments[^1].End = null;
         // The same segments map to the same composite.
-        var temp = string.Join(";", segments.Select(s => $"{s.Media}:{s.Start}:{s.End}"));
-        if (!_composites.TryGetValue(temp, out var composite))
+        var signature = string.Join(";", segments.Select(s => $"{s.Media}:{s.Start}:{s.End}"));
+        if (!_composites.TryGetValue(signature, out var composite))
         {
-            _composites[temp] = composite = $"play{_composites.Count + 1}";
+            _composites[signature] = composite = $"play{_composites.Count + 1}";
             var chapters = new SortedSet<double>();
             if (cells.Any(c => c.ChapterStart))
             {
@@ -293,7 +293,7 @@ public sealed class CellMediaIndex : IPlaybackMapper
                 // A chapter starts at the previous played cell's end time, or 0 for the first;
                 // only cells that were mapped count.
                 for (var i = 0; i < cells.Count; i++)
-                    if (cells[i].ChapterStart && (i == 0 ? (double?)0 : starts[i - 1]) is { } add && starts[i] is not null)
+                    if (cells[i].ChapterStart && (i == 0 ? (double?)0 : cellEnds[i - 1]) is { } add && cellEnds[i] is not null)
                         chapters.Add(Math.Round(add, 3));
             }
             else
@@ -316,13 +316,13 @@ public sealed class CellMediaIndex : IPlaybackMapper
             { Segments = segments, Duration = Math.Round(total, 3), Kind = "other",
               Chapters = chapters.Count >= 2 ? chapters.Select(t => new Chapter { Time = t }).ToList() : null };
         }
-        return new PlaybackPlan(composite, 0, null, starts, total);
+        return new PlaybackPlan(composite, 0, null, cellEnds, total);
     }
 }
 
 internal static class MediaCellsExtensions
 {
-    public static List<double>? Forward(IEnumerable<double> times)
+    public static List<double>? StrictlyRising(IEnumerable<double> times)
     {
         var list = new List<double>();
         // Keeps only times rising by more than 0.5 ms; e.g. 0, 0.0003, 5 gives 0, 5.

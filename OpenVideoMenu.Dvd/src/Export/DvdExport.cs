@@ -74,7 +74,7 @@ public static class DvdExport
             // the new one has passed its own check.
             var temp = bundlePath + ".tmp";
             Directory.CreateDirectory(assets);
-            var manifestPath = Path.Combine(assets, "manifest.openvideomenu.json");
+            var manifestPath = Path.Combine(assets, Bundle.ManifestEntry);
             File.WriteAllText(manifestPath, CompactJson(manifest));
             var pack = Bundle.Pack(manifestPath, temp);
             warnings.AddRange(pack.Problems.Select(p => new DvdWarning(DvdWarningCode.BundleProblem, p)));

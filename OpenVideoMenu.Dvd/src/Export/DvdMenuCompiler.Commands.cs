@@ -87,7 +87,7 @@ public sealed partial class DvdMenuCompiler
         sub.Out = new();
         // If the followed path yields no single action, a harmless write stands in so the timer
         // still has a body.
-        var body = Block(Follow(sub)) as MenuAction ?? Set(Use("_none"), 0);
+        var body = Block(Follow(sub)) ?? Set(Use("_none"), 0);
         Emit(m, new TimerAction { After = sec, Action = body });
     }
 
@@ -156,7 +156,7 @@ public sealed partial class DvdMenuCompiler
         string name = Use("g" + r);
         var old = m.G[r];
         var srcSet = Candidates(m, s.Source);
-        var cs = Single(srcSet);
+        var knownSource = Single(srcSet);
         m.Run?.Written.Add(name);
 
         if (s.Op == 2)
@@ -188,7 +188,7 @@ public sealed partial class DvdMenuCompiler
                 var folded = (s.Op == 1 ? (IEnumerable<ushort>)srcSet : old!.SelectMany(a => srcSet.Select(b => Compute(s.Op, a, b))));
                 set = Union(folded.Select(v => One(v)));
             }
-            else if (s.Op == 8 && cs is { } max and <= MaxCandidates)
+            else if (s.Op == 8 && knownSource is { } max and <= MaxCandidates)
                 set = max == 0 ? One(1) : Enumerable.Range(1, max).Select(v => (ushort)v).ToArray();
         }
         if (Single(set) is { } value)
@@ -218,19 +218,19 @@ public sealed partial class DvdMenuCompiler
             case 6: // divide — a known-zero divisor yields 0xFFFF in the player (not a fault)
             case 7: // modulus — likewise
                 string kop = s.Op == 6 ? "div" : "mod";
-                // cs is compared with an unsigned zero, so a known divisor of 0 takes this branch
+                // knownSource is compared with an unsigned zero, so a known divisor of 0 takes this branch
                 // and stores 65535 without dividing.
-                if (cs == 0ul)
+                if (knownSource == 0ul)
                     Emit(m, Set(name, (Value)65535));
-                else if (cs is not null)
+                else if (knownSource is not null)
                     Emit(m, Op(name, kop, data));
                 else
                     Emit(m, new IfAction { Test = new Test.Compare(data.Var!, "eq", 0), Then = Set(name, 65535), Else = Op(name, kop, data) });
                 break;
             case 8: // random — a zero range yields 1
-                if (cs == 0ul)
+                if (knownSource == 0ul)
                     Emit(m, Set(name, (Value)1));
-                else if (cs is not null)
+                else if (knownSource is not null)
                     Emit(m, Op(name, "random", data));
                 else
                     Emit(m, new IfAction { Test = new Test.Compare(data.Var!, "gt", 0), Then = Op(name, "random", data), Else = Set(name, 1) });
@@ -257,9 +257,9 @@ public sealed partial class DvdMenuCompiler
     private static ushort Compute(int op, int cur, int data) => (ushort)(op switch
     {
         1 => data,
-        3 => Math.Min((int)cur + data, 65535),
-        4 => Math.Max((int)cur - data, 0),
-        5 => Math.Min((int)cur * data, 65535),
+        3 => Math.Min(cur + data, 65535),
+        4 => Math.Max(cur - data, 0),
+        5 => Math.Min(cur * data, 65535),
         6 => data == 0 ? 65535 : cur / data,
         7 => data == 0 ? 65535 : cur % data,
         9 => cur & data,
@@ -299,18 +299,18 @@ public sealed partial class DvdMenuCompiler
                 m.Phase = Phase.PlayCell;
                 return true;
             case LinkCmd.LinkTopC:
-                Goal(link.Data1);
+                HighlightButton(link.Data1);
                 m.Phase = Phase.PlayCell;
                 m.LinkedInPgc = true;
                 return true;
             case LinkCmd.LinkNextC:
-                Goal(link.Data1);
+                HighlightButton(link.Data1);
                 m.Cell++;
                 m.Phase = Phase.PlayCell;
                 m.LinkedInPgc = true;
                 return true;
             case LinkCmd.LinkPrevC:
-                Goal(link.Data1);
+                HighlightButton(link.Data1);
                 // Stepping back never goes below the first cell; the same holds for the first
                 // program below.
                 m.Cell = Math.Max(1, m.Cell - 1);
@@ -318,31 +318,31 @@ public sealed partial class DvdMenuCompiler
                 m.LinkedInPgc = true;
                 return true;
             case LinkCmd.LinkTopPG:
-                Goal(link.Data1);
+                HighlightButton(link.Data1);
                 m.Phase = Phase.PlayProgram;
                 m.LinkedInPgc = true;
                 return true;
             case LinkCmd.LinkNextPG:
-                Goal(link.Data1);
+                HighlightButton(link.Data1);
                 m.Pgn++;
                 m.Phase = Phase.PlayProgram;
                 m.LinkedInPgc = true;
                 return true;
             case LinkCmd.LinkPrevPG:
-                Goal(link.Data1);
+                HighlightButton(link.Data1);
                 m.Pgn = Math.Max(1, m.Pgn - 1);
                 m.Phase = Phase.PlayProgram;
                 m.LinkedInPgc = true;
                 return true;
             case LinkCmd.LinkTopPGC:
-                Goal(link.Data1);
+                HighlightButton(link.Data1);
                 m.Pgn = 1;
                 m.Phase = Phase.EnterPgc;
                 return true;
             case LinkCmd.LinkNextPGC:
             case LinkCmd.LinkPrevPGC:
             case LinkCmd.LinkGoUpPGC:
-                Goal(link.Data1);
+                HighlightButton(link.Data1);
                 int target = (link.Cmd == LinkCmd.LinkNextPGC ? pgc?.NextPgc
                     : link.Cmd == LinkCmd.LinkPrevPGC ? pgc?.PrevPgc
                     : pgc?.GoUpPgc) ?? 0;
@@ -353,7 +353,7 @@ public sealed partial class DvdMenuCompiler
                 m.Phase = Phase.EnterPgc;
                 return true;
             case LinkCmd.LinkTailPGC:
-                Goal(link.Data1);
+                HighlightButton(link.Data1);
                 ToPost(m);
                 return true;
             case LinkCmd.LinkPGCN:
@@ -362,26 +362,26 @@ public sealed partial class DvdMenuCompiler
                 m.Phase = Phase.EnterPgc;
                 return true;
             case LinkCmd.LinkPTTN:
-                Goal(link.Data2);
+                HighlightButton(link.Data2);
                 if (m.Domain != DvdDomain.Title) { m.Phase = Phase.PlayCell; return true; }
                 // The known title number from register 5 is used first; otherwise it is looked up
                 // from the current program chain.
-                ushort ttn = Single(m.S[5]) is { } knownTtn ? knownTtn : (ushort)_disc.FindVtsTtnForPgc(m.Vtsn, m.Pgcn);
+                ushort vtsTtn = Single(m.S[5]) is { } knownTtn ? knownTtn : (ushort)_disc.FindVtsTtnForPgc(m.Vtsn, m.Pgcn);
                 // A part number that does not exist on the disc ends the run.
-                if (_disc.GetPtt(m.Vtsn, ttn, link.Data1) is not { } ptt) { EndRun(m, false); return false; }
+                if (_disc.GetPtt(m.Vtsn, vtsTtn, link.Data1) is not { } ptt) { EndRun(m, false); return false; }
                 m.Pgcn = ptt.Pgcn;
                 m.Pgn = ptt.Pgn;
                 StaticSprm(m, 7, link.Data1);
                 m.Phase = Phase.PlayProgram;
                 return true;
             case LinkCmd.LinkPGN:
-                Goal(link.Data2);
+                HighlightButton(link.Data2);
                 m.Pgn = link.Data1;
                 m.Phase = Phase.PlayProgram;
                 m.LinkedInPgc = true;
                 return true;
             case LinkCmd.LinkCN:
-                Goal(link.Data2);
+                HighlightButton(link.Data2);
                 m.Cell = link.Data1;
                 m.Phase = Phase.PlayCell;
                 m.LinkedInPgc = true;
@@ -395,11 +395,11 @@ public sealed partial class DvdMenuCompiler
                 return EnterTitle(m, link.Data1, 1);
             case LinkCmd.JumpVTS_TT:
             case LinkCmd.JumpVTS_PTT:
-                int vtn = _disc.FindTtn(m.Vtsn, link.Data1);
-                if (vtn == 0) { EndRun(m, false); return false; }
+                int ttn = _disc.FindTtn(m.Vtsn, link.Data1);
+                if (ttn == 0) { EndRun(m, false); return false; }
                 // Only a part jump uses Data2 as the part, at least 1; a title jump starts at part
                 // 1.
-                return EnterTitle(m, vtn, link.Cmd == LinkCmd.JumpVTS_PTT ? Math.Max(1, link.Data2) : 1);
+                return EnterTitle(m, ttn, link.Cmd == LinkCmd.JumpVTS_PTT ? Math.Max(1, link.Data2) : 1);
             case LinkCmd.JumpSS_FP:
             case LinkCmd.CallSS_FP:
                 LeaveTitle(m, link.Cmd == LinkCmd.CallSS_FP, link.Data1);
@@ -445,7 +445,7 @@ public sealed partial class DvdMenuCompiler
         }
 
         // A link's button field (0 = none) highlights that button where the link lands.
-        void Goal(int button)
+        void HighlightButton(int button)
         {
             if (button != 0) SetHighlightKnown(m, button);
         }

@@ -56,22 +56,22 @@ public sealed partial class DvdMenuCompiler
     public MenuKeys? KeysFor(DvdDomain domain, int vtsn)
     {
         var groups = domain == DvdDomain.Title ? _titleKeyActions : _keyActions;
-        var romaOf = groups.GetValueOrDefault((DvdDomain.VmgMenu, 0, MenuType.Title));
+        var titleMenuKey = groups.GetValueOrDefault((DvdDomain.VmgMenu, 0, MenuType.Title));
         // The disc menu and set 0 have no title-set menu of their own.
         if (domain == DvdDomain.VmgMenu || vtsn == 0) return null;
-        string? Kind(MenuType t) => groups.GetValueOrDefault((DvdDomain.VtsMenu, vtsn, t));
+        string? KeyActionOf(MenuType t) => groups.GetValueOrDefault((DvdDomain.VtsMenu, vtsn, t));
         // During a title, the disc's title menu alone is enough to give the keys.
-        if (Kind(MenuType.Root) == null && Kind(MenuType.Audio) == null && Kind(MenuType.Subpicture) == null
-            && Kind(MenuType.Angle) == null && Kind(MenuType.Chapter) == null
-            && (domain != DvdDomain.Title || romaOf == null)) return null;
+        if (KeyActionOf(MenuType.Root) == null && KeyActionOf(MenuType.Audio) == null && KeyActionOf(MenuType.Subpicture) == null
+            && KeyActionOf(MenuType.Angle) == null && KeyActionOf(MenuType.Chapter) == null
+            && (domain != DvdDomain.Title || titleMenuKey == null)) return null;
         return new MenuKeys
         {
-            Menu = Run(Kind(MenuType.Root) ?? romaOf) ?? Nothing(),
-            Title = domain == DvdDomain.Title ? Run(romaOf) ?? Nothing() : null,
-            AudioMenu = Run(Kind(MenuType.Audio)),
-            SubtitleMenu = Run(Kind(MenuType.Subpicture)),
-            AngleMenu = Run(Kind(MenuType.Angle)),
-            ChapterMenu = Run(Kind(MenuType.Chapter)),
+            Menu = Run(KeyActionOf(MenuType.Root) ?? titleMenuKey) ?? Nothing(),
+            Title = domain == DvdDomain.Title ? Run(titleMenuKey) ?? Nothing() : null,
+            AudioMenu = Run(KeyActionOf(MenuType.Audio)),
+            SubtitleMenu = Run(KeyActionOf(MenuType.Subpicture)),
+            AngleMenu = Run(KeyActionOf(MenuType.Angle)),
+            ChapterMenu = Run(KeyActionOf(MenuType.Chapter)),
         };
     }
 
@@ -244,9 +244,9 @@ public sealed partial class DvdMenuCompiler
                 play ??= p;
                 return p.After;
             case IfAction iff:
-                var then = SplitPlay(iff.Then, ref play, out var so);
-                var el = SplitPlay(iff.Else, ref play, out var oo);
-                ok = so && oo;
+                var then = SplitPlay(iff.Then, ref play, out var thenOk);
+                var el = SplitPlay(iff.Else, ref play, out var elseOk);
+                ok = thenOk && elseOk;
                 // An arm left with nothing after its play still needs an action, so it becomes a
                 // no-op set on _none.
                 return new IfAction { Test = iff.Test, Then = then ?? new SetAction { Var = "_none", Value = 0 }, Else = el };

@@ -74,8 +74,7 @@ public sealed partial class DvdMenuCompiler
                     // only refers to it by name instead of repeating its contents.
                     if (Shares(m))
                     {
-                        string name = NamedFor(m);
-                        m.Out.Add(new RunAction { Action = name });
+                        m.Out.Add(new RunAction { Action = NamedFor(m) });
                         return;
                     }
                     m.NamedStart = false;
@@ -135,9 +134,9 @@ public sealed partial class DvdMenuCompiler
                         }
                     }
                     if (m.Joins.Count > 0
-                        && m.Joins.FirstOrDefault(j => j.Matches(m)) is { } at)
+                        && m.Joins.FirstOrDefault(j => j.Matches(m)) is { } join)
                     {
-                        at.Arrived.Add(m);
+                        join.Arrived.Add(m);
                         return;
                     }
                     if (m.Dry is { } dry)
@@ -323,7 +322,7 @@ public sealed partial class DvdMenuCompiler
                     {
                         // skip the rest of the angle block
                         while (next <= pgc.Cells.Count
-                               && (pgc.Cells[next - 2].BlockMode != 3
+                               && (pgc.Cells[next - 2].BlockMode != (int)CellBlockMode.Last
                                    && pgc.Cells[next - 1].IsAngleBlock))
                         {
                             next++;
@@ -468,30 +467,29 @@ public sealed partial class DvdMenuCompiler
                 Refine(thenMachine, condition, true);
                 Refine(elseMachine, condition, false);
 
-                var branchFlow = flow;
-                var engineFlow = flow;
+                var thenFlow = flow;
+                var elseFlow = flow;
 
                 foreach (DvdOp op in ins.Guarded)
-                    Apply(thenMachine, op, ref branchFlow);
+                    Apply(thenMachine, op, ref thenFlow);
                 // The After ops run on both branches, since they follow the condition whatever its
                 // outcome.
                 foreach (DvdOp op in ins.After)
                 {
-                    Apply(thenMachine, op, ref branchFlow);
-                    Apply(elseMachine, op, ref engineFlow);
+                    Apply(thenMachine, op, ref thenFlow);
+                    Apply(elseMachine, op, ref elseFlow);
                 }
 
                 // The output lists are captured before the branches run, because Go may replace a
                 // machine's output as it goes.
-                var thenClone = thenMachine.Out;
-                var elseClone = elseMachine.Out;
-                bool straight = Continue(thenMachine, branchFlow, source);
-                if (straight)
+                var thenOut = thenMachine.Out;
+                var elseOut = elseMachine.Out;
+                if (Continue(thenMachine, thenFlow, source))
                     Go(thenMachine);
-                if (Continue(elseMachine, engineFlow, source))
+                if (Continue(elseMachine, elseFlow, source))
                     Go(elseMachine);
                 // The two branches end inside the emitted if; this machine does nothing more.
-                m.Out.Add(new IfAction { Test = test, Then = Block(thenClone), Else = Block(elseClone) });
+                m.Out.Add(new IfAction { Test = test, Then = Block(thenOut), Else = Block(elseOut) });
                 return false;
             }
 
@@ -534,10 +532,10 @@ public sealed partial class DvdMenuCompiler
 
         if (set.Out.Count > 0)
             Emit(m, new IfAction { Test = test, Then = Block(set.Out) }, false);
-        DvdOp? engineFlow = null;
+        DvdOp? afterFlow = null;
         foreach (var op in ins.After)
-            Apply(m, op, ref engineFlow);
-        return Continue(m, engineFlow, source);
+            Apply(m, op, ref afterFlow);
+        return Continue(m, afterFlow, source);
     }
 
     /// <summary>Runs ahead over the lines a list's condition jumps past: they must not
@@ -577,8 +575,7 @@ public sealed partial class DvdMenuCompiler
 
         // When the paths differ in what they know about the highlighted button (register 8), they
         // cannot be merged, and the skip is dropped.
-        bool shared = resumed.Any(a => a.Hl != skipped.Hl || (a.Hl == HlKind.Known && !Same(a.S[8], skipped.S[8])));
-        if (shared)
+        if (resumed.Any(a => a.Hl != skipped.Hl || (a.Hl == HlKind.Known && !Same(a.S[8], skipped.S[8]))))
             return false;
         var test = TestFor(m, c);
         if (Block(lines) is { } path)
@@ -594,10 +591,10 @@ public sealed partial class DvdMenuCompiler
     /// carries on from that point.</summary>
     private bool TryJoin(PathState m, DvdCondition c, DvdInstruction ins, DvdOp? flow, CommandSource source)
     {
-        var here = Points(newer: true);
+        var here = Points(taken: true);
         // The meeting point is the first point on the true path's list that the false path also
         // reaches.
-        var there = Points(newer: false).ToHashSet();
+        var there = Points(taken: false).ToHashSet();
         if (here.Count == 0 || there.Count == 0)
             return false;
 
@@ -615,8 +612,8 @@ public sealed partial class DvdMenuCompiler
         bool inRun = m.Run is { Cells.Count: > 0 };
         var atEnd = new JoinPoint(0, at, m.Navigations, inRun);
         var navigated = new NavigationFlag();
-        var then = Engine(fork: true, out var thenFlow);
-        var else_ = Engine(fork: false, out var elseFlow);
+        var then = Branch(taken: true, out var thenFlow);
+        var else_ = Branch(taken: false, out var elseFlow);
 
         then.Joins = else_.Joins = m.Joins.Add(atEnd);
         if (inRun)
@@ -693,14 +690,14 @@ public sealed partial class DvdMenuCompiler
         return true;
 
         // A dry run of one outcome: the program points it passes, in order, up to where it ends.
-        List<ProgramPoint> Points(bool newer)
+        List<ProgramPoint> Points(bool taken)
         {
             var dry = m.Clone();
             dry.Dry = [];
             var points = dry.Dry;
-            Refine(dry, c, newer);
+            Refine(dry, c, taken);
             DvdOp? f = flow;
-            if (newer)
+            if (taken)
                 foreach (DvdOp op in ins.Guarded)
                     Apply(dry, op, ref f);
             foreach (DvdOp op in ins.After)
@@ -711,12 +708,12 @@ public sealed partial class DvdMenuCompiler
         }
 
         // The real machine for one outcome, with that outcome's stores applied.
-        PathState Engine(bool fork, out DvdOp? f)
+        PathState Branch(bool taken, out DvdOp? f)
         {
             var e = m.Clone();
-            Refine(e, c, fork);
+            Refine(e, c, taken);
             f = flow;
-            if (fork)
+            if (taken)
                 foreach (DvdOp op in ins.Guarded)
                     Apply(e, op, ref f);
             foreach (DvdOp op in ins.After)

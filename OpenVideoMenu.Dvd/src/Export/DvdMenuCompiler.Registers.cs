@@ -370,9 +370,9 @@ public sealed partial class DvdMenuCompiler
 
         bool Store(string media)
         {
-            var p = _disc.ParentalLevel;
-            var a = _disc.AudioStreams();
-            var s = _disc.SubpictureStreams();
+            var savedLevel = _disc.ParentalLevel;
+            var savedAudio = _disc.AudioStream();
+            var savedSubpicture = _disc.SubpictureStream();
             try
             {
                 foreach (var (sector, expected) in positions)
@@ -385,8 +385,8 @@ public sealed partial class DvdMenuCompiler
                             _disc.ParentalLevel = expected.ParentalLevel;
                             _disc.PositionResetParental(sector, out _);
                         }
-                        if (expected.Audio != 15) _disc.AudioStreams((byte)expected.Audio);
-                        if (expected.Subpicture != 63) _disc.SubpictureStreams((byte)expected.Subpicture);
+                        if (expected.Audio != 15) _disc.AudioStream((byte)expected.Audio);
+                        if (expected.Subpicture != 63) _disc.SubpictureStream((byte)expected.Subpicture);
                         // The position is reset both without and with the quirk handling; the
                         // check below accepts whichever result matches.
                         _disc.PositionResetS4to7(sector, expected.Ttn, icQuirks: false, out _);
@@ -400,9 +400,9 @@ public sealed partial class DvdMenuCompiler
             }
             finally
             {
-                _disc.ParentalLevel = p;
-                _disc.AudioStreams(a);
-                _disc.SubpictureStreams(s);
+                _disc.ParentalLevel = savedLevel;
+                _disc.AudioStream(savedAudio);
+                _disc.SubpictureStream(savedSubpicture);
             }
         }
     }
@@ -428,7 +428,7 @@ public sealed partial class DvdMenuCompiler
                 var p = pgc.Cells[cell - 1];
                 // Within an angle block only cells with block mode 1 are kept, so one angle is
                 // played.
-                if (p.IsAngleBlock && p.BlockMode != 1) continue;
+                if (p.IsAngleBlock && p.BlockMode != (int)CellBlockMode.First) continue;
                 run.Cells.Add(new PlayedCell(m.Vtsn, m.Pgcn, cell, p.FirstSector, p.LastSector,
                     p.Duration.TotalSeconds, StartsChapter(m.Vtsn, m.Pgcn, pgc, cell)));
                 run.Titles.Add((Single(m.S[4]) ?? 0, Single(m.S[5]) ?? 0));
@@ -504,11 +504,11 @@ public sealed partial class DvdMenuCompiler
         for (var i = 0; i < run.Cells.Count; i++)
         {
             var cell = run.Cells[i];
-            var bits = (uint)(_disc.GetPgc(DvdDomain.Title, cell.Vtsn, cell.Pgcn, -1)?.ProhibitedUserOps ?? 0);
-            var search = i < run.Titles.Count ? _disc.GetTitle(run.Titles[i].Item1) : null;
+            var bits = _disc.GetPgc(DvdDomain.Title, cell.Vtsn, cell.Pgcn, -1)?.ProhibitedUserOps ?? 0;
+            var title = i < run.Titles.Count ? _disc.GetTitle(run.Titles[i].Item1) : null;
             // The low two bits of the title's playback type are added to the cell's prohibited
             // ops.
-            if (search is not null) bits |= (uint)(search.PlaybackType & 3);
+            if (title is not null) bits |= (uint)(title.PlaybackType & 3);
             sets.Add(bits);
         }
         if (sets.Count == 0) return (null, null);

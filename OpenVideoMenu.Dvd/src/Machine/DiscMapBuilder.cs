@@ -37,7 +37,7 @@ public static class DiscMapBuilder
             map.Warnings.Add(DvdWarningCode.FirstPlayNoMenu, $"First play did not reach a menu: {start}");
         // Drains the queue before the seeds are tried, so menus reachable from first play are
         // mapped first and keep the lower Ids and depths.
-        End();
+        DrainQueue();
 
         var seeds = new List<(DvdDomain Domain, int Vtsn, int Pgcn, string Via)>();
 
@@ -67,7 +67,7 @@ public static class DiscMapBuilder
             Register(r, depth: 1, via);
             // Each seed is drained straight away, so every menu it reaches is in map.Menus before
             // the next seed's layout check runs.
-            End();
+            DrainQueue();
         }
 
         BuildTitleInventory(map, start);
@@ -128,14 +128,14 @@ public static class DiscMapBuilder
             // there.
             MarkArrowReachability(node);
             // The node is queued before its buttons are resolved. Resolving them later can
-            // register further menus, and End keeps draining until the queue is empty.
+            // register further menus, and DrainQueue keeps draining until the queue is empty.
             byKey[key] = node;
             map.Menus.Add(node);
             queue.Enqueue(node);
             return node;
         }
 
-        void End()
+        void DrainQueue()
         {
             while (queue.Count > 0)
             {
@@ -269,10 +269,10 @@ public static class DiscMapBuilder
                     cont = null;
                 }
 
-                var followedBy = passed.Append(landing).ToList();
+                var passedThrough = passed.Append(landing).ToList();
                 // A menu is credited only when every title in the chain is too short to be real.
                 // If even one real title is played, the button stays a title button.
-                if (followedBy.All(l => TitleLength(vm.Disc, l) < DvdTitleInfo.JunkBelow))
+                if (passedThrough.All(l => TitleLength(vm.Disc, l) < DvdTitleInfo.JunkBelow))
                 {
                     // Reuses the continuation left by the loop if there is one. Otherwise it steps
                     // once more, but only when the last landing is short enough to follow.
@@ -287,7 +287,7 @@ public static class DiscMapBuilder
                             return new ButtonTarget
                             {
                                 Kind = TargetKind.Menu, Menu = followed,
-                                PassedThrough = followedBy, ResultState = cont.State,
+                                PassedThrough = passedThrough, ResultState = cont.State,
                                 LeadIn = cont.LeadInCells,
                                 Resumes = r.OffersResume,
                             };
@@ -401,7 +401,7 @@ public static class DiscMapBuilder
             if (pgc == null)
                 continue;
             foreach (var c in pgc.Cells)
-                if (!c.IsAngleBlock || c.BlockMode == 1)
+                if (!c.IsAngleBlock || c.BlockMode == (int)CellBlockMode.First)
                     sb.Append(c.FirstSector).Append('-').Append(c.LastSector).Append(',');
         }
         return sb.ToString();
@@ -415,7 +415,7 @@ public static class DiscMapBuilder
         var theirs = original.Pgcns
             .Select(p => disc.GetPgc(DvdDomain.Title, original.Vtsn, p))
             .Where(p => p != null)
-            .SelectMany(p => p!.Cells.Where(c => !c.IsAngleBlock || c.BlockMode == 1))
+            .SelectMany(p => p!.Cells.Where(c => !c.IsAngleBlock || c.BlockMode == (int)CellBlockMode.First))
             .Select(c => (c.FirstSector, c.LastSector))
             .ToHashSet();
         var own = new List<DvdCellRef>();
@@ -427,7 +427,7 @@ public static class DiscMapBuilder
             for (var i = 0; i < pgc.Cells.Count; i++)
             {
                 var c = pgc.Cells[i];
-                if (c.IsAngleBlock && c.BlockMode != 1)
+                if (c.IsAngleBlock && c.BlockMode != (int)CellBlockMode.First)
                     continue;
                 // Cells are deduplicated by sector range within the title as well, so a range that
                 // repeats is listed once with its first PGC and cell.
@@ -444,16 +444,16 @@ public static class DiscMapBuilder
     /// </summary>
     static double CellOverlap(DvdDisc disc, DvdTitleInfo a, DvdTitleInfo b)
     {
-        static HashSet<(uint, uint)> S(DvdDisc d, DvdTitleInfo t) => t.Pgcns
+        static HashSet<(uint, uint)> PlayedRanges(DvdDisc d, DvdTitleInfo t) => t.Pgcns
             .Select(p => d.GetPgc(DvdDomain.Title, t.Vtsn, p))
             .Where(p => p != null)
             // Cells of different camera angles are never played at once,
             // so only the first cell of an angle block counts.
-            .SelectMany(p => p!.Cells.Where(c => !c.IsAngleBlock || c.BlockMode == 1))
+            .SelectMany(p => p!.Cells.Where(c => !c.IsAngleBlock || c.BlockMode == (int)CellBlockMode.First))
             .Select(c => (c.FirstSector, c.LastSector))
             .ToHashSet();
-        var sa = S(disc, a);
-        var sb = S(disc, b);
+        var sa = PlayedRanges(disc, a);
+        var sb = PlayedRanges(disc, b);
         // The overlap is measured over the larger span, so a short title fully contained in a long
         // one scores low. Example: 100 shared sectors against spans of 100 and 400 gives 0.25. Two
         // empty titles give 0, not a division by zero.
@@ -525,12 +525,12 @@ public static class DiscMapBuilder
                 if (!pgcs.Contains(p.Pgcn))
                     pgcs.Add(p.Pgcn);
             var pgcStart = new Dictionary<int, TimeSpan>();
-            var title = TimeSpan.Zero;
+            var titleDuration = TimeSpan.Zero;
             foreach (var pn in pgcs)
             {
                 // pgcs was built from the same ptts, so every chapter's PGC has an entry here.
-                pgcStart[pn] = title;
-                title += disc.GetPgc(DvdDomain.Title, t.Vtsn, pn)?.Duration ?? TimeSpan.Zero;
+                pgcStart[pn] = titleDuration;
+                titleDuration += disc.GetPgc(DvdDomain.Title, t.Vtsn, pn)?.Duration ?? TimeSpan.Zero;
             }
 
             // Chapter start is the PGC's offset within the title plus the programme's offset
@@ -544,7 +544,7 @@ public static class DiscMapBuilder
                 VtsTtn = t.VtsTtn,
                 ChapterCount = ptts.Count,
                 AngleCount = t.AngleCount,
-                Duration = title,
+                Duration = titleDuration,
                 ChapterStarts = starts,
                 Pgcns = pgcs,
             });

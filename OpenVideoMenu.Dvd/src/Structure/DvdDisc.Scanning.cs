@@ -18,16 +18,16 @@ public sealed partial class DvdDisc
     public int ParentalLevel { get; set; } = 15;
 
     /// <summary>The scanning player's audio stream (SPRM 1).</summary>
-    public byte AudioStreams() => _audio;
+    public byte AudioStream() => _audio;
 
     /// <summary>Sets the scanning player's audio stream (SPRM 1).</summary>
-    public void AudioStreams(byte stream) => _audio = stream;
+    public void AudioStream(byte stream) => _audio = stream;
 
     /// <summary>The scanning player's sub-picture stream (SPRM 2; 62 = none).</summary>
-    public byte SubpictureStreams() => _subpicture;
+    public byte SubpictureStream() => _subpicture;
 
     /// <summary>Sets the scanning player's sub-picture stream (SPRM 2).</summary>
-    public void SubpictureStreams(byte stream) => _subpicture = stream;
+    public void SubpictureStream(byte stream) => _subpicture = stream;
 
     /// <summary>The first sector of the VOBU holding a title sector, the unit a player scans to.</summary>
     /// <returns>The VOBU's start; the sector itself when no title cell holds it.</returns>
@@ -128,7 +128,7 @@ public sealed partial class DvdDisc
         while (starts.Count < 100_000 && ReadTitleSectors(vtsn, sector, sector) is { } pack)
         {
             starts.Add(sector);
-            var next = NavPackReader.NextVobuForDebug(pack);
+            var next = NavPackReader.NextVobuOffset(pack);
             if (sector >= cell.LastVobuStartSector || next == 0 || sector + next + 1 > cell.LastSector) break;
             sector += next + 1;
         }

@@ -21,7 +21,7 @@ public sealed class CellPlayback
     /// This holds for every cell inside an angle block, including the first one (BlockMode 1). The
     /// start, middle and end are told apart by BlockMode.
     /// </summary>
-    public bool IsAngleBlock => BlockType == 1 && BlockMode != 0;
+    public bool IsAngleBlock => BlockType == 1 && BlockMode != (int)CellBlockMode.Normal;
 }
 
 public sealed class Pgc
@@ -71,7 +71,7 @@ public sealed class Pgc
             var c = Cells[i - 1];
             // Cells in an angle block other than the first one (BlockMode 1) are skipped, so each
             // angle's time is counted once and not once per angle.
-            if (c.IsAngleBlock && c.BlockMode != 1) continue;
+            if (c.IsAngleBlock && c.BlockMode != (int)CellBlockMode.First) continue;
             t += c.Duration;
         }
         return t;

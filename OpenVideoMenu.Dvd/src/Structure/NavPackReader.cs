@@ -177,7 +177,7 @@ public static class NavPackReader
     public static bool TryLocatePciForDebug(byte[] b, out int pciStart) => TryLocatePci(b, out pciStart);
 
     /// <summary>Debug introspection: the VOBU end read from a pack buffer, 0 if none.</summary>
-    public static uint NextVobuForDebug(byte[] b) => TryReadVobuEnd(b, out var x) ? x : 0;
+    public static uint NextVobuOffset(byte[] b) => TryReadVobuEnd(b, out var x) ? x : 0;
 
     private static bool TryReadVobuEnd(byte[] b, out uint vobuEnd)
     {
@@ -282,7 +282,7 @@ public static class NavPackReader
         var ptm = ReadU32(b, pci + 98);
         // Example: 900,000 ticks after the cell start gives 10 seconds. A time at or before the
         // start, or 600 seconds or more after it, falls back to zero.
-        var btnPtm = cellStartPtm == 0 || ptm <= cellStartPtm || ptm - cellStartPtm >= 54_000_000
+        var buttonsAt = cellStartPtm == 0 || ptm <= cellStartPtm || ptm - cellStartPtm >= 54_000_000
             ? TimeSpan.Zero
             : TimeSpan.FromSeconds((ptm - cellStartPtm) / 90_000.0);
         var untilRaw = ReadU32(b, pci + 102);
@@ -299,7 +299,7 @@ public static class NavPackReader
         {
             Buttons = buttons,
             ColorTables = colorTables,
-            ButtonsAt = btnPtm,
+            ButtonsAt = buttonsAt,
             ButtonsUntil = btnUntil,
             ForcedSelect = forcedSelect is >= 1 and <= 36 ? forcedSelect : 0,
             ForcedActivate = forcedActivate is >= 1 and <= 36 ? forcedActivate : 0,
