@@ -10,10 +10,10 @@ public static class ExistingRip
 
     /// <summary>A rip made before this catalogue: a folder of the right name. Look, do not attach
     /// blindly. By name (what we would have made, then), then by length (anything unmatched)</summary>
-    /// <param name="duration">The length of a file: the method calls ffprobe, the test is handed a number</param>
+    /// <param name="probeDuration">The length of a file: the method calls ffprobe, the test is handed a number</param>
     public static async Task<List<string>> AttachAsync(
         IReadOnlyList<RipJob> jobs, string root,
-        Func<string, CancellationToken, Task<TimeSpan?>> duration, CancellationToken ct = default)
+        Func<string, CancellationToken, Task<TimeSpan?>> probeDuration, CancellationToken ct = default)
     {
         List<string> notes = [];
         HashSet<string> used = new(StringComparer.OrdinalIgnoreCase);
@@ -47,7 +47,7 @@ public static class ExistingRip
             return notes;
         List<(string File, TimeSpan Length)> lengths = [];
         foreach (string file in candidates)
-            if (await duration(file, ct) is { } d)
+            if (await probeDuration(file, ct) is { } d)
                 lengths.Add((file, d));
         foreach (RipJob job in left)
         {
@@ -70,8 +70,8 @@ public static class ExistingRip
     /// <summary>A file with this exact name, in the folder it would have been made in, then,  or beside it</summary>
     internal static string? ByName(string relativePath, string root)
     {
-        string module = Path.ChangeExtension(relativePath, null);
-        string[] parts = module.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        string pathWithoutExtension = Path.ChangeExtension(relativePath, null);
+        string[] parts = pathWithoutExtension.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         for (int i = 0; i < parts.Length; i++)
         {
             // Drops leading path parts one at a time: for a/b/c under root it tries root/a/b/c,

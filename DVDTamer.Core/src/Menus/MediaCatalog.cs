@@ -73,7 +73,7 @@ public sealed class MediaCatalog
         : j.Role == ContentRole.Movie ? "feature"
         : j.Role == ContentRole.Episode ? $"s{j.Season ?? 1:00}e{j.Episode ?? 0:00}"
         : j.OrphanPgc is { } o ? $"vts{o.Vts}-pgc{o.Pgc}"
-        : j.OwnCellsOf is { } vtsn ? $"title{vtsn}-own-cells"
+        : j.OwnCellsOf is { } ttn ? $"title{ttn}-own-cells"
         : $"title{j.DvdTitle}" + (j.IsWholeTitle ? "" : $"-ch{j.StartChapter}");
 
     static string Unique(string id, HashSet<string> used)
@@ -176,7 +176,7 @@ public sealed class MediaCatalog
         }
         // With no rip of the title at all, a chapter-1 entry whose title runs as long as all the
         // episodes together is taken to be the disc's own play-all.
-        if (chapter == 1 && _map.GetTitle(ttn) is { } title && IsPlayAllOfEpisodes(title) is { Count: > 1 } all)
+        if (chapter == 1 && _map.GetTitle(ttn) is { } title && EpisodesPlayedAllBy(title) is { Count: > 1 } all)
             return PlayAll(all);
         return null;
     }
@@ -213,16 +213,16 @@ public sealed class MediaCatalog
     public static MenuManifestBuilder Builder(DvdDisc disc, DiscMap map, DiscPlanner planner,
         MediaCatalog catalog, MenuExportLevel level, bool keepsDiscTracks)
     {
-        var m = planner.Identity;
+        var identity = planner.Identity;
         var ids = new Dictionary<string, string>();
-        if (m.TmdbId is { } tmdb) ids["tmdb"] = tmdb.ToString();
-        if (m.TvdbId is { } tvdb) ids["tvdb"] = tvdb.ToString();
+        if (identity.TmdbId is { } tmdb) ids["tmdb"] = tmdb.ToString();
+        if (identity.TvdbId is { } tvdb) ids["tvdb"] = tvdb.ToString();
         var cells = catalog.CellIndex(disc);
         return new(disc, map, catalog.Media(), cells, new()
         {
-            Title = m.Title, Year = m.Year,
-            Season = m.Kind == DiscKind.TvShow ? m.Season : null,
-            Volume = m.Kind == DiscKind.TvShow ? m.DiscNumber : null, Ids = ids,
+            Title = identity.Title, Year = identity.Year,
+            Season = identity.Kind == DiscKind.TvShow ? identity.Season : null,
+            Volume = identity.Kind == DiscKind.TvShow ? identity.DiscNumber : null, Ids = ids,
             Generator = Generator,
             MenuHeading = node => planner.LabelsFor(node)?.Headings
                 .Select(h => DiscPlanner.CleanLabel(h.Text))
@@ -289,9 +289,9 @@ public sealed class MediaCatalog
 
         // Own-cells copies are left out; extras behind a hidden button or an unreachable
         // title are shelved under hidden features.
-        var reachable = _items.Where(m => m.Job.OwnCellsOf is null).ToList();
-        var surfaced = reachable.Where(Surfaced).ToList();
-        foreach (var m in reachable.Except(surfaced))
+        var listed = _items.Where(m => m.Job.OwnCellsOf is null).ToList();
+        var surfaced = listed.Where(Surfaced).ToList();
+        foreach (var m in listed.Except(surfaced))
             hidden.Add(Item(m));
 
         var movies = surfaced.Where(m => m.Job.Role == ContentRole.Movie).ToList();
@@ -337,7 +337,7 @@ public sealed class MediaCatalog
     /// The disc's episodes, in order, when their running times sum to the title's own playtime
     /// within a minute or 3%; otherwise none.
     /// </summary>
-    List<CatalogMedia>? IsPlayAllOfEpisodes(DvdTitleInfo title)
+    List<CatalogMedia>? EpisodesPlayedAllBy(DvdTitleInfo title)
     {
         var episodes = Episodes().ToList();
         if (episodes.Count < 2) return null;

@@ -116,11 +116,11 @@ public static class MenuExporter
     /// Every title set the jobs came from must read back as video; when menus are read too,
     /// one menu that reads back is enough, and only menus that exist but can't be read fail.</summary>
     internal static void EnsureReadable(DvdDisc disc, DiscMap map,
-        IEnumerable<RipJob> of, bool reads_menus)
+        IEnumerable<RipJob> jobs, bool reads_menus)
     {
         // An orphan PGC's own title set wins over its title's. Jobs whose title isn't in the map
         // give null and are dropped by OfType.
-        var vtsns = of.Select(j => j.OrphanPgc?.Vts ?? map.GetTitle(j.DvdTitle)?.Vtsn)
+        var vtsns = jobs.Select(j => j.OrphanPgc?.Vts ?? map.GetTitle(j.DvdTitle)?.Vtsn)
             .OfType<int>().Distinct().ToList();
         foreach (var vtsn in vtsns)
         {

@@ -878,7 +878,7 @@ public sealed class DiscPlanner(DiscMap map, DiscIdentity identity)
                 // none.
                 job.Part = isFeature ? FeaturePart : null;
                 if (job.NameManual) job.NameSource = NameSource.Manual;
-                else if (job.IsWholeTitle && Map.GetTitle(job.DvdTitle) is { } at && IsAlternateVersion(at))
+                else if (job.IsWholeTitle && Map.GetTitle(job.DvdTitle) is { } title && IsAlternateVersion(title))
                 { job.Version = VersionName(job.SourceLabel); job.NameSource = source; }
                 else if (isFeature && job.Part is null && Identity.DiscNumber is { } disc && disc > 1)
                 { job.Version = $"Disc {disc}"; job.NameSource = NameSource.Placeholder; }

@@ -78,14 +78,14 @@ public static class MenuLabeler
                 {
                     continue;
                 }
-                bool rowRight = SameRow(rect, p);
+                bool sameRow = SameRow(rect, p);
                 // Right-side caption: it must start past the button's midpoint and within 260
                 // pixels of its right edge; its gap is the sort order, so it wins ties.
-                if (rowRight && p.X >= rect.X + rect.Width / 2 && p.X - rect.Right < 260)
+                if (sameRow && p.X >= rect.X + rect.Width / 2 && p.X - rect.Right < 260)
                 {
                     candidates.Add((num, line, l.Text, Math.Max(0, p.X - rect.Right))); // Just right of the button.
                 }
-                else if (rowRight && p.X < rect.X && p.Right <= rect.X + rect.Width / 2 && rect.X - p.Right < 120)
+                else if (sameRow && p.X < rect.X && p.Right <= rect.X + rect.Width / 2 && rect.X - p.Right < 120)
                 {
                     // Left-side captions rank 40 behind a right-side one at the same gap, so a
                     // caption to the right is preferred.

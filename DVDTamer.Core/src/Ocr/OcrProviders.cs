@@ -70,7 +70,7 @@ public static class OcrProviders
         var best = choice == OcrProviderChoice.Auto ? Local : null;
         // Azure first when it's configured, with the best local engine as its fallback.
         var combined = azure.IsAvailable(out _) ? (best is null ? (IOcrProvider)azure : new FallbackOcrProvider(azure, best)) : best;
-        var local = choice switch
+        var chosen = choice switch
         {
             OcrProviderChoice.None => null,
             OcrProviderChoice.Azure => azure,
@@ -79,7 +79,7 @@ public static class OcrProviders
             _ => combined
         };
 
-        if (local == null)
+        if (chosen == null)
         {
             // Called only to get Tesseract's install hint for the message below; its result is
             // ignored.
@@ -94,11 +94,11 @@ public static class OcrProviders
         }
         // An explicit choice such as Azure or Tesseract can exist and still be unusable, so its
         // own reason is passed on.
-        if (!local.IsAvailable(out var unavailableReason))
+        if (!chosen.IsAvailable(out var unavailableReason))
         {
             reason = unavailableReason;
             return null;
         }
-        return local;
+        return chosen;
     }
 }

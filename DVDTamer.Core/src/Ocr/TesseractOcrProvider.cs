@@ -76,7 +76,7 @@ public sealed class TesseractOcrProvider : IOcrProvider
     {
         var lines = new List<OcrLine>();
         List<OcrWord>? words = null;
-        (int Block, int Par, int Region, int Line)? paragraph = null;
+        (int Page, int Block, int Paragraph, int Line)? lineKey = null;
         void Close()
         {
             if (words is { Count: > 0 })
@@ -111,10 +111,10 @@ public sealed class TesseractOcrProvider : IOcrProvider
             // Columns 1 to 4 are the page, block, paragraph and line numbers; a change in any of
             // them starts a new OcrLine.
             var current = (int.Parse(cols[1]), int.Parse(cols[2]), int.Parse(cols[3]), int.Parse(cols[4]));
-            if (paragraph != current)
+            if (lineKey != current)
             {
                 Close();
-                paragraph = current;
+                lineKey = current;
             }
             (words ??= new List<OcrWord>()).Add(new OcrWord(text, new PixelRect(x, y, w, h).Scale(scale, scale)));
         }

@@ -66,14 +66,14 @@ internal sealed class AudioEdges
         if (!output.CanSeek || !output.CanRead || _lastPack.Count == 0) return;
         var here = output.Position;
         var pack = new byte[Sector];
-        foreach (var (at, position) in _lastPack)
+        foreach (var (tag, position) in _lastPack)
         {
             output.Position = position;
             // A short read means the pack is not whole in the output, so it is left alone.
             if (output.Read(pack, 0, Sector) != Sector) continue;
             var keep = -1;
             foreach (var (headerAt, subTag) in AudioPackets(pack))
-                if (subTag == at) keep = headerAt;
+                if (subTag == tag) keep = headerAt;
             if (keep >= 0 && TrimTail(pack, keep))
             {
                 Cut++;
@@ -120,21 +120,21 @@ internal sealed class AudioEdges
         var (payload, end) = Bounds(pack, at);
         // Byte 1 counts frames starting here; bytes 2-3 point at the first, counted from byte 3.
         var units = pack[payload + 1];
-        var pts = (pack[payload + 2] << 8) | pack[payload + 3];
-        if (units == 0 || pts == 0 || payload + 3 + pts > end)
+        var firstFramePointer = (pack[payload + 2] << 8) | pack[payload + 3];
+        if (units == 0 || firstFramePointer == 0 || payload + 3 + firstFramePointer > end)
         {
             // No frame starts here, so the packet is turned into padding.
             pack[at + 3] = 0xbe;
             return Lead.Piece;
         }
         // The pointer sits on the frame's first byte already.
-        if (pts == 1) return Lead.Whole;
+        if (firstFramePointer == 1) return Lead.Whole;
         // After the cut the first frame follows the pointer bytes directly, so the pointer becomes
         // 1.
         pack[payload + 2] = 0;
         pack[payload + 3] = 1;
-        // Bytes from payload+4 up to the first frame, pts-1 of them, are the partial frame.
-        Remove(pack, at, payload + 4, pts - 1);
+        // Bytes from payload+4 up to the first frame, firstFramePointer-1 of them, are the partial frame.
+        Remove(pack, at, payload + 4, firstFramePointer - 1);
         return Lead.Cut;
     }
 
@@ -147,10 +147,10 @@ internal sealed class AudioEdges
         var (payload, end) = Bounds(pack, at);
         var sub = pack[payload];
         var units = pack[payload + 1];
-        var pts = (pack[payload + 2] << 8) | pack[payload + 3];
-        if (units == 0 || pts == 0) return false;
+        var firstFramePointer = (pack[payload + 2] << 8) | pack[payload + 3];
+        if (units == 0 || firstFramePointer == 0) return false;
         // The first whole frame, reached the same way the pointer is read in TrimLead.
-        var frame = payload + 3 + pts;
+        var frame = payload + 3 + firstFramePointer;
         for (var n = 0; n < units && frame < end; n++)
         {
             var size = FrameSize(pack.Slice(frame, end - frame), sub);

@@ -103,19 +103,19 @@ public sealed class DvdRipper
 
             // Language metadata so a player's auto-select has something to
             // match; audio titles so the track's name survives in the file.
-            var ai = 0; var si = 0;
+            var audioIndex = 0; var subtitleIndex = 0;
             foreach (var t in tracks)
             {
                 if (t.Kind == 'a')
                 {
-                    args.AddRange([$"-metadata:s:a:{ai}", $"language={Language(t.Language)}"]);
-                    args.AddRange([$"-metadata:s:a:{ai}", $"title={t.Title}"]);
-                    ai++;
+                    args.AddRange([$"-metadata:s:a:{audioIndex}", $"language={Language(t.Language)}"]);
+                    args.AddRange([$"-metadata:s:a:{audioIndex}", $"title={t.Title}"]);
+                    audioIndex++;
                 }
                 else if (t.Kind == 's')
                 {
-                    args.AddRange([$"-metadata:s:s:{si}", $"language={Language(t.Language)}"]);
-                    si++;
+                    args.AddRange([$"-metadata:s:s:{subtitleIndex}", $"language={Language(t.Language)}"]);
+                    subtitleIndex++;
                 }
             }
             // Captions wear the lead audio's language code and say what
@@ -124,8 +124,8 @@ public sealed class DvdRipper
             {
                 var lead = tracks.FirstOrDefault(t => t.Kind == 'a')?.Language ?? "en";
                 // The caption stream is mapped after all disc subtitles, so its subtitle index is
-                // the count si reached in the loop above.
-                args.AddRange([$"-metadata:s:s:{si}", $"language={Language(lead)}", $"-metadata:s:s:{si}", "title=Closed captions"]);
+                // the count subtitleIndex reached in the loop above.
+                args.AddRange([$"-metadata:s:s:{subtitleIndex}", $"language={Language(lead)}", $"-metadata:s:s:{subtitleIndex}", "title=Closed captions"]);
             }
             // Subtitles default off; the player's preference decides whether
             // one shows.
@@ -139,7 +139,7 @@ public sealed class DvdRipper
                 throw new InvalidOperationException($"ffmpeg couldn't write title {title.Ttn}'s MKV: "
                     + (errors.LastOrDefault(e => e.Contains("rror", StringComparison.Ordinal)) ?? errors.LastOrDefault() ?? $"exit {code}"));
             progress?.Report(new RipProgress("Done", 1));
-            return new DvdRipResult(output, read.Duration, read.Chapters.Count, ai, si,
+            return new DvdRipResult(output, read.Duration, read.Chapters.Count, audioIndex, subtitleIndex,
                 hasCaptions, read.Discontinuities, notes, read);
         }
         finally
@@ -227,12 +227,12 @@ public sealed class DvdRipper
     /// 200 000 000.</summary>
     internal static (long Probesize, long Analyze) ProbeLimits(DvdTitleStream read)
     {
-        const long rescueFloor = 200_000_000;
+        const long probesizeFloor = 200_000_000;
         // A 4 GB read gives 4 016 000 000 bytes; anything under 184 MB ends up at the 200 000 000
         // floor instead.
         var probesize = read.Bytes + 16_000_000;
-        if (probesize < rescueFloor)
-            probesize = rescueFloor;
+        if (probesize < probesizeFloor)
+            probesize = probesizeFloor;
         const long analyzeFloor = 200_000_000;
         // Whole seconds are truncated before the minute is added, then turned to microseconds: a
         // 95.7 s title gives (95+60)·1 000 000 = 155 000 000, raised to the 200 000 000 floor.
@@ -293,14 +293,14 @@ public sealed class DvdRipper
         // centre.
         var pal = string.Join(", ", Enumerable.Range(0, 16).Select(i =>
         {
-            var argb = i < palette.Count ? (int)palette[i] : 0;
+            var ycrcb = i < palette.Count ? (int)palette[i] : 0;
             // Each disc entry packs Y, Cr and Cb into the low three bytes, so the top byte is
             // ignored and the names here follow that layout rather than ARGB.
-            var (y, cr, cb) = ((double)((argb >> 16) & 255), (double)((argb >> 8) & 255), (double)(argb & 255));
-            // Studio-free YCbCr to RGB: v, u and w are red, green and blue. For example Y=235,
+            var (y, cr, cb) = ((double)((ycrcb >> 16) & 255), (double)((ycrcb >> 8) & 255), (double)(ycrcb & 255));
+            // Studio-free YCbCr to RGB: r, g and b are red, green and blue. For example Y=235,
             // Cr=Cb=128 gives 235,235,235, written as "ebebeb".
-            var (v, u, w) = (y + 1.402 * (cr - 128), y - 0.344136 * (cb - 128) - 0.714136 * (cr - 128), y + 1.772 * (cb - 128));
-            return $"{ToByte(v):x2}{ToByte(u):x2}{ToByte(w):x2}";
+            var (r, g, b) = (y + 1.402 * (cr - 128), y - 0.344136 * (cb - 128) - 0.714136 * (cr - 128), y + 1.772 * (cb - 128));
+            return $"{ToByte(r):x2}{ToByte(g):x2}{ToByte(b):x2}";
         }));
         return Encoding.ASCII.GetBytes($"size: {width}x{height}\npalette: {pal}\n");
     }

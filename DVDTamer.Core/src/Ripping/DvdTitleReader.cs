@@ -64,7 +64,7 @@ public static class DvdTitleReader
         // Progress counts sectors of every listed cell, repeats included, so it may never reach 1
         // when cells are skipped as repeats.
         long total = items.Sum(c => (long)c.Cell.LastSector - c.Cell.FirstSector + 1), done = 0;
-        void Read(long sectors) { done += sectors; progress?.Report(Math.Min(1, (double)done / Math.Max(1, total))); }
+        void Advance(long sectors) { done += sectors; progress?.Report(Math.Min(1, (double)done / Math.Max(1, total))); }
         var shift = new Shifter();
         int lastChapter = 0;
         var read = new HashSet<(uint First, uint Last)>();
@@ -92,8 +92,8 @@ public static class DvdTitleReader
 
             // The quick plan is tried only when nothing is being written; if it declines, the cell
             // is walked unit by unit.
-            if (output is not null || !PlanCellQuickly(disc, title.Vtsn, item.Cell, result.IfoScale, shift, result, Read))
-                CopyCell(disc, title.Vtsn, item.Cell, output, shift, result, ct, Read);
+            if (output is not null || !PlanCellQuickly(disc, title.Vtsn, item.Cell, result.IfoScale, shift, result, Advance))
+                CopyCell(disc, title.Vtsn, item.Cell, output, shift, result, ct, Advance);
 
             // A cell the disc holds for a fixed time, and a chain that does too, leaves the picture
             // frozen. Don't join the next unit's audio to what played before the still; the clock
@@ -174,10 +174,10 @@ public static class DvdTitleReader
                 {
                     int first = c;
                     while (first > 1 && pgc.Cells[first - 1].BlockMode != (int)CellBlockMode.First) first--;
-                    int of = BlockLength(pgc, first);
+                    int blockSize = BlockLength(pgc, first);
                     // An angle beyond the block's size falls back to the block's last cell; one
                     // below 1 falls back to its first.
-                    int which = Math.Clamp(angle, 1, of);
+                    int which = Math.Clamp(angle, 1, blockSize);
                     if (c - first + 1 != which) continue;
                 }
 
@@ -309,7 +309,7 @@ public static class DvdTitleReader
     /// </summary>
     static void CopyCell(DvdDisc disc, int vtsn, CellPlayback cell,
         Stream? output, Shifter shift, DvdTitleStream result,
-        CancellationToken ct, Action<long> read)
+        CancellationToken ct, Action<long> advance)
     {
         // A cell normally gives one stretch of sectors. An interleaved cell instead gives a
         // stretch of VOBUs, an ILVU, then jumps to its angle's next ILVU further in.
@@ -322,9 +322,9 @@ public static class DvdTitleReader
             ct.ThrowIfCancellationRequested();
             // An unreadable sector is skipped on its own so one bad sector does not stop the cell.
             if (!ReadSectors(disc, vtsn, s, s, first))
-            { s++; read(1); continue; }
+            { s++; advance(1); continue; }
             if (!Nav.TryParse(first, out var n))
-            { result.StraySectors++; s++; read(1); continue; }
+            { result.StraySectors++; s++; advance(1); continue; }
 
             uint run, next;
             if (n.Interleaved && n.IlvuEnd > 0)
@@ -361,7 +361,7 @@ public static class DvdTitleReader
                     at += unit.VobuEnd + 1;
                 }
                 while (at <= run && ReadSectors(disc, vtsn, at, at, first) && Nav.TryParse(first, out unit));
-                read(run - s + 1);
+                advance(run - s + 1);
                 if (next == uint.MaxValue) break;
                 s = next;
                 continue;
@@ -391,7 +391,7 @@ public static class DvdTitleReader
                 {
                     // Keep the last unit that holds a picture, so the title can end on it and a
                     // still can be shown again.
-                    result.LastUnit = ((byte[])raw.AsSpan(pos, end - pos).ToArray(), w.Start, w.End, shift.Offset);
+                    result.LastUnit = (raw.AsSpan(pos, end - pos).ToArray(), w.Start, w.End, shift.Offset);
                     result.LastUnitIsStill = PictureTypes(result.LastUnit.Value.Unit, 2) is [1];
                     result.PictureShownAt = w.Start + shift.Offset;
                 }
@@ -403,7 +403,7 @@ public static class DvdTitleReader
                 }
                 pos = end;
             }
-            read(run - s + 1);
+            advance(run - s + 1);
             if (next == uint.MaxValue) break;
             s = next;
         }
@@ -415,7 +415,7 @@ public static class DvdTitleReader
     /// unit. Anything else returns false and is walked unit by unit.
     /// </summary>
     static bool PlanCellQuickly(DvdDisc disc, int vtsn, CellPlayback cell, double scale,
-        Shifter shift, DvdTitleStream result, Action<long> read)
+        Shifter shift, DvdTitleStream result, Action<long> advance)
     {
         if (cell.IsAngleBlock
             || cell.LastVobuStartSector < cell.FirstSector
@@ -448,7 +448,7 @@ public static class DvdTitleReader
         // two.
         result.Units += cell.LastVobuStartSector == cell.FirstSector ? 1 : 2;
         shift.StartUnit(a.StartPtm, last.EndPtm);
-        read(cell.LastSector - cell.FirstSector + 1);
+        advance(cell.LastSector - cell.FirstSector + 1);
         return true;
     }
 
@@ -471,12 +471,12 @@ public static class DvdTitleReader
     static void RepeatHeldPicture(ReadOnlySpan<byte> unit, Stream output, Shifter shift, DvdTitleStream result)
     {
         if (unit.Length < Sector || unit[0] != 0 || unit[1] != 0 || unit[2] != 1 || unit[3] != 0xBA) return;
-        long pts = Packs.ReadScr(unit, 4) + shift.Offset;
+        long scr = Packs.ReadScr(unit, 4) + shift.Offset;
         // A held picture is written again only once the clock has moved a full second (90,000
         // ticks) past the last showing.
-        if (pts - result.PictureShownAt < Clock) return;
-        WritePicture(output, result, pts);
-        result.PictureShownAt = pts;
+        if (scr - result.PictureShownAt < Clock) return;
+        WritePicture(output, result, scr);
+        result.PictureShownAt = scr;
         result.PicturesRepeated++;
     }
 
@@ -567,7 +567,7 @@ public static class DvdTitleReader
             if (pack.Length < 14 || pack[0] != 0 || pack[1] != 0 || pack[2] != 1 || pack[3] != 0xBA) return 0;
             if ((pack[4] & 0xC0) != 0x40) return 0;
 
-            int clipped = 0;
+            int blanked = 0;
             WriteScr(pack, 4, Mod(ReadScr(pack, 4) + offset));
             int p = 14 + (pack[13] & 7);
             while (p + 6 <= pack.Length && pack[p] == 0 && pack[p + 1] == 0 && pack[p + 2] == 1)
@@ -577,8 +577,8 @@ public static class DvdTitleReader
                 int end = Math.Min(pack.Length, p + 6 + len);
                 // The name covers MPEG audio, video and private stream 1 alike: every stream that
                 // carries PES timestamps here.
-                bool video = id is >= 0xC0 and <= 0xEF or 0xBD;
-                if (video && p + 9 <= end)
+                bool timed = id is >= 0xC0 and <= 0xEF or 0xBD;
+                if (timed && p + 9 <= end)
                 {
                     int marks = pack[p + 7] >> 6, header = pack[p + 8];
                     // Only a packet whose PTS flag bits (marks 2 or 3) say it carries a time can
@@ -591,7 +591,7 @@ public static class DvdTitleReader
                     {
                         // Padding id: the packet stays in place and is ignored.
                         pack[p + 3] = 0xBE;
-                        clipped++;
+                        blanked++;
                         p = end;
                         continue;
                     }
@@ -611,7 +611,7 @@ public static class DvdTitleReader
                 }
                 p = end;
             }
-            return clipped;
+            return blanked;
         }
 
         /// <summary>
@@ -657,9 +657,9 @@ public static class DvdTitleReader
                 {
                     // The new length runs exactly to the sector's end; the loop then steps past
                     // the sector by the old length and stops.
-                    int at = pack.Length - p - 6;
-                    pack[p + 4] = (byte)(at >> 8);
-                    pack[p + 5] = (byte)at;
+                    int newLength = pack.Length - p - 6;
+                    pack[p + 4] = (byte)(newLength >> 8);
+                    pack[p + 5] = (byte)newLength;
                     clipped++;
                 }
                 p += 6 + declared;

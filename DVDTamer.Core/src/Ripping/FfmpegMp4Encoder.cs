@@ -59,7 +59,7 @@ public sealed class FfmpegMp4Encoder : IFinalEncoder
     {
         // Stream maps and codec options are collected in separate lists, so every -map comes
         // before the codec options in the final command.
-        var a = new List<string>
+        var args = new List<string>
         {
             "-hide_banner", "-nostdin", "-y", "-nostats",
             "-progress", "pipe:1", "-i", input, "-map", "0:v:0"
@@ -76,11 +76,11 @@ public sealed class FfmpegMp4Encoder : IFinalEncoder
         {
             // Without the probe's list the fallback grabs every audio and
             // subtitle stream, blind to codecs.
-            a.AddRange(["-map", "0:a?"]);
+            args.AddRange(["-map", "0:a?"]);
             codec.AddRange(["-c:a", "copy"]);
             if (pictureSubtitles || textSubtitles)
             {
-                a.AddRange(["-map", "0:s?"]);
+                args.AddRange(["-map", "0:s?"]);
                 // Disposition 0 clears the default flag, so no subtitle track plays automatically.
                 codec.AddRange(["-c:s", "copy", "-disposition:s", "0"]);
             }
@@ -89,37 +89,37 @@ public sealed class FfmpegMp4Encoder : IFinalEncoder
         {
             // Audio copies when the codec is one MP4 will hold, and is
             // re-encoded as AAC otherwise.
-            int a2 = 0;
+            int audioIndex = 0;
             foreach (var s in streams.Where(s => s.Type == "audio"))
             {
-                a.AddRange(["-map", $"0:{s.Index}"]);
+                args.AddRange(["-map", $"0:{s.Index}"]);
                 codec.AddRange(Mp4Audio.Contains(s.Codec)
-                    ? [$"-c:a:{a2}", "copy"]
-                    : [$"-c:a:{a2}", "aac", $"-b:a:{a2}", "256k"]);
-                a2++;
+                    ? [$"-c:a:{audioIndex}", "copy"]
+                    : [$"-c:a:{audioIndex}", "aac", $"-b:a:{audioIndex}", "256k"]);
+                audioIndex++;
             }
             // Text subtitles become mov_text and DVD bitmap subtitles are
             // copied, each only when this attempt allows it; any other
             // subtitle codec is left out.
-            int s2 = 0;
+            int subtitleIndex = 0;
             foreach (var s in streams.Where(s => s.Type == "subtitle"))
             {
                 bool text = TextSubtitles.Contains(s.Codec);
                 bool bitmap = s.Codec.Equals("dvd_subtitle", StringComparison.OrdinalIgnoreCase);
                 if ((text && textSubtitles) || (bitmap && pictureSubtitles))
                 {
-                    a.AddRange(["-map", $"0:{s.Index}"]);
-                    codec.AddRange([$"-c:s:{s2}", text ? "mov_text" : "copy",
-                        $"-disposition:s:{s2}", "0"]);
-                    s2++;
+                    args.AddRange(["-map", $"0:{s.Index}"]);
+                    codec.AddRange([$"-c:s:{subtitleIndex}", text ? "mov_text" : "copy",
+                        $"-disposition:s:{subtitleIndex}", "0"]);
+                    subtitleIndex++;
                 }
             }
         }
-        a.AddRange(codec);
+        args.AddRange(codec);
         // Chapters come from the input, and faststart moves the index to the front of the file for
         // progressive playback.
-        a.AddRange(["-map_chapters", "0", "-default_mode", "infer_no_subs", "-movflags", "+faststart", output]);
-        return a;
+        args.AddRange(["-map_chapters", "0", "-default_mode", "infer_no_subs", "-movflags", "+faststart", output]);
+        return args;
     }
 
     /// <summary>Parses ffprobe's `csv=p=0` stream listing into streams.</summary>

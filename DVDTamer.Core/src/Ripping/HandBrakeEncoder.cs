@@ -76,7 +76,7 @@ public sealed class HandBrakeEncoder : IFinalEncoder
     public static IReadOnlyList<string> DiscArguments(string presetFile, string presetName,
         string source, int dvdTitle, int firstChapter, int? lastChapter, string output)
     {
-        var a = new List<string>
+        var args = new List<string>
         {
             "--preset-import-file", presetFile,
             "--preset",             presetName,
@@ -88,12 +88,12 @@ public sealed class HandBrakeEncoder : IFinalEncoder
         {
             // With an end chapter the range is "first-last", e.g. 3-7; without one only the start
             // chapter number is passed.
-            a.AddRange(["-c", lastChapter is { } last
+            args.AddRange(["-c", lastChapter is { } last
                 ? $"{firstChapter}-{last}"
                 : firstChapter.ToString(CultureInfo.InvariantCulture)]);
         }
-        a.AddRange(["-o", output]);
-        return a;
+        args.AddRange(["-o", output]);
+        return args;
     }
 
     /// <summary>

@@ -320,7 +320,7 @@ public static class LocalWork
                 Directory.CreateDirectory(Path.GetDirectoryName(to)!);
                 // The job log is appended to any existing log at the destination, so earlier runs'
                 // entries are kept.
-                if (name.Equals("dvdtamer-log.jsonl", StringComparison.OrdinalIgnoreCase))
+                if (name.Equals(RipQueueRunner.OutputLogName, StringComparison.OrdinalIgnoreCase))
                 {
                     await File.AppendAllTextAsync(to, await File.ReadAllTextAsync(file, ct), ct);
                 }

@@ -178,12 +178,11 @@ public static class VlcLocator
         // When the root has no plugins subfolder, the root itself is taken as the plugin path, as
         // with the macOS plugins directory listed above.
         var pluginPath = Path.Combine(root, "plugins");
-        var libPath = root;
         return new VlcDiscoveryResult(
             Found: true,
             VlcRoot: root,
             PluginPath: Directory.Exists(pluginPath) ? pluginPath : root,
-            LibPath: libPath,
+            LibPath: root,
             Message: message);
     }
 

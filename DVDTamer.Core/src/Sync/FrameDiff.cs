@@ -58,8 +58,8 @@ public sealed class FrameDiff
         if (before.Count == 0 || after.Count == 0)
             throw new ArgumentException("Need at least one frame on each side.");
 
-        var count = width + 1;
-        var integral = new int[(height + 1) * count];
+        var stride = width + 1;
+        var integral = new int[(height + 1) * stride];
 
         for (int y = 0; y < height; y++)
         {
@@ -80,23 +80,23 @@ public sealed class FrameDiff
                 {
                     // The weights sum to 256, so >>8 keeps luma in 0..255. Example: 255,255,255
                     // gives 255.
-                    int cr = (before[i][o + 2] * 77 + before[i][o + 1] * 150 + before[i][o] * 29) >> 8;
+                    int luma = (before[i][o + 2] * 77 + before[i][o + 1] * 150 + before[i][o] * 29) >> 8;
                     // Chroma here is the offset-1 byte minus the mean of the other two, in the
                     // range -255..255.
-                    int cb = before[i][o + 1] - (before[i][o] + before[i][o + 2]) / 2;
-                    bMin = Math.Min(bMin, cr); bMax = Math.Max(bMax, cr);
-                    sum += cr;
-                    min = Math.Min(min, cb); max = Math.Max(max, cb);
-                    csum += cb;
+                    int chroma = before[i][o + 1] - (before[i][o] + before[i][o + 2]) / 2;
+                    bMin = Math.Min(bMin, luma); bMax = Math.Max(bMax, luma);
+                    sum += luma;
+                    min = Math.Min(min, chroma); max = Math.Max(max, chroma);
+                    csum += chroma;
                 }
                 for (int i = 0; i < after.Count; i++)
                 {
-                    int cr = (after[i][o + 2] * 77 + after[i][o + 1] * 150 + after[i][o] * 29) >> 8;
-                    int cb = after[i][o + 1] - (after[i][o] + after[i][o + 2]) / 2;
-                    aMin = Math.Min(aMin, cr); aMax = Math.Max(aMax, cr);
-                    asum += cr;
-                    amin = Math.Min(amin, cb); amax = Math.Max(amax, cb);
-                    acsum += cb;
+                    int luma = (after[i][o + 2] * 77 + after[i][o + 1] * 150 + after[i][o] * 29) >> 8;
+                    int chroma = after[i][o + 1] - (after[i][o] + after[i][o + 2]) / 2;
+                    aMin = Math.Min(aMin, luma); aMax = Math.Max(aMax, luma);
+                    asum += luma;
+                    amin = Math.Min(amin, chroma); amax = Math.Max(amax, chroma);
+                    acsum += chroma;
                 }
 
                 // The pixel must be steady within each run; only then is a
@@ -116,7 +116,7 @@ public sealed class FrameDiff
                 // The row prefix plus the same column one row up builds the summed-area entry. It
                 // holds the changed count of the rectangle from (0,0) up to, but not including,
                 // (x+1,y+1).
-                integral[(y + 1) * count + x + 1] = integral[y * count + x + 1] + row;
+                integral[(y + 1) * stride + x + 1] = integral[y * stride + x + 1] + row;
             }
         }
         return new FrameDiff(integral, null!, width, height);
@@ -131,22 +131,22 @@ public sealed class FrameDiff
         if (a.Length < width * height * 4 || b.Length < width * height * 4)
             throw new ArgumentException("Frame buffers are smaller than width*height*4.");
 
-        var count = width + 1;
-        var integral = new int[(height + 1) * count];
+        var stride = width + 1;
+        var integral = new int[(height + 1) * stride];
         for (int y = 0; y < height; y++)
         {
             int row = 0;
             int o = y * width * 4;
             for (int x = 0; x < width; x++)
             {
-                int cra = (a[o + 2] * 77 + a[o + 1] * 150 + a[o] * 29) >> 8;
-                int crb = (b[o + 2] * 77 + b[o + 1] * 150 + b[o] * 29) >> 8;
+                int lumaA = (a[o + 2] * 77 + a[o + 1] * 150 + a[o] * 29) >> 8;
+                int lumaB = (b[o + 2] * 77 + b[o + 1] * 150 + b[o] * 29) >> 8;
                 // Only offsets 0 and 2 feed the chroma test. Its 72 threshold applies to the sum
                 // of two absolute differences.
                 int chroma = Math.Abs(a[o] - b[o]) + Math.Abs(a[o + 2] - b[o + 2]);
-                if (Math.Abs(cra - crb) >= ChangeThreshold || chroma >= 72)
+                if (Math.Abs(lumaA - lumaB) >= ChangeThreshold || chroma >= 72)
                     row++;
-                integral[(y + 1) * count + x + 1] = integral[y * count + x + 1] + row;
+                integral[(y + 1) * stride + x + 1] = integral[y * stride + x + 1] + row;
                 o += 4;
             }
         }

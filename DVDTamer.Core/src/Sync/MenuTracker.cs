@@ -62,12 +62,11 @@ public sealed class MenuTracker
         if (Status == TrackStatus.PlayingTitle && PlayingTitle?.Ttn == ttn) return;
         // keep the landing we already have when our own state is inside this title;
         // otherwise look the title up on the disc
-        var ownState = State is { Domain: DvdDomain.Title } && PlayingTitle?.Ttn == ttn
+        PlayingTitle = State is { Domain: DvdDomain.Title } && PlayingTitle?.Ttn == ttn
             ? PlayingTitle
             : _map.GetTitle(ttn) is { } info
                 ? new TitleLanding(ttn, info.Vtsn, info.VtsTtn, info.Pgcns.FirstOrDefault(), 1, 1, info.Duration)
                 : null;
-        PlayingTitle = ownState;
         // Only a state outside the title domain is moved into the title; if the jump does not
         // land, the old state is kept.
         if (State is not { Domain: DvdDomain.Title })
@@ -294,22 +293,22 @@ public sealed class MenuTracker
         var (was, wasScore) = scored[1];            // the button that changed second most
         var rest = scored.Skip(2).Select(x => x.score).ToList();
         int restMax = rest.Count > 0 ? rest[0] : 0, restMid = rest.Count > 0 ? rest[rest.Count / 2] : 0;
-        int newSide = Math.Min(nowScore, wasScore);
+        int weakerScore = Math.Min(nowScore, wasScore);
         // Both of the top two must clear the threshold and stand well above the rest: three times
         // the median of the others plus 10, and twice the largest of the others plus 10. With the
         // others at 5 and 20, each of the two needs at least 60.
-        if (newSide < HighlightThreshold || newSide < 3 * (restMid + 10) || newSide < 2 * (restMax + 10))
+        if (weakerScore < HighlightThreshold || weakerScore < 3 * (restMid + 10) || weakerScore < 2 * (restMax + 10))
             return null;
         // Of the two buttons, the one whose neighbour in this direction is the other
         // is where the cursor came from.
-        var incoming = node.GetButton(now)!.Button.Neighbor(dir);
-        var outgoing = node.GetButton(was)!.Button.Neighbor(dir);
+        var nowNeighbor = node.GetButton(now)!.Button.Neighbor(dir);
+        var wasNeighbor = node.GetButton(was)!.Button.Neighbor(dir);
         // Exactly one of the two must point at the other in this direction; if both or neither do,
         // the order cannot be told and nothing is returned.
-        bool willHappen = incoming == was, happened = outgoing == now;
-        if (willHappen == happened) return null;
+        bool nowPointsAtWas = nowNeighbor == was, wasPointsAtNow = wasNeighbor == now;
+        if (nowPointsAtWas == wasPointsAtNow) return null;
         // When 'now' points back at 'was', the cursor came from 'now', so the roles swap.
-        return willHappen ? (now, was) : (was, now);
+        return nowPointsAtWas ? (now, was) : (was, now);
     }
 
     /// <summary>Did the picture change the way "cursor moved from A to B" looks, and how hard?</summary>
