@@ -61,9 +61,6 @@ public sealed class WindowsOcrProvider : IOcrProvider
         double scale = Math.Min(Upscale, OcrEngine.MaxImageDimension / (double)Math.Max(width, height));
         byte[] png = decoded.Resized((int)(width * scale), (int)(height * scale)).ToPng();
 
-        // MaxImageDimension may clamp the upscale.
-        double effectiveScale = Math.Min(Upscale, OcrEngine.MaxImageDimension / (double)Math.Max(width, height));
-
         using var stream = new InMemoryRandomAccessStream();
         await stream.WriteAsync(png.AsBuffer()).AsTask(ct);
         // The write leaves the position at the end, and the decoder would read nothing without
@@ -92,11 +89,11 @@ public sealed class WindowsOcrProvider : IOcrProvider
             // original image. At scale 2, a word at (300,100) sized 80x20 becomes (150,50) sized
             // 40x10.
             var lineBox = new PixelRect((int)x0, (int)y0, (int)(x1 - x0), (int)(y1 - y0))
-                .Scale(1 / effectiveScale, 1 / effectiveScale);
+                .Scale(1 / scale, 1 / scale);
             var words = line.Words.Select(w => new OcrWord(w.Text,
                 new PixelRect((int)w.BoundingRect.X, (int)w.BoundingRect.Y,
                     (int)w.BoundingRect.Width, (int)w.BoundingRect.Height)
-                    .Scale(1 / effectiveScale, 1 / effectiveScale))).ToList();
+                    .Scale(1 / scale, 1 / scale))).ToList();
 
             result.Lines.Add(new OcrLine(line.Text.Trim(), lineBox) { Words = words });
         }

@@ -118,14 +118,14 @@ public sealed class MenuScout
                     log.Write($"  giving up on {charged} (its route keeps playing a title)");
                 }
                 // a short clip may lead on to a menu by itself: let it play out
-                var sub = tracker.PlayingTitle;
+                var playing = tracker.PlayingTitle;
                 // Only clips under 90 seconds are waited out; the wait ends 5 seconds after the
                 // clip's length or as soon as the tracker leaves the title, whichever comes first.
-                if (sub != null && sub.PgcDuration < TimeSpan.FromSeconds(90))
+                if (playing != null && playing.PgcDuration < TimeSpan.FromSeconds(90))
                 {
-                    log.Write($"title {sub.Ttn} is a {sub.PgcDuration.TotalSeconds:0}s clip; letting it play");
+                    log.Write($"title {playing.Ttn} is a {playing.PgcDuration.TotalSeconds:0}s clip; letting it play");
                     var clipStart = clock.Elapsed;
-                    var until = clock.Elapsed + sub.PgcDuration + TimeSpan.FromSeconds(5);
+                    var until = clock.Elapsed + playing.PgcDuration + TimeSpan.FromSeconds(5);
                     while (clock.Elapsed < until && tracker.Status == TrackStatus.PlayingTitle)
                         await Task.Delay(500, ct);
                     await Task.Delay(1000, ct);
@@ -249,11 +249,11 @@ public sealed class MenuScout
                 if (step == null) break;
                 // a press that keeps coming back — after a few laps around it, try another way
                 // instead of running out the guard
-                var pair = (menu.LayoutKey, step.Value.To, step.Value.Button.Button.Number);
-                presses[pair] = presses.GetValueOrDefault(pair) + 1;
-                if (presses[pair] > 3)
+                var route = (menu.LayoutKey, step.Value.To, step.Value.Button.Button.Number);
+                presses[route] = presses.GetValueOrDefault(route) + 1;
+                if (presses[route] > 3)
                 {
-                    if (presses[pair] == 4) log.Write($"  #{step.Value.Button.Button.Number} on {menu.Name} keeps going in circles toward {step.Value.To}; trying another way");
+                    if (presses[route] == 4) log.Write($"  #{step.Value.Button.Button.Number} on {menu.Name} keeps going in circles toward {step.Value.To}; trying another way");
                     failed.Add(step.Value.Button);
                     continue;
                 }
@@ -278,8 +278,7 @@ public sealed class MenuScout
                 }
                 else
                 {
-                    var activated = await sync.GoToButtonAsync(step.Value.Button.Button.Number, activate: true);
-                    moved = activated;
+                    moved = await sync.GoToButtonAsync(step.Value.Button.Button.Number, activate: true);
                     // a menu change the tracker saw counts as a move too
                     if (tracker.Menu != menu) moved = true;
                     if (!moved)
@@ -385,14 +384,14 @@ public sealed class MenuScout
     /// </summary>
     internal static string FixtureDiscName(string source)
     {
-        var interior = Path.GetFileName(Path.GetDirectoryName(source)) ?? "";
-        var volume = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(source))) ?? "";
+        var folder = Path.GetFileName(Path.GetDirectoryName(source)) ?? "";
+        var parentFolder = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(source))) ?? "";
         // A folder named like "Disc 2", "DVD1" or "disk 3", any case, is prefixed with its parent,
         // as "Box Set - Disc 2"; with no folder name at all the source's file name without
         // extension is used.
-        if (System.Text.RegularExpressions.Regex.IsMatch(interior, @"^(disc|disk|dvd)\s*\d+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
-            && volume.Length > 0) return volume + " - " + interior;
-        return interior.Length > 0 ? interior : Path.GetFileNameWithoutExtension(source);
+        if (System.Text.RegularExpressions.Regex.IsMatch(folder, @"^(disc|disk|dvd)\s*\d+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+            && parentFolder.Length > 0) return parentFolder + " - " + folder;
+        return folder.Length > 0 ? folder : Path.GetFileNameWithoutExtension(source);
     }
 
     /// <summary>

@@ -49,9 +49,9 @@ namespace DVDTamer.UI
                 var info = await Services.VlcStartupService.InitializeAsync(splash);
                 if (info.Ready)
                 {
-                    var vlcRoot = info.PluginPath;
-                    if (vlcRoot is not null)
-                        DVDTamer.Core.Services.DvdNavLogger.LogReadiness(System.IO.Path.Combine(vlcRoot, "access"));
+                    var pluginPath = info.PluginPath;
+                    if (pluginPath is not null)
+                        DVDTamer.Core.Services.DvdNavLogger.LogReadiness(System.IO.Path.Combine(pluginPath, "access"));
                     // When the system libVLC is used, no plugin path is passed, which also skips
                     // the stale-cache check below.
                     var firstRunPlugins = DVDTamer.Core.Services.VlcLocator.UsesSystemLibVlc ? null : info.PluginPath;

@@ -105,7 +105,7 @@ public sealed class AboutWindow : Window
         links.Children.Add(Link("discmenu-app.example", () => Open("https://discmenu-app.example")));
         links.Children.Add(Link("support@discmenu-app.example", () => Open("mailto:support@discmenu-app.example")));
 
-        var panel = new StackPanel
+        Content = new StackPanel
         {
             Margin = new Thickness(24),
             Spacing = 14,
@@ -127,7 +127,6 @@ public sealed class AboutWindow : Window
                 close
             }
         };
-        Content = panel;
     }
 
     /// <summary>

@@ -68,8 +68,8 @@ public sealed class DestinationDialog : Window
         _tv = new TextBox { Text = settings.TvFolderName, PlaceholderText = "TV Shows", Width = 170 };
 
         var example = new TextBlock { Foreground = dim, FontSize = 12, TextWrapping = TextWrapping.Wrap };
-        void UpdateExample() => example.Text = Name(_movies, "Movies") + "/Title (Year)/" + "..." +
-            ",  " + Name(_tv, "TV Shows") + "/Show/Season 01/" + "...";
+        void UpdateExample() => example.Text = TextOrDefault(_movies, "Movies") + "/Title (Year)/" + "..." +
+            ",  " + TextOrDefault(_tv, "TV Shows") + "/Show/Season 01/" + "...";
         _movies.TextChanged += (_, _) => UpdateExample();
         _tv.TextChanged += (_, _) => UpdateExample();
         // Fills the example before the first edit; TextChanged alone would leave it empty.
@@ -134,7 +134,7 @@ public sealed class DestinationDialog : Window
         // Shows" when left blank.
         ok.Click += (_, _) => Close(string.IsNullOrWhiteSpace(_path.Text) ? null
             : new DestinationChoice(_path.Text.Trim(), _direct.IsChecked == true,
-                Name(_movies, "Movies"), Name(_tv, "TV Shows")));
+                TextOrDefault(_movies, "Movies"), TextOrDefault(_tv, "TV Shows")));
         var cancel = new Button { Content = "Cancel", Padding = new Thickness(14, 6), IsCancel = true };
         cancel.Click += (_, _) => Close(null);
 
@@ -165,7 +165,7 @@ public sealed class DestinationDialog : Window
     /// Shared by the example text and the result, so the preview always shows the names that OK
     /// will return.
     /// </summary>
-    private static string Name(TextBox box, string fallback) =>
+    private static string TextOrDefault(TextBox box, string fallback) =>
         string.IsNullOrWhiteSpace(box.Text) ? fallback : box.Text.Trim();
 
     /// The nearest existing ancestor of a path, as something the folder picker will open inside.

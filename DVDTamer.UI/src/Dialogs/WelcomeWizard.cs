@@ -274,8 +274,7 @@ public sealed class WelcomeWizard : Window
                 // The test uses whatever is in the fields at click time, so a key can be tried
                 // before it is saved. The closure reads the fields rather than capturing values,
                 // so later edits are also tested.
-                var result = await new AzureOcrProvider(_azureEndpoint, _azureKey).TestConnectionAsync(default);
-                return (result.Item1, result.Item2);
+                return await new AzureOcrProvider(_azureEndpoint, _azureKey).TestConnectionAsync(default);
             });
     }
 

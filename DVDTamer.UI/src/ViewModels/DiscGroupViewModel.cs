@@ -14,20 +14,20 @@ namespace DVDTamer.UI.ViewModels;
 /// </summary>
 public sealed partial class DiscGroupViewModel : ObservableObject, IDisposable
 {
-    public DiscGroupViewModel(string path, string source, DvdDisc disc, DiscMap map, DiscPlanner planner,
+    public DiscGroupViewModel(string sourcePath, string workPath, DvdDisc disc, DiscMap map, DiscPlanner planner,
         string? outputRoot, bool filesDirectly)
     {
-        SourcePath = path;
-        WorkPath = source;
+        SourcePath = sourcePath;
+        WorkPath = workPath;
         Disc = disc;
         Map = map;
         Planner = planner;
         this.outputRoot = outputRoot;
         this.filesDirectly = filesDirectly;
-        var name = Path.GetFileName(path.TrimEnd('\\', '/'));
+        var name = Path.GetFileName(sourcePath.TrimEnd('\\', '/'));
         // A picked VIDEO_TS folder is named after the folder that holds it, an image after its file.
         if (name.Equals("VIDEO_TS", StringComparison.OrdinalIgnoreCase))
-            name = Path.GetFileName(Path.GetDirectoryName(path.TrimEnd('\\', '/'))) ?? name;
+            name = Path.GetFileName(Path.GetDirectoryName(sourcePath.TrimEnd('\\', '/'))) ?? name;
         DisplayName = Path.GetExtension(name).Equals(".iso", StringComparison.OrdinalIgnoreCase)
             ? Path.GetFileNameWithoutExtension(name) : name;
         Items.CollectionChanged += (_, _) =>

@@ -25,7 +25,7 @@ public partial class MainWindowViewModel : ObservableObject
         // Safe to call more than once; a second call keeps the existing engine and player.
         if (LibVLC is not null) return;
         // A stale plugin cache is rebuilt while the engine is created, then marked as fresh.
-        var (engine, meter) = await Task.Run(() =>
+        var (engine, player) = await Task.Run(() =>
         {
             var useCache = pluginPath is not null && System.IO.Directory.Exists(pluginPath) && VlcLocator.PluginCacheStale(pluginPath);
             SystemLibVlc.UseVersionedNames();
@@ -38,7 +38,7 @@ public partial class MainWindowViewModel : ObservableObject
             return (engine, new MediaPlayer(engine));
         });
         LibVLC = engine;
-        MediaPlayer = meter;
+        MediaPlayer = player;
         // VLC raises TitleChanged on its own thread, so the handler is posted to the UI thread
         // before it touches bound state.
         MediaPlayer.TitleChanged += (_, e) => Dispatcher.UIThread.Post(() => OnPlayerTitleChanged(e.Title));
@@ -187,7 +187,7 @@ public partial class MainWindowViewModel : ObservableObject
     private async Task TipSetUpAsync()
     {
         DismissTip();
-        await ShowWelcomeAtAsync(2);
+        await ShowWelcomeAtAsync(WelcomeWizard.PowerUpsPage);
     }
 
     private void CheckQueueTips()
@@ -203,27 +203,27 @@ public partial class MainWindowViewModel : ObservableObject
     private async Task OpenIsoAsync()
     {
         if (MainWindow is null) return;
-        var dlg = await MainWindow.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        var files = await MainWindow.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = "Open DVD ISO",
             AllowMultiple = false,
             FileTypeFilter = [new FilePickerFileType("DVD image") { Patterns = ["*.iso", "*.ISO"] }],
             SuggestedStartLocation = await LastSourceFolderAsync(),
         });
-        if (dlg.Count > 0 && dlg[0].TryGetLocalPath() is { } path) await LoadDiscAsync(path);
+        if (files.Count > 0 && files[0].TryGetLocalPath() is { } path) await LoadDiscAsync(path);
     }
 
     [RelayCommand]
     private async Task OpenFolderAsync()
     {
         if (MainWindow is null) return;
-        var dlg = await MainWindow.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var folders = await MainWindow.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = "Open a folder that contains VIDEO_TS",
             AllowMultiple = false,
             SuggestedStartLocation = await LastSourceFolderAsync(),
         });
-        if (dlg.Count > 0 && dlg[0].TryGetLocalPath() is { } path) await LoadDiscAsync(path);
+        if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } path) await LoadDiscAsync(path);
     }
 
     /// <summary>Where the last opened disc came from, as a place the file pickers start in:
@@ -291,19 +291,19 @@ public partial class MainWindowViewModel : ObservableObject
         {
             // A disc already in the queue comes back as itself: its titles keep their marks and
             // its (possibly user-corrected) plan.
-            var group = QueueGroups.FirstOrDefault(g => (DriveIdentity.Key(g.SourcePath) is { } ka && ka == DriveIdentity.Key(path))
+            var group = QueueGroups.FirstOrDefault(g => (DriveIdentity.Key(g.SourcePath) is { } groupKey && groupKey == DriveIdentity.Key(path))
                 || SamePath(g.SourcePath, path));
             var isNew = group is null;
             DiscMap map;
             if (group is null)
             {
-                var source = await LocalCopyAsync(path, ct);
+                var workPath = await LocalCopyAsync(path, ct);
                 // A newer Open may have cancelled this one while the copy ran; returning here
                 // leaves _current empty for that newer call to fill.
                 if (ct.IsCancellationRequested) return;
                 var (disc, discMap) = await Task.Run(() =>
                 {
-                    var disc = new DvdDisc(source);
+                    var disc = new DvdDisc(workPath);
                     return (disc, DiscMapBuilder.Build(disc));
                 }, ct);
                 // The disc was opened before cancellation was seen, so it is disposed here;
@@ -313,7 +313,7 @@ public partial class MainWindowViewModel : ObservableObject
                     disc.Dispose();
                     return;
                 }
-                group = new DiscGroupViewModel(path, source, disc, discMap, DiscPlanner.Create(discMap),
+                group = new DiscGroupViewModel(path, workPath, disc, discMap, DiscPlanner.Create(discMap),
                     DefaultOutputRoot, SettingsService.Current.LastOutputDirect);
                 // Wire the handlers before the scout, naming or lookups start.
                 group.NamingChanged += NamingChanged;

@@ -84,17 +84,17 @@ public partial class MainWindowViewModel : ObservableObject
         // Writing the loaded fields back raises this same handler, so edits are ignored while the
         // fields are being loaded.
         if (_loadingIdentity || g is null) return;
-        var id = g.Planner.Identity;
-        var kindChanged = id.Kind != (IsTvShow ? DiscKind.TvShow : DiscKind.Movie);
-        id.Kind = IsTvShow ? DiscKind.TvShow : DiscKind.Movie;
-        id.Title = ShowTitle.Trim();
+        var identity = g.Planner.Identity;
+        var kindChanged = identity.Kind != (IsTvShow ? DiscKind.TvShow : DiscKind.Movie);
+        identity.Kind = IsTvShow ? DiscKind.TvShow : DiscKind.Movie;
+        identity.Title = ShowTitle.Trim();
         // A year outside 1881 to 2199, or text that isn't a number, clears the year rather than
         // keeping the old one.
-        id.Year = int.TryParse(Year, out var y) && y is > 1880 and < 2200 ? y : null;
-        id.Season = int.TryParse(Season, out var s) && s > 0 ? s : null;
+        identity.Year = int.TryParse(Year, out var y) && y is > 1880 and < 2200 ? y : null;
+        identity.Season = int.TryParse(Season, out var s) && s > 0 ? s : null;
         // The first episode falls back to 1 when empty or not positive, unlike season, which
         // becomes null.
-        id.FirstEpisode = int.TryParse(FirstEpisode, out var e) && e > 0 ? e : 1;
+        identity.FirstEpisode = int.TryParse(FirstEpisode, out var e) && e > 0 ? e : 1;
         IdentitySource = "edited";
         if (kindChanged) ReclassifyQueue();
         RecomputeNames();
@@ -236,7 +236,7 @@ public partial class MainWindowViewModel : ObservableObject
             {
                 // Progress from a pass that has since been cancelled or restarted is ignored,
                 // since ScoutCts then points at a newer source.
-                if (g.ScoutCts == cts) ScoutClicked(g, p.Read, p.Total);
+                if (g.ScoutCts == cts) ShowScoutProgress(g, p.Read, p.Total);
             }));
             // Any failure in the background pass is only logged; the finish handler below still
             // runs.
@@ -280,7 +280,7 @@ public partial class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>The background reading moved on: show how far it is.</summary>
-    private void ScoutClicked(DiscGroupViewModel g, int read, int total)
+    private void ShowScoutProgress(DiscGroupViewModel g, int read, int total)
     {
         g.ScoutProgress = total > 0 ? $"{read} of {total} menu pages read" : "";
         g.ScoutFraction = total > 0 ? (double)read / total : null;
@@ -313,13 +313,13 @@ public partial class MainWindowViewModel : ObservableObject
         if (!QueueGroups.Contains(g) && g != _current) return;
         // Counts only normally reachable titles that are not junk or duplicates and that still
         // have no label.
-        var normal = g.Map.Titles.Count(t => t.Reach == Reachability.Lives
+        var unlabeled = g.Map.Titles.Count(t => t.Reach == Reachability.Lives
             && t.JunkReason is null && t.DuplicateOf is null
             && g.Planner.LabelForTitle(t.Ttn) is null);
-        if (normal == 0) return;
+        if (unlabeled == 0) return;
         const string tipId = "ocr-upgrade";
         ShowTip(tipId,
-            $"{engine} OCR couldn't read {normal} menu button{(normal == 1 ? "" : "s")} on this disc. "
+            $"{engine} OCR couldn't read {unlabeled} menu button{(unlabeled == 1 ? "" : "s")} on this disc. "
             + "Azure AI Vision reads stylized menu fonts much better, and its free tier covers dozens of discs a month.",
             setUp: true);
     }
@@ -666,8 +666,8 @@ public partial class MainWindowViewModel : ObservableObject
         if (_planner is null) return;
 
         List<RipJob> all = [];
-        if (_planner.MainFeature is { } mf)
-            all.Add(_planner.ProposeForTitle(mf, "Main feature"));
+        if (_planner.MainFeature is { } feature)
+            all.Add(_planner.ProposeForTitle(feature, "Main feature"));
         all.AddRange(_planner.ProposeAllEpisodes());
         all.AddRange(_planner.ProposeAllExtras(includeUnreferenced: true));
         AddToQueue([.. all]);

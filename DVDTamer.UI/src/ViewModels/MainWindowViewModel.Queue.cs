@@ -287,7 +287,7 @@ public partial class MainWindowViewModel : ObservableObject
     /// "Rip to MKV" for plain MKV.
     /// </summary>
     public string RipButtonText =>
-        SelectedOutput?.Key == null || SelectedOutput.Key == "mkv" ? "Rip to MKV" : "Rip + encode";
+        SelectedOutput?.Key == null || SelectedOutput.Key == OutputFormats.Mkv ? "Rip to MKV" : "Rip + encode";
 
     /// <summary>
     /// Loads the formats the Output list offers: the built-in ones, then any HandBrake
@@ -299,8 +299,8 @@ public partial class MainWindowViewModel : ObservableObject
         // change events. _loadingOutputs stops that from being saved as a choice or checked.
         _loadingOutputs = true;
         OutputChoices.Clear();
-        OutputChoices.Add(new OutputChoice("mkv", "MKV (lossless)"));
-        OutputChoices.Add(new OutputChoice("builtin-mp4", "MP4 (built-in)"));
+        OutputChoices.Add(new OutputChoice(OutputFormats.Mkv, "MKV (lossless)"));
+        OutputChoices.Add(new OutputChoice(OutputFormats.BuiltInMp4, "MP4 (built-in)"));
         foreach (HandBrakePreset p in HandBrakePresets.LoadImported())
         {
             OutputChoices.Add(new OutputChoice(OutputFormats.ForPreset(p.Name),

@@ -85,10 +85,10 @@ public partial class MainWindowViewModel : ObservableObject
             bool several = QueueGroups.Count(q => q.IsNaming) > 1;
             foreach (var g in QueueGroups.Where(q => q.IsNaming))
             {
-                var name = (several || g != _current ? g.DisplayName + ": " : "");
-                parts.Add(g.Scouting ? name + "reading the menus for names"
+                var prefix = (several || g != _current ? g.DisplayName + ": " : "");
+                parts.Add(g.Scouting ? prefix + "reading the menus for names"
                     + (string.IsNullOrEmpty(g.ScoutProgress) ? "" : $" ({g.ScoutProgress})")
-                    : name + "looking up names online");
+                    : prefix + "looking up names online");
             }
             return string.Join(" · ", parts);
         }

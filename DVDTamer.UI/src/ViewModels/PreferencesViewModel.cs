@@ -405,8 +405,7 @@ public partial class PreferencesViewModel : ObservableObject
     {
         AzureTestResult = "Testing...";
         // The endpoint and key as typed are tested, before they are saved or trimmed.
-        var c = new AzureOcrProvider(AzureEndpoint, AzureKey);
-        (_, AzureTestResult) = await c.TestConnectionAsync();
+        (_, AzureTestResult) = await new AzureOcrProvider(AzureEndpoint, AzureKey).TestConnectionAsync();
     }
 
     [RelayCommand]

@@ -97,8 +97,8 @@ public partial class MainWindow : Window
             // Product test, so a 1x200 sliver (area 200) is still drawn and enlarged, while 7x9
             // (area 63) is dropped.
             if (b.Width * b.Height < 64) continue;
-            double w = Math.Max(MinHitWidth, b.Width);
-            double h = Math.Max(MinHitWidth, b.Height);
+            double w = Math.Max(MinHitSize, b.Width);
+            double h = Math.Max(MinHitSize, b.Height);
             // Shifts the rectangle left and up by half the growth, so it stays centered; a 10x10
             // button at (100, 50) becomes 22x22 at (94, 44).
             double x = b.X - (w - b.Width) / 2, y = b.Y - (h - b.Height) / 2;
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
     }
 
     // Floor for the enlarged hit area.
-    private const double MinHitWidth = 22;
+    private const double MinHitSize = 22;
 
     // Alpha 1 (lowest non-zero): the rectangle is only a click target over the menu art.
     private static readonly Avalonia.Media.IBrush HitFill =
