@@ -1315,7 +1315,7 @@ internal sealed class Validator
 
             if (Obj.TryFrom(after, out var afterObj) && afterObj["type"] is { ValueKind: JsonValueKind.String } afterType && afterType.GetString() is ("play" or "playAll"))
                 Error(path + "/after", "After-playback action must not start another playback; use playAll instead.");
-            else if (otherwiseObj is { } safeObj && safeObj["type"] is { ValueKind: JsonValueKind.String } safeType && safeType.GetString() is ("play" or "playAll"))
+            else if (otherwiseObj is { } resumeOtherwise && resumeOtherwise["type"] is { ValueKind: JsonValueKind.String } otherwiseType && otherwiseType.GetString() is ("play" or "playAll"))
                 Error(path + "/after/otherwise", "After-playback action must not start another playback; use playAll instead.");
             else
                 Action(postAction, path + "/after", mediaIds, menus);

@@ -297,7 +297,7 @@ public sealed class DvdRipper
             // Each disc entry packs Y, Cr and Cb into the low three bytes, so the top byte is
             // ignored and the names here follow that layout rather than ARGB.
             var (y, cr, cb) = ((double)((ycrcb >> 16) & 255), (double)((ycrcb >> 8) & 255), (double)(ycrcb & 255));
-            // Studio-free YCbCr to RGB: r, g and b are red, green and blue. For example Y=235,
+            // Studio-free YCbCr to RGB. For example Y=235,
             // Cr=Cb=128 gives 235,235,235, written as "ebebeb".
             var (r, g, b) = (y + 1.402 * (cr - 128), y - 0.344136 * (cb - 128) - 0.714136 * (cr - 128), y + 1.772 * (cb - 128));
             return $"{ToByte(r):x2}{ToByte(g):x2}{ToByte(b):x2}";
